@@ -1,0 +1,7 @@
+namespace FTPRushCore.Protocol.Baidu.Request
+{
+    public struct DownloadFile
+    {
+        public string path { set; get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace FTPRushCore.Protocol
+{
+    public class RushCancelException : Exception
+    {
+        public RushCancelException()
+        {
+        }
+    }
+}

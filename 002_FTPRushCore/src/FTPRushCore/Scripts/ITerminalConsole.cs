@@ -1,0 +1,7 @@
+namespace FTPRushCore.Scripts
+{
+    public interface ITerminalConsole
+    {
+        void Print(string msg);
+    }
+}
