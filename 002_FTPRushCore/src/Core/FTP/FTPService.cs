@@ -46,8 +46,8 @@ namespace FTPRushCore.Protocol.FTP
 
         public override async Task<bool> SetServerFileTime(string filename, DateTime time)
         {
-            var result = await WaitTask(() => _FTPCon.SetModifiedTimeAsync(filename, time));
-            return result;
+            await WaitTask(() => _FTPCon.SetModifiedTimeAsync(filename, time));
+            return true;
         }
 
         protected override async Task<DateTime> GetServerFileTime(string filename)
@@ -56,7 +56,7 @@ namespace FTPRushCore.Protocol.FTP
             CancellationTokenSource cancellationToken = new CancellationTokenSource();
             try
             {
-                var time = await WaitTask(() => _FTPCon.GetModifiedTimeAsync(filename, FtpDate.Original, cancellationToken.Token));
+                var time = await WaitTask(() => _FTPCon.GetModifiedTimeAsync(filename, cancellationToken.Token));
                 return time;
             }
             catch (RushCancelException ex)
@@ -135,7 +135,7 @@ namespace FTPRushCore.Protocol.FTP
 
         public override async Task Close()
         {
-            base.Close();
+            await base.Close();
             if (_FTPCon != null)
                 await _FTPCon.DisconnectAsync();
         }
@@ -272,7 +272,7 @@ namespace FTPRushCore.Protocol.FTP
         public override async Task<bool> DirectoryExist(string remotePath)
         {
             List<RushFileInfo> fileInfos = null;
-            if (Setting.UseListCache)
+            if (Options.Setting.UseListCache)
             {
                 fileInfos = DirectoryCache.Instance().GetCahceList(remotePath, Server);
             }
@@ -319,15 +319,15 @@ namespace FTPRushCore.Protocol.FTP
             try
             {
                 FtpListOption ftpListOption = FtpListOption.Auto;
-                if (Setting.FTPListCommand == (int)FTPListCommand.List)
+                if (Options.Setting.FTPListCommand == (int)FTPListCommand.List)
                 {
                     ftpListOption = FtpListOption.ForceList;
                 }
-                else if (Setting.FTPListCommand == (int)FTPListCommand.MLSD)
+                else if (Options.Setting.FTPListCommand == (int)FTPListCommand.MLSD)
                 {
                     ftpListOption = FtpListOption.UseStat;
                 }
-                else if (Setting.FTPListCommand == (int)FTPListCommand.NLIST)
+                else if (Options.Setting.FTPListCommand == (int)FTPListCommand.NLIST)
                 {
                     ftpListOption = FtpListOption.ForceNameList;
                 }
@@ -444,7 +444,7 @@ namespace FTPRushCore.Protocol.FTP
             }
 
 
-            if (Server.FTPEnryptMode == FTPEnryptMode.None)
+            if (Server.FTPEnryptMode == FTPEnryptMode.PlainText)
             {
                 _FTPCon.EncryptionMode = FtpEncryptionMode.None;
             }
@@ -458,32 +458,27 @@ namespace FTPRushCore.Protocol.FTP
             }
             _FTPCon.SslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             _FTPCon.ValidateCertificate += OnValidateCertificate;
-            _FTPCon.SslSuccessEvent += OnSslSuccess;
             _FTPCon.OnLogEvent = OnFTPLogEvent;
 
-            _FTPCon.DataConnectionReadTimeout = Setting.DataConnectionTimeOut * 1000;
-            _FTPCon.ReadTimeout = Setting.ConnectionTimeOut * 1000;
+            _FTPCon.DataConnectionReadTimeout = Options.Setting.DataConnectionTimeOut * 1000;
+            _FTPCon.ReadTimeout = Options.Setting.ConnectionTimeOut * 1000;
 
-            _FTPCon.DataConnectionEncryption = Setting.SSLOnData;
+            _FTPCon.DataConnectionEncryption = Options.Setting.SSLOnData;
 
-            _FTPCon.FXPConnectionEncryption = Setting.SSLOnFXP;
-
-            _FTPCon.DataConnectionProxy = Setting.ProxyOnData;
-
-            _FTPCon.ListingParser = (FtpParser)Setting.FTPListParser;
+            _FTPCon.ListingParser = (FtpParser)Options.Setting.FTPListParser;
             _FTPCon.Host = Server.Host;
             _FTPCon.Port = Server.Port;
-            if (Setting.FTPDataTransferMode == (int)FTPDataTransferMode.Active)
+            if (Options.Setting.FTPDataTransferMode == (int)FTPDataTransferMode.Active)
             {
                 _FTPCon.DataConnectionType = FtpDataConnectionType.AutoActive;
             }
-            else if (Setting.FTPDataTransferMode == (int)FTPDataTransferMode.Passive)
+            else if (Options.Setting.FTPDataTransferMode == (int)FTPDataTransferMode.Passive)
             {
                 _FTPCon.DataConnectionType = FtpDataConnectionType.AutoPassive;
             }
             else
             {
-                _FTPCon.DataConnectionType = FtpDataConnectionType.Auto;
+                _FTPCon.DataConnectionType = FtpDataConnectionType.AutoPassive;
             }
 
             String username, password;
@@ -514,18 +509,22 @@ namespace FTPRushCore.Protocol.FTP
             CancellationTokenSource cancellationToken = new CancellationTokenSource();
             try
             {
-                if (Setting.FTPCharset == 0)
+                if (Options.Setting.FTPCharset == 0)
                 {
                     //使用UTF8 编码
                     _FTPCon.Encoding = System.Text.Encoding.UTF8;
                 }
                 else
                 {
-                    _FTPCon.Encoding = System.Text.Encoding.GetEncoding(Setting.FTPCharset);
+                    _FTPCon.Encoding = System.Text.Encoding.GetEncoding(Options.Setting.FTPCharset);
                 }
 
                 await WaitTask(() => _FTPCon.ConnectAsync(cancellationToken.Token));
-                if (Setting.FTPCharset == 0 && !_FTPCon.HasFeature(FtpCapability.UTF8))
+                if (_FTPCon.IsEncrypted)
+                {
+                    Log(LogLevel.Status, "SSL {0}", Options.Lang[L.ENCRYPTION]);
+                }
+                if (Options.Setting.FTPCharset == 0 && !_FTPCon.HasFeature(FtpCapability.UTF8))
                 {
                     _FTPCon.Encoding = System.Text.Encoding.Default;
                 }
@@ -689,7 +688,7 @@ namespace FTPRushCore.Protocol.FTP
                 cancellationToken.Cancel();
                 throw;
             }
-            base.OnDownloadFinish(transferItem);
+            await base.OnDownloadFinish(transferItem);
         }
 
 

@@ -248,7 +248,7 @@ namespace FTPRushCore.ViewModels
 
         public void SortBySize(List<RushFileInfo> list, SortOrder sortOrder)
         {
-            if (sortOrder == SortOrder.By_Ascending)
+            if (sortOrder == SortOrder.Ascending)
             {
                 list.Sort(delegate (RushFileInfo f1, RushFileInfo f2)
                 {
@@ -293,7 +293,7 @@ namespace FTPRushCore.ViewModels
 
         public void SortByName(List<RushFileInfo> list, SortOrder sortOrder)
         {
-            if (sortOrder == SortOrder.By_Ascending)
+            if (sortOrder == SortOrder.Ascending)
             {
                 list.Sort(delegate (RushFileInfo f1, RushFileInfo f2)
                 {
@@ -329,7 +329,7 @@ namespace FTPRushCore.ViewModels
 
         public void SortByDate(List<RushFileInfo> list, SortOrder sortOrder)
         {
-            if (sortOrder == SortOrder.By_Ascending)
+            if (sortOrder == SortOrder.Ascending)
             {
                 list.Sort(delegate (RushFileInfo f1, RushFileInfo f2)
                 {
@@ -374,7 +374,7 @@ namespace FTPRushCore.ViewModels
 
         public void SortByType(List<RushFileInfo> list, SortOrder sortOrder)
         {
-            if (sortOrder == SortOrder.By_Ascending)
+            if (sortOrder == SortOrder.Ascending)
             {
                 list.Sort(delegate (RushFileInfo f1, RushFileInfo f2)
                 {
@@ -1222,7 +1222,7 @@ namespace FTPRushCore.ViewModels
                 SourceName = souceName,
                 TargetName = targetName,
                 TransferType = TransferType.TransferFile,
-                TransferState = bqueue ? TransferState.TransferState_Enqueued : TransferState.TransferState_Queued,
+                TransferState = bqueue ? TransferState.Queue : TransferState.Waiting,
                 Size = info == null ? 0 : info.Size
             };
 
@@ -1243,7 +1243,7 @@ namespace FTPRushCore.ViewModels
                 SourceName = souceName,
                 TargetName = targetName,
                 TransferType = TransferType.TransferFile,
-                TransferState = bqueue ? TransferState.TransferState_Enqueued : TransferState.TransferState_Queued,
+                TransferState = bqueue ? TransferState.Queue : TransferState.Waiting,
                 Size = info == null ? 0 : info.Size
             };
 

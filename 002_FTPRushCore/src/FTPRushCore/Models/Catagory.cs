@@ -108,4 +108,19 @@ namespace FTPRushCore.Models
         HTTP,
         SOCKS5,
     }
+
+    public enum FTPListCommand
+    {
+        Auto,
+        List,
+        MLSD,
+        NLIST,
+    }
+
+    public enum FTPDataTransferMode
+    {
+        Active,
+        Passive,
+        Auto,
+    }
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
-using MihaZupan;
 namespace FTPRushCore.Protocol{
     public abstract class AbstractWebClient : AbstractClient
     {
@@ -47,7 +46,7 @@ namespace FTPRushCore.Protocol{
             
             Log(LogLevel.Status, "{0} : {1}", Options.Lang[L.CONNECT_VIA_PROXY], proxy.Name);
             
-            if (proxy.Type == ProxyType.PROXY_HTTP)
+            if (proxy.Type == ProxyType.HTTP)
             {
                 WebProxy tempProxy = new WebProxy(string.Format("{0}:{1}", proxy.Host, proxy.Port), false);
                 tempProxy.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
@@ -55,14 +54,10 @@ namespace FTPRushCore.Protocol{
             }
             else
             {
-                HttpToSocks5Proxy tempProxy;
+                WebProxy tempProxy = new WebProxy(new Uri(string.Format("socks5://{0}:{1}", proxy.Host, proxy.Port)));
                 if (!String.IsNullOrEmpty(proxy.Username) && !String.IsNullOrEmpty(proxy.Password))
                 {
-                    tempProxy = new HttpToSocks5Proxy(proxy.Host, proxy.Port, proxy.Username, proxy.Password);
-                }
-                else
-                {
-                    tempProxy = new HttpToSocks5Proxy(proxy.Host, proxy.Port);
+                    tempProxy.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
                 }
                 request.Proxy = tempProxy;
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 
 using FTPRushCore.Models;
+using MvvmHelpers;
 
 namespace FTPRushCore.Transfer
 {

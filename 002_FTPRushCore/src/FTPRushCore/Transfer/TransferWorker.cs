@@ -4,7 +4,6 @@ using FTPRushCore.Models;
 using FTPRushCore.Protocol;
 using FTPRushCore.Protocol.FTP;
 using FTPRushCore.Settings;
-using FTPRushCore.Settings.Options;
 using System;
 using System.IO;
 using System.Threading;

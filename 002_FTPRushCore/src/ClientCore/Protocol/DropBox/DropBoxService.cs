@@ -80,7 +80,7 @@ namespace FTPRushCore.Protocol.DropBox
             LogRequest(client);
 
             Stream ssm = await GetWebRequestStream(client);
-            await AbstractWebClient.WriteAsync(ssm, Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
+            await WriteAsync(ssm, Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
 
             using (HttpWebResponse response = await GetWebResponse(client))
             {
@@ -112,7 +112,7 @@ namespace FTPRushCore.Protocol.DropBox
                 LogRequest(client);
 
                 Stream ssm = await GetWebRequestStream(client);
-                await AbstractWebClient.WriteAsync(ssm, Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
+                await WriteAsync(ssm, Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
 
                 using (HttpWebResponse response = await GetWebResponse(client))
                 {
@@ -212,7 +212,7 @@ namespace FTPRushCore.Protocol.DropBox
                 LogRequest(httpWebRequest);
 
                 Stream ssm = await GetWebRequestStream(httpWebRequest);
-                await AbstractWebClient.WriteAsync(ssm, buffer, buffer.Length);
+                await WriteAsync(ssm, buffer, buffer.Length);
 
                 return await GetWebResponse(httpWebRequest);
             }
@@ -236,7 +236,7 @@ namespace FTPRushCore.Protocol.DropBox
                         LogRequest(retryRequest);
 
                         Stream ssm = await GetWebRequestStream(retryRequest);
-                        await AbstractWebClient.WriteAsync(ssm, buffer, buffer.Length);
+                        await WriteAsync(ssm, buffer, buffer.Length);
 
                         return await GetWebResponse(retryRequest);
                     }

@@ -73,11 +73,11 @@ namespace FTPRushCore.Protocol.LocalFile
         }
         public override bool AllowDownload(string dir)
         {
-            return !(dir == "/" && Rush.DeviceOS == OSType.Linux);
+            return !(dir == "/" && Rush.DeviceOS == DeviceOS.Linux);
         }
         public override bool AllowUpload(string dir,bool isLocal)
         {
-            if (dir == "/" && Rush.DeviceOS == OSType.Linux)
+            if (dir == "/" && Rush.DeviceOS == DeviceOS.Linux)
             {
                 return false;
             }

@@ -112,12 +112,14 @@ namespace FTPRushCore.Protocol.SFTP
                 await t.WithTimeout(50000);
                 foreach (var item in t.Result)
                 {
+                    if (item.Name == "." || item.Name == "..")
+                        continue;
                     RushFileInfo folder = new RushFileInfo();
                     folder.Name = item.Name;
 
                     if (item.IsDirectory)
                     {
-                        folder.Ext = "<DIR>";
+                        folder.Dir = true;
 
                         if (item.Name == "." || item.Name == "..")
                         {
@@ -145,13 +147,10 @@ namespace FTPRushCore.Protocol.SFTP
                     }
                     else
                     {
-                        folder.Ext = item.Name.GetFileExt();
                         folder.Size = item.Attributes.Size;
                     }
 
-                    folder.ModifiedTime = item.LastWriteTime.ToLocalTime();
-                    folder.ShowName = folder.Name;
-                    folder.Permission = item.GetPermissionString();
+                    folder.LastWriteTime = item.LastWriteTime.ToLocalTime();
                     listDir.Add(folder);
                 }
             }
@@ -409,7 +408,7 @@ namespace FTPRushCore.Protocol.SFTP
 
         public async override Task Close()
         {
-            base.Close();
+            await base.Close();
             if (IsConnected())
             {
                 await Task.Run(() => SFTPCon.Disconnect());

@@ -197,7 +197,7 @@ namespace FTPRushCore.Protocol.WingWeb
                         proxyport = 18899;
                     }
                 }
-                var proxy = new MihaZupan.HttpToSocks5Proxy("127.0.0.1", proxyport);
+                var proxy = new WebProxy(new Uri("socks5://127.0.0.1:" + proxyport));
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Proxy = null;
                 request.Proxy = proxy;

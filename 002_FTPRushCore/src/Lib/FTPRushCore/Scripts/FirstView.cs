@@ -60,7 +60,7 @@ namespace FTPRushCore.Scripts
 
         public async static Task CreateDir(string dirname)
         {
-            await Rush.MainWindowHelperImplementation.GetActiveFirstViewModel().CreateDir(dirname);
+            await Rush.MainWindowHelperImplementation.GetActiveFirstViewModel().CreateDirectory(dirname);
         }
 
         public async static Task Disconnect()

@@ -7,12 +7,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FTPRushCore.Models;
-using FTPRushCore.Protocol.Interface;
 using FTPRushCore.Settings;
 using FTPRushCore.Protocol.GoogleDrive.Request;
 using FTPRushCore.Protocol.GoogleDrive.Response;
 using Newtonsoft.Json;
-using FTPRushCore.Common;
 
 namespace FTPRushCore.Protocol.GoogleDrive
 {

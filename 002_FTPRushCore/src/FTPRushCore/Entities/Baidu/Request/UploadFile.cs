@@ -1,4 +1,4 @@
-namespace FTPRushCore.Protocol.Baidu.Request
+namespace FTPRushCore.Protocol.DropBox.Request
 {
     public class UploadFile
     {

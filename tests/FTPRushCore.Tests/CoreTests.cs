@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using FTPRushCore;
+using FTPRushCore.Models;
+using FTPRushCore.Settings;
+using FTPRushCore.ViewModels;
+using Xunit;
+
+namespace FTPRushCore.Tests
+{
+    public class CoreTests
+    {
+        static string NewFolder(string name)
+        {
+            string dir = TestPhone.Instance.GetDefaultStartFolder() + name + "/";
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public async Task LocalTabBrowsesAndEditsThePhoneStorage()
+        {
+            string home = NewFolder("local-job");
+            Directory.CreateDirectory(home + "photos");
+            File.WriteAllText(home + "photos/p.jpg", "picture");
+            File.WriteAllText(home + "a.txt", "text");
+
+            var vm = new FileViewModel(true, false);
+            await vm.Login(Server.Local);
+            await vm.ChangeDir(home);
+            Assert.Contains(vm.Items, i => i.Name == "photos" && i.Dir);
+            Assert.Contains(vm.Items, i => i.Name == "a.txt" && !i.Dir && i.Size == 4);
+
+            await vm.ChangeDir("photos");
+            Assert.Equal(home + "photos/", vm.CurrentDir);
+            Assert.Contains(vm.Items, i => i.Name == "p.jpg");
+            await vm.ChangeDir("..");
+            Assert.Equal(home, vm.CurrentDir);
+
+            await vm.CreateDirectory("new");
+            await vm.RenameFile("a.txt", "b.txt");
+            await vm.RenameDir("new", "newer");
+            Assert.True(Directory.Exists(home + "newer"));
+            Assert.Equal("text", File.ReadAllText(home + "b.txt"));
+
+            await vm.DeleteFile("b.txt");
+            await vm.DeleteDir("photos");
+            await vm.Refresh();
+            Assert.Equal(new[] { "newer" }, Directory.GetFileSystemEntries(home).Select(Path.GetFileName));
+            Assert.DoesNotContain(vm.Items, i => i.Name == "photos" || i.Name == "b.txt");
+        }
+
+        [Fact]
+        public void PathHelpersFollowTheRemotePathRules()
+        {
+            Assert.Equal("/a/c/", Rush.FormatDir("/a/./b/../c"));
+            Assert.Equal("/a/b/", Rush.FormatDir("\\a\\b"));
+            Assert.Equal("/", Rush.FormatDir("/.."));
+            Assert.Equal("/a/b.txt", Rush.FormatFile("/a//x/../b.txt/"));
+
+            Assert.Equal("/a/b/", Rush.GetPathPrefix("/a/b/c"));
+            Assert.Equal("/a/", Rush.GetPathPrefix("/a/b/"));
+            Assert.Equal("", Rush.GetPathPrefix(Rush.GetPathPrefix("/a")));
+
+            Assert.Equal("b", Rush.GetPathLastPart("/a/b/"));
+            Assert.Equal("c.txt", Rush.GetPathLastPart("/a/b/c.txt"));
+            Assert.Equal("json", Rush.GetExtName("core_setting.json"));
+            Assert.Equal("core_setting", Rush.GetNameWithoutExt("/x/core_setting.json"));
+
+            string local = "/data//x/../file.txt";
+            Assert.True(Rush.VerifyLocalPath(ref local));
+            Assert.Equal("/data/file.txt", local);
+            string relative = "file.txt";
+            Assert.False(Rush.VerifyLocalPath(ref relative));
+        }
+
+        [Fact]
+        public void ParseServerReadsAServerUrl()
+        {
+            var server = Rush.ParseServer("ftpes://bob:secret@files.example.org:2121/");
+            Assert.Equal(ServerProtocol.FTP, server.Protocol);
+            Assert.Equal(FTPEnryptMode.Explicit, server.FTPEnryptMode);
+            Assert.Equal(("files.example.org", 2121, "bob", "secret"), (server.Host, server.Port, server.Username, server.Password));
+
+            Assert.Equal(-1, Rush.ParseServer("sftp://host").Port);
+            Assert.Equal(ServerProtocol.None, Rush.ParseServer("files.example.org").Protocol);
+        }
+
+        [Fact]
+        public void SettingsAreSavedToCoreSettingJsonAndLoadedBack()
+        {
+            Options.Setting.ConnectionTimeOut = 77;
+            Options.Setting.FirstSortType = new SortType { sortBy = SortBy.BySize, sortOder = SortOrder.Descending };
+            Options.Save();
+            Assert.Contains("77", File.ReadAllText(TestPhone.Instance.GetSettingFolder() + "core_setting.json"));
+
+            Options.Setting.ConnectionTimeOut = 1;
+            Options.Load();
+            Assert.Equal(77, Options.Setting.ConnectionTimeOut);
+            Assert.True(Options.Setting.FirstSortType == new SortType { sortBy = SortBy.BySize, sortOder = SortOrder.Descending });
+            Assert.Equal("Cancel", Options.Lang[L.CANCEL]);
+        }
+
+        [Fact]
+        public async Task AskPassWordRemembersOnlyAnAnswer()
+        {
+            var phone = TestPhone.Instance;
+            var server = new Server { Host = "h", LoginType = LoginType.Ask };
+            phone.PassWordAsked = 0;
+
+            phone.PassWordAnswer = Tuple.Create<string, string>(null, null);
+            Assert.Null((await Rush.AskPassWord(server)).Item2);
+
+            phone.PassWordAnswer = Tuple.Create("bob", "secret");
+            Assert.Equal("secret", (await Rush.AskPassWord(server)).Item2);
+            Assert.Equal(("bob", "secret"), ((await Rush.AskPassWord(server)).Item1, (await Rush.AskPassWord(server)).Item2));
+            Assert.Equal(2, phone.PassWordAsked);
+
+            var once = new Server { Host = "h", RememberAskPass = false };
+            await Rush.AskPassWord(once);
+            await Rush.AskPassWord(once);
+            Assert.Equal(4, phone.PassWordAsked);
+        }
+
+        [Fact]
+        public void LogTagsTransferEntriesAndAppendsToTheLogFile()
+        {
+            var seen = new List<LogEventArgs>();
+            EventHandler<LogEventArgs> handler = (s, e) => seen.Add(e);
+            Rush.logevent += handler;
+            string logFile = TestPhone.Instance.GetSettingFolder() + "test.log";
+            try
+            {
+                Options.Setting.LogToFile = true;
+                Options.Setting.LogFileName = logFile;
+                Rush.Log(LogFrom.Transfer, "item", LogLevel.Error, "transfer failed");
+                Rush.Log(LogFrom.System, LogLevel.Error, "system failed");
+            }
+            finally
+            {
+                Options.Setting.LogToFile = false;
+                Rush.logevent -= handler;
+            }
+
+            Assert.StartsWith("[T]", seen[0].LogType);
+            Assert.False(seen[1].LogType.StartsWith("[T]"));
+            Assert.Equal(LogLevel.Error, seen[1].LogLevel);
+            Assert.Equal(new[] { "transfer failed", "system failed" }, File.ReadAllLines(logFile));
+        }
+
+        [Fact]
+        public void ScriptApiWorksThroughTheCore()
+        {
+            var server = new Server { Name = "scripted", Host = "ftp.example.org", Username = "u" };
+            Scripts.Site.Add("scripted", server);
+            Assert.Equal("ftp.example.org", Scripts.Site.GetServer("scripted").Host);
+            Scripts.Site.Remove("scripted");
+            Assert.Null(Scripts.Site.GetSite("scripted"));
+
+            string settingFile = TestPhone.Instance.GetSettingFolder() + "script_setting.json";
+            Scripts.Option.Setting.TransferMaxNum = 5;
+            Scripts.Option.Save(settingFile);
+            Scripts.Option.Setting.TransferMaxNum = 2;
+            Scripts.Option.Load(settingFile);
+            Assert.Equal(5, Scripts.Option.Setting.TransferMaxNum);
+
+            var messages = new List<string>();
+            EventHandler<LogEventArgs> handler = (s, e) => messages.Add(e.LogMsg);
+            Rush.logevent += handler;
+            Scripts.Log.Status("hello {0}", "script");
+            Rush.logevent -= handler;
+            Assert.Contains("hello script", messages);
+
+            string file = NewFolder("script") + "queued.txt";
+            File.WriteAllText(file, "q");
+            Scripts.Transfer.QueueFile(Server.Local, Server.Local, file, "/target/");
+            var item = Scripts.Transfer.GetItems().Last();
+            Assert.Equal(("/target/queued.txt", TransferState.Queue), (item.TargetName, item.TransferState));
+            Scripts.Transfer.Remove(item);
+        }
+    }
+}
