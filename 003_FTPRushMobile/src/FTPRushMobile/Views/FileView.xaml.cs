@@ -427,7 +427,7 @@ namespace FTPRushMobile.Views
 		private async void OnItemClicked(object sender, EventArgs args)
 		{
 			var stackLayout = (StackLayout)sender;
-			var fileInfo = ((View)stackLayout.Parent).BindingContext as RushFileInfo;
+			var fileInfo = stackLayout.Parent.BindingContext as RushFileInfo;
 			if (fileInfo != null)
 			{
 				if (fileInfo.Dir)
@@ -683,8 +683,8 @@ namespace FTPRushMobile.Views
 				TargetServer = Server.Local,
 				SourceName = source_file,
 				TargetName = GetOtherLocalFileViewModel().CurrentDir + FTPRushCore.Rush.GetPathLastPart(source_file),
-				TransferType = TransferType.Download,
-				TransferState = TransferState.WaitForTransfer
+				TransferType = TransferType.Load,
+				TransferState = TransferState.Waiting
 			};
 
 			LoadingPage page = new LoadingPage (item);
@@ -697,7 +697,7 @@ namespace FTPRushMobile.Views
 				await PopupNavigation.Instance.PopAsync (true);
 			}
 
-			if (state == TransferState.Success)
+			if (state == TransferState.Succeed)
 			{
 				switch (Device.RuntimePlatform)
 				{
@@ -717,7 +717,7 @@ namespace FTPRushMobile.Views
 		{
 			if (!FTPRushCore.Rush.VerifyLocalPath (ref fullname)) return;
 
-			if (Options.Setting.DefaultActionType == ActionType.Confirm)
+			if (Options.Setting.DefaultActionType == ActionType.Ask)
 			{
 				string result = await this.DisplayActionSheet (Options.Lang[L.OpenOrShare], Options.Lang[L.Cancel], null,
 					Options.Lang[L.Open], Options.Lang[L.Share]);
@@ -731,7 +731,7 @@ namespace FTPRushMobile.Views
 					FileHelper.ShareFile (fullname);
 				}
 			}
-			else if (Options.Setting.DefaultActionType == ActionType.SingleOpen)
+			else if (Options.Setting.DefaultActionType == ActionType.Open)
 			{
 				FileHelper.OpenFile (fullname);
 			}
@@ -749,7 +749,7 @@ namespace FTPRushMobile.Views
 
 			if (FTPRushCore.Rush.IsVideoFile (filename) || FTPRushCore.Rush.IsAudioFile (filename) || FTPRushCore.Rush.IsDocFile (filename) || FTPRushCore.Rush.IsImageFile (filename))
 			{
-				if (Options.Setting.DefaultActionType == ActionType.Confirm)
+				if (Options.Setting.DefaultActionType == ActionType.Ask)
 				{
 					string result = await this.DisplayActionSheet (Options.Lang[L.OpenOrShare], Options.Lang[L.Cancel], null,
 						Options.Lang[L.Open], Options.Lang[L.Share]);
@@ -763,7 +763,7 @@ namespace FTPRushMobile.Views
 						FileHelper.ShareFile (fullname);
 					}
 				}
-				else if (Options.Setting.DefaultActionType == ActionType.SingleOpen)
+				else if (Options.Setting.DefaultActionType == ActionType.Open)
 				{
 					await this.Navigation.PushAsync (new PreviewLocalPage (fullname));
 				}

@@ -1,12 +1,5 @@
-using Const;
-using Domain;
 using FTPRushCore;
-using FTPRushCore.Data;
-using FTPRushCore.FileControl;
-using FTPRushCore.HttpProxy;
-using FTPRushCore.Plugin;
 using FTPRushCore.Settings;
-using FTPRushCore.Setup;
 using FTPRushCore.Transfer;
 using FTPRushMobile.ViewModels;
 using FTPRushMobile.Views;
@@ -111,7 +104,7 @@ namespace FTPRushMobile.Views
 
         async void OnLog(object sender, LogEventArgs logEventArgs)
         {
-            if (logEventArgs.LogLevel == LogLevel.ERROR && !logEventArgs.LogType.StartsWith("[T]"))
+            if (logEventArgs.LogLevel == LogLevel.Error && !logEventArgs.LogType.StartsWith("[T]"))
             {
                 // report the error.
                 FTPRushCore.Rush.ReportError(logEventArgs.LogMsg);

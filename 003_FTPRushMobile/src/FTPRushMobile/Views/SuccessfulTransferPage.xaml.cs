@@ -7,6 +7,7 @@ using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Transfer;
 using FTPRushMobile.ViewModels;
+using Settings = FTPRushCore.Settings;
 
 namespace FTPRushMobile.Views
 {

@@ -52,7 +52,7 @@ namespace FTPRushMobile.Views
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(new FTPRushCore.AskRet()
             {
-                TaskExist = TargetExist.Cancel,
+                TaskExist = TargetExist.Skip,
                 Always = false,
             });
         }
@@ -75,7 +75,7 @@ namespace FTPRushMobile.Views
             }
             else if (Skip.IsChecked)
             {
-                ret.TaskExist = TargetExist.Cancel;
+                ret.TaskExist = TargetExist.Skip;
             }
             ret.Always = this.CheckBoxAlways.IsChecked;
 
@@ -87,7 +87,7 @@ namespace FTPRushMobile.Views
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(new FTPRushCore.AskRet()
             {
-                TaskExist = TargetExist.Cancel,
+                TaskExist = TargetExist.Skip,
                 Always = false,
             });
             return true;

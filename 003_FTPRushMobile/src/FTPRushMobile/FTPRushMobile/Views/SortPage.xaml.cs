@@ -21,11 +21,11 @@ namespace FTPRushMobile.Views
             CloseWhenBackgroundIsClicked = false;
             tcs = new TaskCompletionSource<SortType>();
             sortType = oldType;
-            if (sortType.sortOder == SortOrder.Up) { Ascending.IsChecked = true; } else { Descending.IsChecked = true; }
-            if (sortType.sortBy == SortBy.Name) { ByName.IsChecked = true; }
-            if (sortType.sortBy == SortBy.Date) { ByDate.IsChecked = true; }
-            if (sortType.sortBy == SortBy.Size) { BySize.IsChecked = true; }
-            if (sortType.sortBy == SortBy.Type) { ByType.IsChecked = true; }
+            if (sortType.sortOder == SortOrder.Ascending) { Ascending.IsChecked = true; } else { Descending.IsChecked = true; }
+            if (sortType.sortBy == SortBy.ByName) { ByName.IsChecked = true; }
+            if (sortType.sortBy == SortBy.ByDate) { ByDate.IsChecked = true; }
+            if (sortType.sortBy == SortBy.BySize) { BySize.IsChecked = true; }
+            if (sortType.sortBy == SortBy.ByType) { ByType.IsChecked = true; }
             labelSort.Text = Options.Lang[L.SortTitle];
             labelSortOrder.Text = Options.Lang[L.SortOrderTitle];
             labelSortBy.Text = Options.Lang[L.SortByTitle];
@@ -56,11 +56,11 @@ namespace FTPRushMobile.Views
         }
         public async void OnDoneClicked(object sender, EventArgs args)
         {
-            if (Ascending.IsChecked) { sortType.sortOder = SortOrder.Up; } else { sortType.sortOder = SortOrder.Down; }
-            if (ByName.IsChecked) { sortType.sortBy = SortBy.Name; }
-            if (ByDate.IsChecked) { sortType.sortBy = SortBy.Date; }
-            if (BySize.IsChecked) { sortType.sortBy = SortBy.Size; }
-            if (ByType.IsChecked) { sortType.sortBy = SortBy.Type; }
+            if (Ascending.IsChecked) { sortType.sortOder = SortOrder.Ascending; } else { sortType.sortOder = SortOrder.Descending; }
+            if (ByName.IsChecked) { sortType.sortBy = SortBy.ByName; }
+            if (ByDate.IsChecked) { sortType.sortBy = SortBy.ByDate; }
+            if (BySize.IsChecked) { sortType.sortBy = SortBy.BySize; }
+            if (ByType.IsChecked) { sortType.sortBy = SortBy.ByType; }
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(sortType);
         }

@@ -231,11 +231,11 @@ namespace FTPRushMobile.Views
 
             CellLanguage.Detail = FTPRushCore.Settings.Options.Setting.Lang;
 
-            if (FTPRushCore.Settings.Options.Setting.DefaultActionType == FTPRushCore.Settings.ActionType.Auto)
+            if (FTPRushCore.Settings.Options.Setting.DefaultActionType == FTPRushCore.Settings.ActionType.Ask)
             {
                 CellAction.Detail = FTPRushCore.Settings.Options.Lang[FTPRushCore.Settings.L.Setting_AutoDetect];
             }
-            else if (FTPRushCore.Settings.Options.Setting.DefaultActionType == FTPRushCore.Settings.ActionType.Download)
+            else if (FTPRushCore.Settings.Options.Setting.DefaultActionType == FTPRushCore.Settings.ActionType.Open)
             {
                 CellAction.Detail = FTPRushCore.Settings.Options.Lang[FTPRushCore.Settings.L.Setting_Download];
             }

@@ -85,7 +85,7 @@ namespace FTPRushMobile.Views
             {
                 Server.FTPEnryptMode = (FTPEnryptMode)pickerEncrypt.SelectedIndex;
             }
-            else if(Server.Protocol == ServerProtocol.HTTP|| Server.Protocol == ServerProtocol.WebDAV)
+            else if(Server.Protocol == ServerProtocol.WingWeb|| Server.Protocol == ServerProtocol.WebDAV)
             {
                 Server.UseHTTPS = pickerEncrypt.SelectedIndex == 0 ? false : true;
             }
@@ -106,7 +106,7 @@ namespace FTPRushMobile.Views
                     return;
                 }
                 var server = Rush.ParseServer(entryHost.Text);
-                if (server.Protocol != ServerProtocol.Invalid)
+                if (server.Protocol != ServerProtocol.None)
                 {
                     entryHost.Text = server.Host;
                     pickerProtocol.SelectedItem =  ProtocolHelper.GetProtocolDescription(server.Protocol);
@@ -128,7 +128,7 @@ namespace FTPRushMobile.Views
                     }
                     if(server.Protocol == ServerProtocol.FTP)
                     {
-                        if(server.FTPEnryptMode == FTPEnryptMode.None)
+                        if(server.FTPEnryptMode == FTPEnryptMode.PlainText)
                         {
                             pickerEncrypt.SelectedIndex = 0;
                         }
@@ -207,7 +207,7 @@ namespace FTPRushMobile.Views
                 entryPass.IsVisible = true;
                 labelLoginType.IsVisible = true;
                 pickLoginType.IsVisible = true;
-                if(ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.Dropbox)
+                if(ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.DropBox)
                 {
                     labelHost.IsVisible = false;
                     entryHost.IsVisible = false;
@@ -249,7 +249,7 @@ namespace FTPRushMobile.Views
                     pickerEncrypt.IsVisible = false;
                     entryPort.Text = "22";
                 }
-                else if(ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.HTTP || ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.WebDAV)
+                else if(ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.WingWeb || ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem) == ServerProtocol.WebDAV)
                 {
                     labelEncrypt.IsVisible = true;
                     pickerEncrypt.IsVisible = true;
@@ -279,7 +279,7 @@ namespace FTPRushMobile.Views
             {
                 entryPort.Text = pickerEncrypt.SelectedIndex == 1 ? "990" : "21";
             }
-            else if(p == ServerProtocol.HTTP || p == ServerProtocol.WebDAV)
+            else if(p == ServerProtocol.WingWeb || p == ServerProtocol.WebDAV)
             {
                 entryPort.Text = pickerEncrypt.SelectedIndex == 1 ? "443" : "80";
             }
