@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using FTPRushCore.ViewModels;
 using FTPRushCore;
 using FTPRushCore.Transfer;
 using Rg.Plugins.Popup.Pages;
@@ -27,6 +29,7 @@ namespace FTPRushMobile.Host
             Rush.DeviceOS = DeviceOS.Android;
             Storage = new PhoneStorage(dataFolder, output);
             Rush.FileHelper = Storage;
+            Phone.UriOpened += uri => output.WriteLine("phone opens: " + uri);
             Application.PropertiesFolder = Storage.GetSettingFolder();
             App = UiThread.Invoke(() => new App());
             UiThread.Run(App.SendStart);
@@ -45,7 +48,6 @@ namespace FTPRushMobile.Host
 
             var output = Console.Out;
             UiThread.UnhandledException += e => output.WriteLine("error: " + e.Message);
-            Phone.UriOpened += uri => output.WriteLine("phone opens: " + uri);
             Phone.QuitRequested += () => Environment.Exit(0);
             Start(dataFolder, output);
             Storage.Ended += () => Environment.Exit(0);
@@ -140,8 +142,37 @@ namespace FTPRushMobile.Host
         /// </summary>
         public static bool Wait(double seconds)
         {
-            return UiThread.WaitUntil(() => !PopupNavigation.Instance.PopupStack.Any(p => p is ActionPage || p is LoadingPage)
-                && !TransferManager.Instance().IsActive, TimeSpan.FromSeconds(seconds)) && UiThread.WaitIdle(TimeSpan.FromSeconds(seconds));
+            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Any(p => p is ActionPage || p is LoadingPage) || TransferManager.Instance().IsActive);
+        }
+
+        /// <summary>
+        /// Until the UI thread has nothing to do, no file tab is busy (a listing starts after a short delay), and nothing else is
+        /// </summary>
+        public static bool Settle(double seconds, Func<bool> busy)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                if (UiThread.WaitIdle(end - DateTime.Now) && !UiThread.Invoke(() => busy() || FileViewModels().Any(vm => vm.IsActioning)))
+                {
+                    Thread.Sleep(250);
+                    if (UiThread.WaitIdle(TimeSpan.Zero) && !UiThread.Invoke(() => busy() || FileViewModels().Any(vm => vm.IsActioning)))
+                        return true;
+                }
+                Thread.Sleep(20);
+            }
+            return false;
+        }
+
+        private static IEnumerable<FileViewModel> FileViewModels()
+        {
+            foreach (var view in new[] { App.GetPage(PageType.First), App.GetPage(PageType.Second) }.OfType<FileView>())
+            {
+                yield return view.GetLocalViewModel();
+                yield return view.GetRemoteViewModel();
+            }
+            foreach (var view in PopupNavigation.Instance.PopupStack.OfType<SelectShareTargetFileView>())
+                yield return view.GetViewModel();
         }
 
         private void Tap(string target)
@@ -215,7 +246,7 @@ namespace FTPRushMobile.Host
                 case Entry entry: return entry.Text;
                 case TextCell cell: return cell.Text;
                 case SwitchCell cell: return cell.Text;
-                case Controls.CheckBox box: return box.Text;
+                case Controls.CheckBox box: return ((box.IsChecked ? "[x] " : "[ ] ") + box.Text).Trim();
                 default: return null;
             }
         }
@@ -225,7 +256,7 @@ namespace FTPRushMobile.Host
         /// </summary>
         public void Print()
         {
-            UiThread.WaitIdle(TimeSpan.FromSeconds(10));
+            Settle(10, () => false);
             var lines = UiThread.Invoke(() => Screen().ToList());
             _output.WriteLine(string.Join(Environment.NewLine, lines));
             _output.WriteLine("--");
@@ -262,8 +293,8 @@ namespace FTPRushMobile.Host
                         yield return indent + name + "list";
                         for (int i = 0; i < list.Rows.Count; i++)
                         {
-                            var texts = Phone.Walk(list.Rows[i]).Select(e => e.Element).Select(e => e is Controls.CheckBox box ? (box.IsChecked ? "[x]" : "[ ]") : Text(e))
-                                .Where(t => !string.IsNullOrEmpty(t));
+                            var texts = Phone.Walk(list.Rows[i]).Select(e => e.Element).Where(e => !(e.Parent?.Parent is Controls.CheckBox))
+                                .Select(Text).Where(t => !string.IsNullOrEmpty(t));
                             yield return indent + $" [{i}] " + string.Join(" | ", texts);
                         }
                         break;
@@ -286,7 +317,7 @@ namespace FTPRushMobile.Host
                         yield return indent + name + $"progress {bar.Progress:P0}";
                         break;
                     case Controls.CheckBox box:
-                        yield return indent + name + (box.IsChecked ? "[x] " : "[ ] ") + box.Text;
+                        yield return indent + name + Text(box);
                         break;
                     case Button button when button.IsEnabled:
                         yield return indent + name + "(" + button.Text + ")";
