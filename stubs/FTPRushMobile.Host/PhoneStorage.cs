@@ -93,7 +93,7 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// The browser: request the page and follow redirects, reloading while the app that it leads back to isn't listening yet
+        /// The browser: request the page (at the cloud stand-in when the setting names one) and follow redirects, reloading while the app that it leads back to isn't listening yet
         /// </summary>
         public void OpenUrl(string url)
         {
@@ -107,7 +107,7 @@ namespace FTPRushMobile.Host
                     {
                         try
                         {
-                            await client.GetAsync(url, browser.Token);
+                            await client.GetAsync(FTPRushCore.Protocol.AbstractWebClient.CloudUrl(url), browser.Token);
                             return;
                         }
                         catch (HttpRequestException)

@@ -138,7 +138,7 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Waits for work in flight: a file tab's action, a download, the transfer queue
+        /// Waits for work in flight: a file tab's action, a download, the transfer queue; or until the app asks the user
         /// </summary>
         public static bool Wait(double seconds)
         {
@@ -153,15 +153,26 @@ namespace FTPRushMobile.Host
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < end)
             {
-                if (UiThread.WaitIdle(end - DateTime.Now) && !UiThread.Invoke(() => busy() || FileViewModels().Any(vm => vm.IsActioning)))
+                if (UiThread.WaitIdle(end - DateTime.Now) && !UiThread.Invoke(() => Working(busy)))
                 {
                     Thread.Sleep(250);
-                    if (UiThread.WaitIdle(TimeSpan.Zero) && !UiThread.Invoke(() => busy() || FileViewModels().Any(vm => vm.IsActioning)))
+                    if (UiThread.WaitIdle(TimeSpan.Zero) && !UiThread.Invoke(() => Working(busy)))
                         return true;
                 }
                 Thread.Sleep(20);
             }
             return false;
+        }
+
+        /// <summary>
+        /// Work goes on, unless the app waits for the user: an alert, or a popup that asks something
+        /// </summary>
+        private static bool Working(Func<bool> busy)
+        {
+            var top = PopupNavigation.Instance.PopupStack.LastOrDefault();
+            if (Phone.Dialogs.Count > 0 || (top != null && !(top is ActionPage || top is LoadingPage)))
+                return false;
+            return busy() || FileViewModels().Any(vm => vm.IsActioning);
         }
 
         private static IEnumerable<FileViewModel> FileViewModels()

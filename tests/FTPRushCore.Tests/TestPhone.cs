@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using FTPRushCore;
 using FTPRushCore.Models;
+using FTPRushCore.Protocol;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,6 +24,10 @@ namespace FTPRushCore.Tests
         public readonly List<string> Messages = new List<string>();
         public Tuple<string, string> PassWordAnswer = Tuple.Create<string, string>(null, null);
         public int PassWordAsked;
+        public int UrlsOpened;
+        static readonly HttpClient Browser = new HttpClient();
+        public AskRet FileExistAnswer = new AskRet { TaskExist = TargetExist.Skip };
+        public int FileExistAsked;
 
         [ModuleInitializer]
         internal static void Start()
@@ -73,8 +79,31 @@ namespace FTPRushCore.Tests
         public void OpenVLCPlayer(string url) => throw new NotSupportedException();
         public Task<List<string>> PickImageAsync() => throw new NotSupportedException();
         public Task<List<string>> PickFileAsync() => throw new NotSupportedException();
-        public void OpenUrl(string url) => throw new NotSupportedException();
-        public void CloseUrl() => throw new NotSupportedException();
+        public void CloseUrl() { }
+
+        /// <summary>
+        /// The phone's browser: opens the page (at the cloud stand-in when the setting names one, as the core's requests go)
+        /// and follows its redirects back to the app's sign-in listener, reloading while that listener is not up yet.
+        /// </summary>
+        public void OpenUrl(string url)
+        {
+            UrlsOpened++;
+            Task.Run(async () =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        (await Browser.GetAsync(AbstractWebClient.CloudUrl(url))).Dispose();
+                        return;
+                    }
+                    catch (HttpRequestException)
+                    {
+                        await Task.Delay(100);
+                    }
+                }
+            });
+        }
         public List<string> GetSharedDirs(string hostname) => throw new NotSupportedException();
         public void Suspend() => throw new NotSupportedException();
         public void Shutdown() => throw new NotSupportedException();
@@ -84,7 +113,11 @@ namespace FTPRushCore.Tests
         public void ResizeImage(string path, float width, float height, RushFileInfo item) => throw new NotSupportedException();
         public Task ConnectServer(Server serverItem) => throw new NotSupportedException();
         public Task<string> GetNewFileName(string oldname) => throw new NotSupportedException();
-        public Task<AskRet> AskFileExistAction(TransferFileInfo source, TransferFileInfo target) => throw new NotSupportedException();
+        public Task<AskRet> AskFileExistAction(TransferFileInfo source, TransferFileInfo target)
+        {
+            FileExistAsked++;
+            return Task.FromResult(FileExistAnswer);
+        }
         public int ColorFromRGB(int r, int g, int b) => throw new NotSupportedException();
     }
 }

@@ -35,17 +35,17 @@ namespace FTPRushMobile.Tests
             var alpha = SiteManager.SiteSetting.SitesItem.Children.Single(s => s.Name == "alpha").Server;
             Assert.Equal(("127.0.0.1", 2121, "bob", "pw"), (alpha.Host, alpha.Port, alpha.Username, alpha.Password));
 
-            Do("tap [ ] 1", "tap Button_Edit", "set entryHost beta2.example.org", "tap ButtonOK");
-            string screen = Do("tap [ ] 0", "tap [ ] 2", "tap Button_Delete");
+            Do("tap [ ] " + Row("beta"), "tap Button_Edit", "set entryHost beta2.example.org", "tap ButtonOK");
+            string screen = Do("tap [ ] " + Row("alpha"), "tap [ ] " + Row("gamma"), "tap Button_Delete");
             Assert.Contains("beta", screen);
             Assert.DoesNotContain("alpha", screen);
             Assert.DoesNotContain("gamma", screen);
 
             string restarted = Restart();
-            Assert.Contains("[0] beta", restarted);
+            Assert.Contains("] beta | beta", restarted);
             Assert.DoesNotContain("gamma", restarted);
             Assert.Contains("beta2.example.org", Saved("ApplicationProperties.json"));
-            Do("tap [ ] 0", "tap Button_Delete");
+            Do("tap [ ] " + Row("beta"), "tap Button_Delete");
         }
 
         [Fact]

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.IO;
 using System.Linq;
 using FTPRushMobile.Host;
@@ -16,7 +20,7 @@ namespace FTPRushMobile.Tests
     public static class PhoneUser
     {
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "ftprush-app-tests-" + Guid.NewGuid().ToString("N")) + "/";
-        public static readonly StringWriter Output = new StringWriter();
+        public static readonly PhoneOutput Output = new PhoneOutput();
         private static readonly Lazy<Commands> _commands = new Lazy<Commands>(() =>
         {
             Program.Start(DataFolder, Output);
@@ -24,8 +28,64 @@ namespace FTPRushMobile.Tests
             return new Commands(Output);
         });
 
+        private static readonly Lazy<int> _ftpPort = new Lazy<int>(StartFtpServer);
+
         public static App App => Program.App;
+
+        /// <summary>
+        /// An FTP server on this machine for the remote jobs (Debian's python3-pyftpdlib), user rush, password secret, welcome.txt at home
+        /// </summary>
+        public static int FtpPort => _ftpPort.Value;
+        public static string FtpFolder => _ftpPort.Value > 0 ? _ftpFolder : null;
+        private static readonly string _ftpFolder = Path.Combine(Path.GetTempPath(), "ftprush-app-tests-ftp-" + Guid.NewGuid().ToString("N")) + "/";
         public static string Storage => DataFolder + "storage/";
+
+        private static int StartFtpServer()
+        {
+            Directory.CreateDirectory(_ftpFolder);
+            File.WriteAllText(_ftpFolder + "welcome.txt", "welcome");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var start = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { AppContext.BaseDirectory + "ftpserver.py", port.ToString(), _ftpFolder, "rush", "secret", "plain" })
+                start.ArgumentList.Add(arg);
+            var server = Process.Start(start);
+            server.OutputDataReceived += (s, e) => { };
+            server.ErrorDataReceived += (s, e) => { };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                server.Kill();
+                Directory.Delete(_ftpFolder, true);
+            };
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                try
+                {
+                    using var probe = new TcpClient();
+                    probe.Connect(IPAddress.Loopback, port);
+                    return port;
+                }
+                catch (SocketException) when (!server.HasExited && watch.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A server entry for the test FTP server, added on the servers tab
+        /// </summary>
+        public static void AddFtpServer(string name, string loginType = "Normal")
+        {
+            Home();
+            Do("tap buttonAdd", "set entryName " + name, "set entryHost 127.0.0.1", "set entryPort " + FtpPort, "set entryUser rush", "set entryPass secret",
+                "set pickLoginType " + loginType, "tap ButtonOK");
+        }
 
         /// <summary>
         /// Types the commands; returns the screen printed after the last one
@@ -49,6 +109,17 @@ namespace FTPRushMobile.Tests
         {
             _ = _commands.Value;
             return string.Join("\n", UiThread.Invoke(() => Commands.Screen().ToList()));
+        }
+
+        /// <summary>
+        /// The number of the list row that shows the text
+        /// </summary>
+        public static int Row(string text)
+        {
+            string screen = Screen();
+            var row = screen.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("[") && l.Substring(l.IndexOf(']') + 2).Split(" | ").Contains(text));
+            Assert.True(row != null, "no row " + text + " in\n" + screen);
+            return int.Parse(row.Substring(1, row.IndexOf(']') - 1));
         }
 
         /// <summary>
@@ -77,6 +148,22 @@ namespace FTPRushMobile.Tests
             while (Phone.TopScreen is not TabbedPage)
                 Phone.PressBack();
             Do("tab 0");
+        }
+    }
+
+    /// <summary>
+    /// What the host prints; what the phone did (opened, shared, played) is also kept apart, as it happens between screens
+    /// </summary>
+    public class PhoneOutput : StringWriter
+    {
+        public readonly List<string> PhoneDid = new List<string>();
+
+        public override void WriteLine(string value)
+        {
+            if (value.StartsWith("phone "))
+                lock (PhoneDid)
+                    PhoneDid.Add(value);
+            base.WriteLine(value);
         }
     }
 }

@@ -190,7 +190,12 @@ namespace FTPRushCore.Protocol.FTP
                 {
                     ftpRemoteExists = FtpRemoteExists.Overwrite;
                 }
+                //FXP on connections of their own: the checks FluentFTP makes on the target between PORT and STOR drop the data connection
+                _FTPCon.EnableThreadSafeDataConnections = true;
+                targetServer._FTPCon.EnableThreadSafeDataConnections = true;
                 var status = await WaitTask(() => _FTPCon.TransferFileAsync(transferItem.SourceName, targetServer._FTPCon, transferItem.TargetName, existsMode: ftpRemoteExists, progress: progress, token: cancellationToken.Token), -1);
+                _FTPCon.EnableThreadSafeDataConnections = false;
+                targetServer._FTPCon.EnableThreadSafeDataConnections = false;
                 if (status == FtpStatus.Success)
                 {
                     transferItem.Transfered = transferItem.Size;

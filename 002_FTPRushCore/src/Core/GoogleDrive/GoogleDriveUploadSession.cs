@@ -11,7 +11,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
 
     class GoogleUploadSessionManager
     {
-        static Dictionary<string, GoogleUploadSession> _sessionDict = new Dictionary<string, GoogleUploadSession>();
+        static IDictionary<string, GoogleUploadSession> _sessionDict = new System.Collections.Concurrent.ConcurrentDictionary<string, GoogleUploadSession>();
 
         /// <summary>
         /// 获取上传session

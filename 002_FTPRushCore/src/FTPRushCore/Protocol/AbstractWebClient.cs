@@ -29,9 +29,24 @@ namespace FTPRushCore.Protocol{
             return result;
         }
 
+        private static readonly string[] CloudHosts = { "api.dropboxapi.com", "content.dropboxapi.com", "www.dropbox.com", "oauth2.googleapis.com", "www.googleapis.com", "accounts.google.com" };
+
+        /// <summary>
+        /// With Options.Setting.CloudServerAddress set, a url on a fixed cloud host goes to that address instead, as {address}/{host}/{path}.
+        /// </summary>
+        public static string CloudUrl(string url)
+        {
+            Uri uri = new Uri(url);
+            if (String.IsNullOrEmpty(Options.Setting.CloudServerAddress) || Array.IndexOf(CloudHosts, uri.Host) == -1)
+            {
+                return url;
+            }
+            return Options.Setting.CloudServerAddress.TrimEnd('/') + "/" + uri.Host + uri.PathAndQuery;
+        }
+
         public async Task<HttpWebRequest> CreateWebRequest(string url)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(CloudUrl(url));
             request.Proxy = null;
             if (await ByPassLocalAddress())
             {

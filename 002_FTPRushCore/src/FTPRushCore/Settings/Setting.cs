@@ -24,6 +24,7 @@ namespace FTPRushCore.Settings
         public int ConnectionRetryNum { get; set; } = 5;
         public int ConnectionDelay { get; set; } = 3;
         public bool ReconnectOnStartup { get; set; } = true;
+        public string CloudServerAddress { get; set; } = string.Empty;
         #endregion
 
         #region Transfer parameter

@@ -466,7 +466,7 @@ namespace FTPRushCore.Transfer
                                 _lock.Release();
                                 return TransferState.Skipped;
                             }
-                            else if (targetFileInfo.Size > __TransferItem.Size)
+                            else if (targetFileInfo.Size > __TransferItem.Size || targetFileInfo.NoAppend)
                             {
                                 __TransferItem.Transfered = 0;
                             }

@@ -683,7 +683,7 @@ namespace FTPRushMobile.Views
 				TargetServer = Server.Local,
 				SourceName = source_file,
 				TargetName = GetOtherLocalFileViewModel().CurrentDir + FTPRushCore.Rush.GetPathLastPart(source_file),
-				TransferType = TransferType.Load,
+				TransferType = TransferType.TransferFile,
 				TransferState = TransferState.Waiting
 			};
 

@@ -60,6 +60,6 @@ namespace FTPRushCore.Protocol.DropBox
             return _sessionDict.ContainsKey(filename);
         }
 
-        private static Dictionary<String, DropBoxSession> _sessionDict = new Dictionary<string, DropBoxSession>();
+        private static IDictionary<String, DropBoxSession> _sessionDict = new System.Collections.Concurrent.ConcurrentDictionary<string, DropBoxSession>();
     }
 }

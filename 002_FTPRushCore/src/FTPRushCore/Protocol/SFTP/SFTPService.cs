@@ -154,6 +154,10 @@ namespace FTPRushCore.Protocol.SFTP
                     listDir.Add(folder);
                 }
             }
+            catch (SftpPathNotFoundException)
+            {
+                throw new RushDirectoryNotFoundException();
+            }
             catch (Exception e)
             {
                 throw e;

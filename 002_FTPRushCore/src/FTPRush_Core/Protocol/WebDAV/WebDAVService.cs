@@ -307,6 +307,11 @@ namespace FTPRushCore.Protocol.WebDAV
             return response.GetResponseStream();
         }
 
+        public override async Task<TransferFileInfo> GetUploadFileInfo(string filename)
+        {
+            return await GetUploadFileInfo_NoAppend(filename);
+        }
+
         public override async Task<Stream> OnUploadStart(TransferItem transferItem)
         {
             transferItem.Transfered = 0;

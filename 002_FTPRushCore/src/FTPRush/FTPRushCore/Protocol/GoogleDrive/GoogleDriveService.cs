@@ -43,7 +43,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
 
         #region File Dictionary
 
-        private static Dictionary<string, string> _IDdict = new Dictionary<string, string>();
+        private static IDictionary<string, string> _IDdict = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
 
         private string GenerateKey(string pathname)
         {
