@@ -103,7 +103,7 @@ namespace FTPRushMobile.Host
                         Tap(rest);
                         break;
                     case "row":
-                        Phone.Tap(Rows(null)[int.Parse(rest)]);
+                        Phone.Tap(Rows()[int.Parse(rest)]);
                         break;
                     case "set":
                         Set(words[1], rest.Substring(words[1].Length).Trim());
@@ -199,7 +199,7 @@ namespace FTPRushMobile.Host
             if (words.Length > 1 && int.TryParse(words.Last(), out int row))
             {
                 string name = string.Join(" ", words.Take(words.Length - 1));
-                Phone.Tap(Find(name, Rows(null)[row]));
+                Phone.Tap(Find(name, Rows()[row]));
                 return;
             }
             Phone.Tap(Find(target, Phone.TopScreen));
@@ -241,9 +241,9 @@ namespace FTPRushMobile.Host
                 ?? throw new ArgumentException("no " + nameOrText + " on the screen");
         }
 
-        private static IReadOnlyList<Cell> Rows(Element root)
+        private static IReadOnlyList<Cell> Rows()
         {
-            var list = Phone.Walk(root ?? Phone.TopScreen).Select(e => e.Element).OfType<ListView>().FirstOrDefault(l => l.Rows.Count > 0)
+            var list = Phone.Walk(Phone.TopScreen).Select(e => e.Element).OfType<ListView>().FirstOrDefault(l => l.Rows.Count > 0)
                 ?? throw new ArgumentException("no list on the screen");
             return list.Rows;
         }
