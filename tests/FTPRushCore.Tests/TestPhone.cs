@@ -37,6 +37,7 @@ namespace FTPRushCore.Tests
             Rush.GuiHelper = Instance;
             Directory.CreateDirectory(Instance.GetSettingFolder());
             Directory.CreateDirectory(Instance.GetDefaultStartFolder());
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Instance.DataFolder, true);
         }
 
         public string GetRootFolder() => DataFolder;
