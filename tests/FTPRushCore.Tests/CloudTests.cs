@@ -62,7 +62,7 @@ namespace FTPRushCore.Tests
             using var log = new LogCapture();
             var phone = TestPhone.Instance;
             string job = "job-" + protocol, disk = Root + folder + job + "/";
-            string up = phone.GetDefaultStartFolder() + job + "-up/", down = phone.GetDefaultStartFolder() + job + "-down/";
+            string up = Rush.FileHelper.GetDefaultStartFolder() + job + "-up/", down = Rush.FileHelper.GetDefaultStartFolder() + job + "-down/";
             Directory.CreateDirectory(up);
             Directory.CreateDirectory(down);
             File.WriteAllBytes(up + "small.bin", Small);

@@ -15,7 +15,7 @@ namespace FTPRushCore.Tests
     {
         static string NewFolder(string name)
         {
-            string dir = TestPhone.Instance.GetDefaultStartFolder() + name + "/";
+            string dir = Rush.FileHelper.GetDefaultStartFolder() + name + "/";
             Directory.CreateDirectory(dir);
             return dir;
         }
@@ -95,7 +95,7 @@ namespace FTPRushCore.Tests
             Options.Setting.ConnectionTimeOut = 77;
             Options.Setting.FirstSortType = new SortType { sortBy = SortBy.BySize, sortOder = SortOrder.Descending };
             Options.Save();
-            Assert.Contains("77", File.ReadAllText(TestPhone.Instance.GetSettingFolder() + "core_setting.json"));
+            Assert.Contains("77", File.ReadAllText(Rush.FileHelper.GetSettingFolder() + "core_setting.json"));
 
             Options.Setting.ConnectionTimeOut = 1;
             Options.Load();
@@ -131,7 +131,7 @@ namespace FTPRushCore.Tests
             var seen = new List<LogEventArgs>();
             EventHandler<LogEventArgs> handler = (s, e) => seen.Add(e);
             Rush.logevent += handler;
-            string logFile = TestPhone.Instance.GetSettingFolder() + "test.log";
+            string logFile = Rush.FileHelper.GetSettingFolder() + "test.log";
             try
             {
                 Options.Setting.LogToFile = true;
@@ -160,7 +160,7 @@ namespace FTPRushCore.Tests
             Scripts.Site.Remove("scripted");
             Assert.Null(Scripts.Site.GetSite("scripted"));
 
-            string settingFile = TestPhone.Instance.GetSettingFolder() + "script_setting.json";
+            string settingFile = Rush.FileHelper.GetSettingFolder() + "script_setting.json";
             Scripts.Option.Setting.TransferMaxNum = 5;
             Scripts.Option.Save(settingFile);
             Scripts.Option.Setting.TransferMaxNum = 2;

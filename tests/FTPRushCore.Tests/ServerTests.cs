@@ -35,7 +35,7 @@ namespace FTPRushCore.Tests
 
         static string PhoneFolder(string name)
         {
-            string dir = TestPhone.Instance.GetDefaultStartFolder() + name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/";
+            string dir = Rush.FileHelper.GetDefaultStartFolder() + name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/";
             Directory.CreateDirectory(dir);
             return dir;
         }

@@ -89,7 +89,7 @@ namespace FTPRushCore.Tests
         TestServer(string kind)
         {
             Kind = kind;
-            Folder = (kind == "Local" ? TestPhone.Instance.GetDefaultStartFolder() : Work + "/") + kind + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/";
+            Folder = (kind == "Local" ? Rush.FileHelper.GetDefaultStartFolder() : Work + "/") + kind + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/";
             Directory.CreateDirectory(Folder);
             Entry = kind == "Local" ? Server.Local : new Server
             {
