@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.IO;
 using System.Linq;
+using FTPRushCore.Tests;
 using FTPRushMobile.Host;
 using Xamarin.Forms;
 using Xunit;
@@ -28,54 +26,21 @@ namespace FTPRushMobile.Tests
             return new Commands(Output);
         });
 
-        private static readonly Lazy<int> _ftpPort = new Lazy<int>(StartFtpServer);
+        private static readonly Lazy<TestServer> _ftp = new Lazy<TestServer>(() =>
+        {
+            var server = TestServer.Start("FTP").GetAwaiter().GetResult();
+            File.WriteAllText(server.Folder + "welcome.txt", "welcome");
+            return server;
+        });
 
         public static App App => Program.App;
-
-        /// <summary>
-        /// An FTP server on this machine for the remote jobs (Debian's python3-pyftpdlib), user rush, password secret, welcome.txt at home
-        /// </summary>
-        public static int FtpPort => _ftpPort.Value;
-        public static string FtpFolder => _ftpPort.Value > 0 ? _ftpFolder : null;
-        private static readonly string _ftpFolder = Path.Combine(Path.GetTempPath(), "ftprush-app-tests-ftp-" + Guid.NewGuid().ToString("N")) + "/";
         public static string Storage => DataFolder + "storage/";
 
-        private static int StartFtpServer()
-        {
-            Directory.CreateDirectory(_ftpFolder);
-            File.WriteAllText(_ftpFolder + "welcome.txt", "welcome");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var start = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { AppContext.BaseDirectory + "ftpserver.py", port.ToString(), _ftpFolder, "rush", "secret", "plain" })
-                start.ArgumentList.Add(arg);
-            var server = Process.Start(start);
-            server.OutputDataReceived += (s, e) => { };
-            server.ErrorDataReceived += (s, e) => { };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                server.Kill();
-                Directory.Delete(_ftpFolder, true);
-            };
-            var watch = Stopwatch.StartNew();
-            while (true)
-            {
-                try
-                {
-                    using var probe = new TcpClient();
-                    probe.Connect(IPAddress.Loopback, port);
-                    return port;
-                }
-                catch (SocketException) when (!server.HasExited && watch.Elapsed < TimeSpan.FromSeconds(30))
-                {
-                    Thread.Sleep(50);
-                }
-            }
-        }
+        /// <summary>
+        /// An FTP server on this machine for the remote jobs (the core tests' TestServer), welcome.txt at home
+        /// </summary>
+        public static int FtpPort => _ftp.Value.Entry.Port;
+        public static string FtpFolder => _ftp.Value.Folder;
 
         /// <summary>
         /// A server entry for the test FTP server, added on the servers tab
@@ -83,7 +48,7 @@ namespace FTPRushMobile.Tests
         public static void AddFtpServer(string name, string loginType = "Normal")
         {
             Home();
-            Do("tap buttonAdd", "set entryName " + name, "set entryHost 127.0.0.1", "set entryPort " + FtpPort, "set entryUser rush", "set entryPass secret",
+            Do("tap buttonAdd", "set entryName " + name, "set entryHost 127.0.0.1", "set entryPort " + FtpPort, "set entryUser " + TestServer.User, "set entryPass " + TestServer.Pass,
                 "set pickLoginType " + loginType, "tap ButtonOK");
         }
 
