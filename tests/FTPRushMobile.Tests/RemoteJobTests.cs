@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using FTPRushCore.Models;
 using FTPRushCore.Settings;
+using Xamarin.Forms;
 using Xunit;
 using static FTPRushMobile.Tests.PhoneUser;
 
@@ -165,10 +168,12 @@ namespace FTPRushMobile.Tests
 
             Options.Setting.ServerToLocalSpeedLimit = 10;
             Assert.Contains("popup LoadingPage", Do("tap big.bin"));
-            string cancelled = Do("tap CancelButton", "wait");
+            var download = (TransferItem)UiThread.Invoke(() => Phone.TopScreen.BindingContext);
+            Do("tap CancelButton", "wait");
+            Assert.True(UiThread.WaitUntil(() => download.Error.Contains(Options.Lang[L.TRANSFER_CANCELED]), TimeSpan.FromSeconds(30)));
             Options.Setting.ServerToLocalSpeedLimit = 0;
-            Assert.DoesNotContain("dialog: ", cancelled);
-            Assert.True(new FileInfo(Storage + "big.bin").Length < 200000);
+            Assert.DoesNotContain(Output.PhoneDid, line => line.Contains("big.bin"));
+            Assert.False(File.Exists(Storage + "big.bin") && new FileInfo(Storage + "big.bin").Length == 200000);
         }
 
         [Fact]
