@@ -138,11 +138,13 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Waits for work in flight: a file tab's action, a download, the transfer queue; or until the app asks the user
+        /// Waits for work in flight: a file tab's action, a download, the transfer queue, a handler that has not ended
+        /// (a login, a disconnect); or until the app asks the user
         /// </summary>
         public static bool Wait(double seconds)
         {
-            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Any(p => p is ActionPage || p is LoadingPage) || TransferManager.Instance().IsActive);
+            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Any(p => p is ActionPage || p is LoadingPage) || TransferManager.Instance().IsActive
+                || UiThread.Operations > 0);
         }
 
         /// <summary>

@@ -6,7 +6,8 @@
 //   UiThread.RunAsync(action)                      do it on the UI thread, a Task tells when it is done;
 //   UiThread.Post(action)                          queue it and return;
 //   UiThread.WaitIdle(timeout)                     wait until the queue is empty and nothing runs;
-//   UiThread.WaitUntil(condition, timeout)         poll a condition on the UI thread.
+//   UiThread.WaitUntil(condition, timeout)         poll a condition on the UI thread;
+//   UiThread.Operations                            async void methods begun on the UI thread that have not ended.
 // An exception thrown by queued work (e.g. from an async void handler) goes to UnhandledException, or to stderr.
 using System;
 using System.Collections.Generic;
@@ -23,6 +24,7 @@ namespace Xamarin.Forms
         static readonly UiContext Ctx = new UiContext();
         static readonly Thread Ui;
         static bool _busy;
+        static int _operations;
 
         static UiThread()
         {
@@ -35,6 +37,8 @@ namespace Xamarin.Forms
         public static SynchronizationContext Context => Ctx;
 
         public static bool IsCurrent => Thread.CurrentThread == Ui;
+
+        public static int Operations => Volatile.Read(ref _operations);
 
         public static void Post(Action action)
         {
@@ -197,6 +201,10 @@ namespace Xamarin.Forms
             public override void Send(SendOrPostCallback d, object state) => Run(() => d(state));
 
             public override SynchronizationContext CreateCopy() => this;
+
+            public override void OperationStarted() => Interlocked.Increment(ref _operations);
+
+            public override void OperationCompleted() => Interlocked.Decrement(ref _operations);
         }
     }
 }

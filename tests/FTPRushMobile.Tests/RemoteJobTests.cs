@@ -39,10 +39,10 @@ namespace FTPRushMobile.Tests
             Assert.Contains("*1 Remote", listed);
             Assert.Contains("welcome.txt", listed);
 
-            Assert.Contains("Not connected", Do("tap buttonMore", "tap Disconnect"));
+            Assert.Contains("Not connected", Do("tap buttonMore", "tap Disconnect", "wait"));
             Assert.Contains("popup SelectServerPage", Do("tap buttonMore", "tap Connect"));
             Assert.Contains("welcome.txt", Do("tap asking", "wait"));
-            Do("tap buttonMore", "tap Disconnect");
+            Do("tap buttonMore", "tap Disconnect", "wait");
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace FTPRushMobile.Tests
             Assert.Equal(new[] { "g1.txt", "made", "new.txt" }, Directory.GetFileSystemEntries(tree).Select(Path.GetFileName).OrderBy(n => n));
 
             Assert.Contains("label: /\n", Do("tap buttonMore", "tap Home Directory", "wait").Replace("\r", ""));
-            Do("tap buttonMore", "tap Disconnect");
+            Do("tap buttonMore", "tap Disconnect", "wait");
         }
 
         [Fact]
