@@ -194,8 +194,6 @@ namespace FTPRushCore.Protocol.FTP
                 _FTPCon.EnableThreadSafeDataConnections = true;
                 targetServer._FTPCon.EnableThreadSafeDataConnections = true;
                 var status = await WaitTask(() => _FTPCon.TransferFileAsync(transferItem.SourceName, targetServer._FTPCon, transferItem.TargetName, existsMode: ftpRemoteExists, progress: progress, token: cancellationToken.Token), -1);
-                _FTPCon.EnableThreadSafeDataConnections = false;
-                targetServer._FTPCon.EnableThreadSafeDataConnections = false;
                 if (status == FtpStatus.Success)
                 {
                     transferItem.Transfered = transferItem.Size;
@@ -212,6 +210,11 @@ namespace FTPRushCore.Protocol.FTP
             {
                 cancellationToken.Cancel();
                 throw;
+            }
+            finally
+            {
+                _FTPCon.EnableThreadSafeDataConnections = false;
+                targetServer._FTPCon.EnableThreadSafeDataConnections = false;
             }
         }
 
@@ -606,22 +609,6 @@ namespace FTPRushCore.Protocol.FTP
                 message = message.Trim();
                 if (message != string.Empty)
                     Log(LogLevel.Error, message);
-            }
-        }
-
-        private void OnSslSuccess(FtpClient control, SslProtocols sslProtocols)
-        {
-            if (sslProtocols == SslProtocols.Tls)
-            {
-                Log(LogLevel.Status, "SSL {0}: TLS 1", Options.Lang[L.ENCRYPTION]);
-            }
-            else if (sslProtocols == SslProtocols.Tls12)
-            {
-                Log(LogLevel.Status, "SSL {0}: TLS 1.2", Options.Lang[L.ENCRYPTION]);
-            }
-            else if (sslProtocols == SslProtocols.Tls11)
-            {
-                Log(LogLevel.Status, "SSL {0}: TLS 1.1", Options.Lang[L.ENCRYPTION]);
             }
         }
 

@@ -42,13 +42,9 @@ namespace FTPRushCore
 
     public static class TaskExtensions
     {
-        public static async Task WithTimeout(this Task task, int milliseconds)
+        public static Task WithTimeout(this Task task, int milliseconds)
         {
-            if (await Task.WhenAny(task, Task.Delay(milliseconds)) != task)
-            {
-                throw new TimeoutException();
-            }
-            await task;
+            return task.WaitAsync(TimeSpan.FromMilliseconds(milliseconds));
         }
     }
 }

@@ -362,7 +362,7 @@ namespace FTPRushCore
 
         public static Task RenameDirectory(string oldname, string newname)
         {
-            return Task.Run(() => FileHelper.RenameFile(oldname, newname));
+            return RenameFile(oldname, newname);
         }
 
         public static void CopyFile(string source, string target)
@@ -418,7 +418,7 @@ namespace FTPRushCore
 
         public static FileStream CreateFileStream(string filename, FileMode mode, FileAccess access, FileShare share)
         {
-            return new FileStream(filename, mode, access, share);
+            return OpenFileStream(filename, mode, access, share);
         }
 
         public static void ModifyFileTime(string filename, DateTime time)

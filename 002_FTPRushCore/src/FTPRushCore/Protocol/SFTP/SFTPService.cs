@@ -112,8 +112,6 @@ namespace FTPRushCore.Protocol.SFTP
                 await t.WithTimeout(50000);
                 foreach (var item in t.Result)
                 {
-                    if (item.Name == "." || item.Name == "..")
-                        continue;
                     RushFileInfo folder = new RushFileInfo();
                     folder.Name = item.Name;
 
@@ -123,7 +121,7 @@ namespace FTPRushCore.Protocol.SFTP
 
                         if (item.Name == "." || item.Name == "..")
                         {
-                            folder.Size = -1;
+                            continue;
                         }
                         else
                         {
