@@ -45,7 +45,7 @@ namespace FTPRushMobile
 
         public static void SetActivePage(PageType pageType)
         {
-            m_rootPage.CurrentPage = m_rootPage.Children[(int)pageType];
+            m_rootPage.NavigateAsync((int)pageType);
         }
 
         /// <summary>
@@ -67,7 +67,6 @@ namespace FTPRushMobile
 
         public void LoadServerItems(ServersViewModel viewModel)
         {
-            viewModel.Items.Clear();
             foreach (SiteItem site in SiteManager.SiteSetting.SitesItem.Children.Where(s => s.Server != null))
             {
                 viewModel.Items.Add(site.Server);

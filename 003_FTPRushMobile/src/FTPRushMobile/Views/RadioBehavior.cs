@@ -51,7 +51,7 @@ namespace FTPRushMobile.Views
             }
 
             _behaviors.RemoveAll(reference => !reference.TryGetTarget(out _));
-            foreach (var reference in _behaviors.ToArray())
+            foreach (var reference in _behaviors)
             {
                 if (reference.TryGetTarget(out RadioBehavior behavior) && behavior != checkedBehavior && behavior.GroupName == checkedBehavior.GroupName)
                 {
