@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,39 +17,6 @@ namespace FTPRushCore.Tests
             string dir = Rush.FileHelper.GetDefaultStartFolder() + name + "/";
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        [Fact]
-        public async Task LocalTabBrowsesAndEditsThePhoneStorage()
-        {
-            string home = NewFolder("local-job");
-            Directory.CreateDirectory(home + "photos");
-            File.WriteAllText(home + "photos/p.jpg", "picture");
-            File.WriteAllText(home + "a.txt", "text");
-
-            var vm = new FileViewModel(true, false);
-            await vm.Login(Server.Local);
-            await vm.ChangeDir(home);
-            Assert.Contains(vm.Items, i => i.Name == "photos" && i.Dir);
-            Assert.Contains(vm.Items, i => i.Name == "a.txt" && !i.Dir && i.Size == 4);
-
-            await vm.ChangeDir("photos");
-            Assert.Equal(home + "photos/", vm.CurrentDir);
-            Assert.Contains(vm.Items, i => i.Name == "p.jpg");
-            await vm.ChangeDir("..");
-            Assert.Equal(home, vm.CurrentDir);
-
-            await vm.CreateDirectory("new");
-            await vm.RenameFile("a.txt", "b.txt");
-            await vm.RenameDir("new", "newer");
-            Assert.True(Directory.Exists(home + "newer"));
-            Assert.Equal("text", File.ReadAllText(home + "b.txt"));
-
-            await vm.DeleteFile("b.txt");
-            await vm.DeleteDir("photos");
-            await vm.Refresh();
-            Assert.Equal(new[] { "newer" }, Directory.GetFileSystemEntries(home).Select(Path.GetFileName));
-            Assert.DoesNotContain(vm.Items, i => i.Name == "photos" || i.Name == "b.txt");
         }
 
         [Fact]
@@ -128,9 +94,7 @@ namespace FTPRushCore.Tests
         [Fact]
         public void LogTagsTransferEntriesAndAppendsToTheLogFile()
         {
-            var seen = new List<LogEventArgs>();
-            EventHandler<LogEventArgs> handler = (s, e) => seen.Add(e);
-            Rush.logevent += handler;
+            var log = new LogCapture();
             string logFile = Rush.FileHelper.GetSettingFolder() + "test.log";
             try
             {
@@ -142,9 +106,10 @@ namespace FTPRushCore.Tests
             finally
             {
                 Options.Setting.LogToFile = false;
-                Rush.logevent -= handler;
+                log.Dispose();
             }
 
+            var seen = log.Entries.ToArray();
             Assert.StartsWith("[T]", seen[0].LogType);
             Assert.False(seen[1].LogType.StartsWith("[T]"));
             Assert.Equal(LogLevel.Error, seen[1].LogLevel);
@@ -167,12 +132,11 @@ namespace FTPRushCore.Tests
             Scripts.Option.Load(settingFile);
             Assert.Equal(5, Scripts.Option.Setting.TransferMaxNum);
 
-            var messages = new List<string>();
-            EventHandler<LogEventArgs> handler = (s, e) => messages.Add(e.LogMsg);
-            Rush.logevent += handler;
-            Scripts.Log.Status("hello {0}", "script");
-            Rush.logevent -= handler;
-            Assert.Contains("hello script", messages);
+            using (var log = new LogCapture())
+            {
+                Scripts.Log.Status("hello {0}", "script");
+                Assert.Contains("hello script", log.Entries.Select(e => e.LogMsg));
+            }
 
             string file = NewFolder("script") + "queued.txt";
             File.WriteAllText(file, "q");

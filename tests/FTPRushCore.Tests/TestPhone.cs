@@ -21,7 +21,6 @@ namespace FTPRushCore.Tests
         public static readonly TestPhone Instance = new TestPhone();
         public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "ftprush-core-tests-" + Guid.NewGuid().ToString("N")) + "/";
         public readonly StringWriter PhoneOutput = new StringWriter();
-        public readonly List<string> Messages = new List<string>();
         public Tuple<string, string> PassWordAnswer = Tuple.Create<string, string>(null, null);
         public int PassWordAsked;
         public AskRet FileExistAnswer = new AskRet { TaskExist = TargetExist.Skip };
@@ -41,7 +40,7 @@ namespace FTPRushCore.Tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Instance.DataFolder, true);
         }
 
-        public void ShowMessage(string title, string msg) => Messages.Add(msg);
+        public void ShowMessage(string title, string msg) { }
         public Task<Tuple<string, string>> AskPassWord(Server server)
         {
             PassWordAsked++;

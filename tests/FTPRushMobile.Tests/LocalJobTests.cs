@@ -12,12 +12,6 @@ namespace FTPRushMobile.Tests
     /// </summary>
     public class LocalJobTests
     {
-        static string Folder(string name)
-        {
-            Directory.CreateDirectory(Storage + name);
-            return Storage + name + "/";
-        }
-
         static string Saved(string file) => File.ReadAllText(DataFolder + "app/" + file);
 
         [Fact]
@@ -52,12 +46,12 @@ namespace FTPRushMobile.Tests
         public void LocalTabBrowsesSortsAndSwitchesMode()
         {
             Home();
-            string browse = Folder("browse");
-            Folder("browse/sub");
+            string browse = Folder(Storage, "browse");
+            Folder(Storage, "browse/sub");
             File.WriteAllText(browse + "small.txt", "1");
             File.WriteAllText(browse + "large.txt", "1234567890");
 
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap browse");
+            OpenLocal("browse");
             Assert.Contains("label: " + browse, Do("tap sub"));
             Assert.Contains("label: " + browse + "\n", Do("tap ..").Replace("\r", ""));
             File.WriteAllText(browse + "new.txt", "12345");
@@ -78,12 +72,12 @@ namespace FTPRushMobile.Tests
         public void LocalFilesAreCreatedRenamedAndDeleted()
         {
             Home();
-            string edit = Folder("edit");
-            Folder("edit/old");
+            string edit = Folder(Storage, "edit");
+            Folder(Storage, "edit/old");
             File.WriteAllText(edit + "one.txt", "1");
             File.WriteAllText(edit + "two.txt", "2");
 
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap edit");
+            OpenLocal("edit");
             Do("tap buttonMore", "tap New Folder", "set DirNameEntry made", "tap ButtonOK");
             Do("tap [ ] 3", "tap Button_Rename", "set NameEntry renamed.txt", "tap ButtonOK");
             Do("tap [ ] 2", "tap [ ] 4", "tap Button_Delete");
@@ -95,12 +89,12 @@ namespace FTPRushMobile.Tests
         public void PhotosAndFilesAreImportedIntoTheLocalDir()
         {
             Home();
-            string import = Folder("import");
-            string picked = Folder("picked");
+            string import = Folder(Storage, "import");
+            string picked = Folder(Storage, "picked");
             File.WriteAllText(picked + "p.jpg", "photo");
             File.WriteAllText(picked + "f.pdf", "file");
 
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap import");
+            OpenLocal("import");
             Do("tap buttonMore", "tap Import Photo", picked + "p.jpg");
             Do("tap buttonMore", "tap Import File", picked + "f.pdf");
             Do("tap buttonMore", "tap Import File", "");
@@ -133,7 +127,7 @@ namespace FTPRushMobile.Tests
         public void SharedFilesAreCopiedIntoAChosenLocalDir()
         {
             Home();
-            string outside = Folder("outside");
+            string outside = Folder(Storage, "outside");
             File.WriteAllText(outside + "shared.txt", "shared");
 
             Do("share " + outside + "shared.txt", "tap " + Options.Lang[L.LOCAL]);

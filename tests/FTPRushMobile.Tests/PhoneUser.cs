@@ -43,6 +43,23 @@ namespace FTPRushMobile.Tests
         public static string FtpFolder => _ftp.Value.Folder;
 
         /// <summary>
+        /// The folder name under root (made if missing), ending in '/'
+        /// </summary>
+        public static string Folder(string root, string name)
+        {
+            Directory.CreateDirectory(root + name);
+            return root + name + "/";
+        }
+
+        /// <summary>
+        /// The local tab at the folder name of the phone's storage, listed afresh
+        /// </summary>
+        public static string OpenLocal(string name)
+        {
+            return Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap " + name);
+        }
+
+        /// <summary>
         /// A server entry for the test FTP server, added on the servers tab
         /// </summary>
         public static void AddFtpServer(string name, string loginType = "Normal")

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
+using FTPRushCore.Tests;
 using Xamarin.Forms;
 using Xunit;
 using static FTPRushMobile.Tests.PhoneUser;
@@ -14,19 +16,13 @@ namespace FTPRushMobile.Tests
     /// </summary>
     public class RemoteJobTests
     {
-        static string Folder(string root, string name)
-        {
-            Directory.CreateDirectory(root + name);
-            return root + name + "/";
-        }
-
         /// <summary>
         /// Logs the server in from the servers tab; the remote tab shows its home
         /// </summary>
-        static string Connect(string name)
+        static void Connect(string name)
         {
             Home();
-            return Do("tap " + name, "wait", "tap buttonMore", "tap Refresh", "wait");
+            Do("tap " + name, "wait", "tap buttonMore", "tap Refresh", "wait");
         }
 
         [Fact]
@@ -79,7 +75,7 @@ namespace FTPRushMobile.Tests
             File.WriteAllText(Folder(FtpFolder, "down") + "r.txt", "download r");
             AddFtpServer("transfers");
             Connect("transfers");
-            Do("tap buttonMore", "tap Refresh", "wait", "tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap up");
+            OpenLocal("up");
 
             Do("tap [ ] " + Row("a.txt"), "tap [ ] " + Row("d"), "tap Button_Transfer", "wait");
             Assert.Equal("upload a", File.ReadAllText(FtpFolder + "a.txt"));
@@ -104,7 +100,7 @@ namespace FTPRushMobile.Tests
             File.WriteAllText(FtpFolder + "e.txt", "old");
             AddFtpServer("exists");
             Connect("exists");
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap exists");
+            OpenLocal("exists");
             string transfer = "tap [ ] " + Row("e.txt");
 
             Assert.Contains("popup AskActionPage", Do(transfer, "tap Button_Transfer", "wait"));
@@ -133,7 +129,8 @@ namespace FTPRushMobile.Tests
             File.WriteAllText(FtpFolder + "m.txt", "manual");
             AddFtpServer("manual");
             Connect("manual");
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tap buttonMore", "tap Refresh", "tap manual", "tab 1", "tap buttonMore", "tap Refresh", "wait");
+            OpenLocal("manual");
+            Do("tab 1");
 
             Do("tap buttonMore", "tap Manual Transfer", "set entryFileName m.txt", "set checkBoxQueue on", "tap ButtonOK");
             Assert.Contains("(1)", Do("tab 3"));
@@ -149,14 +146,14 @@ namespace FTPRushMobile.Tests
         }
 
         [Fact]
-        public void ARemoteFileOpensAfterItsDownloadAndCancelStopsADownload()
+        public async Task ARemoteFileOpensAfterItsDownloadAndCancelStopsADownload()
         {
             File.WriteAllText(FtpFolder + "open.txt", "open me");
             File.WriteAllText(FtpFolder + "open2.txt", "open me too");
             File.WriteAllBytes(FtpFolder + "big.bin", new byte[200000]);
             AddFtpServer("opening");
             Connect("opening");
-            Do("tab 2", "tap buttonMore", "tap Home Directory", "tab 1", "tap buttonMore", "tap Refresh", "wait");
+            Do("tab 2", "tap buttonMore", "tap Home Directory", "tab 1");
 
             Do("tab 4", "tap CellAction", "set PickerAction Ask", "tap ButtonOK", "tab 1");
             Assert.Contains("dialog: ", Do("tap open.txt", "wait"));
@@ -170,7 +167,7 @@ namespace FTPRushMobile.Tests
             Assert.Contains("popup LoadingPage", Do("tap big.bin"));
             var download = (TransferItem)UiThread.Invoke(() => Phone.TopScreen.BindingContext);
             Do("tap CancelButton", "wait");
-            Assert.True(UiThread.WaitUntil(() => download.Error.Contains(Options.Lang[L.TRANSFER_CANCELED]), TimeSpan.FromSeconds(30)));
+            await TestServer.Until(() => download.Error?.Contains(Options.Lang[L.TRANSFER_CANCELED]) == true, "the cancel", 30);
             Options.Setting.ServerToLocalSpeedLimit = 0;
             Assert.DoesNotContain(Output.PhoneDid, line => line.Contains("big.bin"));
             Assert.False(File.Exists(Storage + "big.bin") && new FileInfo(Storage + "big.bin").Length == 200000);
