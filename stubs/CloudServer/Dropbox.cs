@@ -9,22 +9,23 @@ namespace CloudServer
     public class Dropbox
     {
         private readonly string folder, sessions, email;
-        public SignIn SignIn { get; }
+        private readonly SignIn signIn;
 
         public Dropbox(string folder, string sessions, SignIn signIn, string email)
         {
             this.folder = folder;
             this.sessions = sessions;
             this.email = email;
-            SignIn = signIn;
+            this.signIn = signIn;
         }
 
         public void Map(WebApplication app)
         {
-            app.MapGet("/www.dropbox.com/oauth2/authorize", (HttpRequest r) => SignIn.Authorize(r));
-            app.MapPost("/api.dropboxapi.com/oauth2/token", (HttpRequest r) => SignIn.Token(r));
-            var api = app.MapGroup("/api.dropboxapi.com/2").AddEndpointFilter(Authorized);
-            var content = app.MapGroup("/content.dropboxapi.com/2/files").AddEndpointFilter(Authorized);
+            app.MapGet("/www.dropbox.com/oauth2/authorize", (HttpRequest r) => signIn.Authorize(r));
+            app.MapPost("/api.dropboxapi.com/oauth2/token", (HttpRequest r) => signIn.Token(r));
+            var authorized = signIn.Filter(new JsonObject { ["error_summary"] = "invalid_access_token/" });
+            var api = app.MapGroup("/api.dropboxapi.com/2").AddEndpointFilter(authorized);
+            var content = app.MapGroup("/content.dropboxapi.com/2/files").AddEndpointFilter(authorized);
 
             api.MapPost("/files/list_folder", async (HttpRequest r) =>
             {
@@ -111,15 +112,6 @@ namespace CloudServer
                 var arg = Arg(r);
                 return await Append(r, arg) ?? Commit(Session(arg), arg["commit"]);
             });
-        }
-
-        private async ValueTask<object> Authorized(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
-        {
-            if (!SignIn.Allows(context.HttpContext.Request))
-            {
-                return StandIn.Json(new JsonObject { ["error_summary"] = "invalid_access_token/" }, 401);
-            }
-            return await next(context);
         }
 
         private static async Task<JsonNode> Body(HttpRequest request) => await JsonNode.ParseAsync(request.Body);

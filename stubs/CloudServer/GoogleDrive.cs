@@ -20,7 +20,7 @@ namespace CloudServer
         private readonly string folder, sessions, email;
         private readonly StandIn owner;
         private readonly ConcurrentDictionary<string, string> uploads = new ConcurrentDictionary<string, string>();
-        public SignIn SignIn { get; }
+        private readonly SignIn signIn;
 
         public GoogleDrive(string folder, string sessions, SignIn signIn, string email, StandIn owner)
         {
@@ -28,36 +28,28 @@ namespace CloudServer
             this.sessions = sessions;
             this.email = email;
             this.owner = owner;
-            SignIn = signIn;
+            this.signIn = signIn;
             Directory.CreateDirectory(folder + MyDrive);
             Directory.CreateDirectory(folder + SharedDrives);
         }
 
         public void Map(WebApplication app)
         {
-            app.MapGet("/accounts.google.com/o/oauth2/v2/auth", (HttpRequest r) => SignIn.Authorize(r));
-            app.MapPost("/oauth2.googleapis.com/token", (HttpRequest r) => SignIn.Token(r));
-            var drive = app.MapGroup("/www.googleapis.com/drive/v3").AddEndpointFilter(Authorized);
+            app.MapGet("/accounts.google.com/o/oauth2/v2/auth", (HttpRequest r) => signIn.Authorize(r));
+            app.MapPost("/oauth2.googleapis.com/token", (HttpRequest r) => signIn.Token(r));
+            var authorized = signIn.Filter(new JsonObject { ["error"] = new JsonObject { ["code"] = 401, ["message"] = "Invalid Credentials" } });
+            var drive = app.MapGroup("/www.googleapis.com/drive/v3").AddEndpointFilter(authorized);
             var upload = app.MapGroup("/www.googleapis.com/upload/drive/v3/files");
 
             drive.MapGet("/files", (HttpRequest r) => List(r));
             drive.MapPost("/files", async (HttpRequest r) =>
             {
-                var body = await JsonNode.ParseAsync(r.Body);
-                string parent = Local((string)body["parents"][0]);
-                if (!Directory.Exists(parent))
+                string path = NewChild(await JsonNode.ParseAsync(r.Body));
+                if (path == null)
                 {
                     return NotFound();
                 }
-                string path = StandIn.Under(parent + "/", (string)body["name"]);
-                if ((string)body["mimeType"] == FolderType)
-                {
-                    Directory.CreateDirectory(path);
-                }
-                else
-                {
-                    File.WriteAllBytes(path, Array.Empty<byte>());
-                }
+                Directory.CreateDirectory(path);
                 return StandIn.Json(Item(path));
             });
             drive.MapPatch("/files/{id}", async (string id, HttpRequest r) =>
@@ -67,7 +59,7 @@ namespace CloudServer
                 {
                     return NotFound();
                 }
-                string to = StandIn.Under(Path.GetDirectoryName(from) + "/", (string)(await JsonNode.ParseAsync(r.Body))["name"]);
+                string to = StandIn.Under(Path.GetDirectoryName(from), (string)(await JsonNode.ParseAsync(r.Body))["name"]);
                 if (to != from)
                 {
                     if (StandIn.Exists(to))
@@ -86,10 +78,6 @@ namespace CloudServer
                 {
                     return NotFound();
                 }
-                if (c.Request.Query["alt"] != "media")
-                {
-                    return StandIn.Json(Item(path));
-                }
                 if (!File.Exists(path))
                 {
                     return Results.StatusCode(403);
@@ -104,7 +92,7 @@ namespace CloudServer
             });
             drive.MapPost("/drives", async (HttpRequest r) =>
             {
-                string path = StandIn.Under(folder + SharedDrives + "/", (string)(await JsonNode.ParseAsync(r.Body))["name"]);
+                string path = StandIn.Under(folder + SharedDrives, (string)(await JsonNode.ParseAsync(r.Body))["name"]);
                 Directory.CreateDirectory(path);
                 return StandIn.Json(new JsonObject { ["id"] = Id(path), ["name"] = Path.GetFileName(path) });
             });
@@ -123,11 +111,10 @@ namespace CloudServer
             // Location; PUTs to it bring the bytes, in chunks with Content-Range; 308 and Range while the file is incomplete.
             upload.MapPost("", async (HttpRequest r, HttpResponse response) =>
             {
-                var body = await JsonNode.ParseAsync(r.Body);
-                string parent = Local((string)body["parents"][0]);
-                return Directory.Exists(parent) ? Session(response, StandIn.Under(parent + "/", (string)body["name"])) : NotFound();
-            }).AddEndpointFilter(Authorized);
-            upload.MapPatch("/{id}", (string id, HttpResponse response) => File.Exists(Local(id)) ? Session(response, Local(id)) : NotFound()).AddEndpointFilter(Authorized);
+                string path = NewChild(await JsonNode.ParseAsync(r.Body));
+                return path == null ? NotFound() : Session(response, path);
+            }).AddEndpointFilter(authorized);
+            upload.MapPatch("/{id}", (string id, HttpResponse response) => File.Exists(Local(id)) ? Session(response, Local(id)) : NotFound()).AddEndpointFilter(authorized);
             upload.MapPut("", async (HttpContext c) =>
             {
                 string id = c.Request.Query["upload_id"];
@@ -154,13 +141,11 @@ namespace CloudServer
             });
         }
 
-        private async ValueTask<object> Authorized(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
+        /// <summary>The path of a new item (a body with name and parents), or null when its parent is not there.</summary>
+        private string NewChild(JsonNode body)
         {
-            if (!SignIn.Allows(context.HttpContext.Request))
-            {
-                return StandIn.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = 401, ["message"] = "Invalid Credentials" } }, 401);
-            }
-            return await next(context);
+            string parent = Local((string)body["parents"][0]);
+            return Directory.Exists(parent) ? StandIn.Under(parent, (string)body["name"]) : null;
         }
 
         private string Id(string path)
@@ -211,7 +196,7 @@ namespace CloudServer
             }
             var all = dir == null ? new List<FileSystemInfo>() : new DirectoryInfo(dir).EnumerateFileSystemInfos().OrderBy(i => i.Name, StringComparer.Ordinal).ToList();
             int start = int.TryParse(request.Query["pageToken"], out int token) ? token : 0;
-            int size = int.TryParse(request.Query["pageSize"], out int pageSize) ? pageSize : owner.PageSize;
+            int size = owner.PageSize;
             var answer = new JsonObject { ["files"] = new JsonArray(all.Skip(start).Take(size).Select(i => (JsonNode)Item(i.FullName)).ToArray()) };
             if (start + size < all.Count)
             {

@@ -70,6 +70,12 @@ namespace CloudServer
             return token.StartsWith("Bearer ") && accessTokens.TryGetValue(token.Substring(7), out var end) && end > DateTime.UtcNow;
         }
 
+        /// <summary>An endpoint filter that answers 401 with the refusal to a request this doesn't allow.</summary>
+        public Func<EndpointFilterInvocationContext, EndpointFilterDelegate, ValueTask<object>> Filter(JsonObject refusal)
+        {
+            return async (context, next) => Allows(context.HttpContext.Request) ? await next(context) : StandIn.Json(refusal, 401);
+        }
+
         public void ExpireAccessTokens()
         {
             accessTokens.Clear();

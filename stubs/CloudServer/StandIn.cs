@@ -42,11 +42,9 @@ namespace CloudServer
             builder.WebHost.UseKestrel(o => o.Limits.MaxRequestBodySize = null).UseUrls($"http://127.0.0.1:{port}");
             app = builder.Build();
             string email = user + "@localhost";
-            var dropbox = new Dropbox(Folder(root, "dropbox"), Folder(root, ".sessions/dropbox"), new SignIn(root + ".dropbox-tokens"), email);
-            var google = new GoogleDrive(Folder(root, "googledrive"), Folder(root, ".sessions/googledrive"), new SignIn(root + ".googledrive-tokens"), email, this);
-            signIns = new[] { dropbox.SignIn, google.SignIn };
-            dropbox.Map(app);
-            google.Map(app);
+            signIns = new[] { new SignIn(root + ".dropbox-tokens"), new SignIn(root + ".googledrive-tokens") };
+            new Dropbox(Folder(root, "dropbox"), Folder(root, ".sessions/dropbox"), signIns[0], email).Map(app);
+            new GoogleDrive(Folder(root, "googledrive"), Folder(root, ".sessions/googledrive"), signIns[1], email, this).Map(app);
             new WingWeb(Folder(root, "wingweb"), user, password).Map(app);
             app.StartAsync().GetAwaiter().GetResult();
             Address = app.Urls.First();
@@ -77,6 +75,7 @@ namespace CloudServer
         /// <summary>The full path of rel (a service's path, '/' separated) inside folder; none outside it.</summary>
         public static string Under(string folder, string rel)
         {
+            folder = Path.TrimEndingDirectorySeparator(folder) + "/";
             string full = Path.GetFullPath(Path.Combine(folder, (rel ?? "").Trim('/')));
             if (!(full + "/").StartsWith(folder))
             {

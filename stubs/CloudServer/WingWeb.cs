@@ -94,7 +94,7 @@ namespace CloudServer
             }));
             app.MapGet("/main.html", async (HttpContext c) =>
             {
-                string file = sessions.TryGetValue(c.Request.Cookies["UID"] ?? "", out string cwd) ? Local(cwd, c.Request.Query["nowpath"], c.Request.Query["filename"]) : null;
+                string file = LoggedIn(c, out string cwd) ? Local(cwd, c.Request.Query["nowpath"], c.Request.Query["filename"]) : null;
                 if (file == null || !c.Request.Query.ContainsKey("download"))
                 {
                     return Results.Forbid();
@@ -108,7 +108,7 @@ namespace CloudServer
             });
             app.MapPost("/uploadok.html", async (HttpContext c) =>
             {
-                if (!sessions.TryGetValue(c.Request.Cookies["UID"] ?? "", out string cwd))
+                if (!LoggedIn(c, out string cwd))
                 {
                     return Results.Forbid();
                 }
@@ -133,8 +133,11 @@ namespace CloudServer
         /// <summary>Runs a page for a logged-in session (its query and current dir); "session expired" for any other.</summary>
         private IResult Session(HttpContext c, Func<IQueryCollection, string, string> page)
         {
-            return Results.Text(sessions.TryGetValue(c.Request.Cookies["UID"] ?? "", out string cwd) ? page(c.Request.Query, cwd) : "session expired");
+            return Results.Text(LoggedIn(c, out string cwd) ? page(c.Request.Query, cwd) : "session expired");
         }
+
+        /// <summary>Whether the request's UID cookie is a logged-in session; its current dir.</summary>
+        private bool LoggedIn(HttpContext c, out string cwd) => sessions.TryGetValue(c.Request.Cookies["UID"] ?? "", out cwd);
 
         /// <summary>The full path of the last of paths given absolute or relative to the one before, from the user's home.</summary>
         private string Local(params string[] paths)

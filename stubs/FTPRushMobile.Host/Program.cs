@@ -138,13 +138,12 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Waits for work in flight: a file tab's action, a download, the transfer queue, a handler that has not ended
-        /// (a login, a disconnect); or until the app asks the user
+        /// Waits for work in flight: a file tab's action or a download (their popup: Working lets no other through), the
+        /// transfer queue, a handler that has not ended (a login, a disconnect); or until the app asks the user
         /// </summary>
         public static bool Wait(double seconds)
         {
-            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Any(p => p is ActionPage || p is LoadingPage) || TransferManager.Instance().IsActive
-                || UiThread.Operations > 0);
+            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Count > 0 || TransferManager.Instance().IsActive || UiThread.Operations > 0);
         }
 
         /// <summary>
@@ -167,7 +166,7 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Work goes on, unless the app waits for the user: an alert, or a popup that asks something
+        /// Work goes on, unless the app waits for the user: an action sheet, or a popup that asks something
         /// </summary>
         private static bool Working(Func<bool> busy)
         {
@@ -218,17 +217,23 @@ namespace FTPRushMobile.Host
                 case Picker picker:
                     Phone.Choose(picker, value);
                     break;
-                case Switch @switch when @switch.IsToggled != (value == "on"):
-                case SwitchCell cell when cell.On != (value == "on"):
-                case Controls.CheckBox box when box.IsChecked != (value == "on"):
-                    Phone.Tap(element);
-                    break;
-                case Switch _:
-                case SwitchCell _:
-                case Controls.CheckBox _:
-                    break;
                 default:
-                    throw new ArgumentException(name + " can't be set");
+                    bool? on = element switch
+                    {
+                        Switch @switch => @switch.IsToggled,
+                        SwitchCell cell => cell.On,
+                        Controls.CheckBox box => box.IsChecked,
+                        _ => null
+                    };
+                    if (on == null)
+                    {
+                        throw new ArgumentException(name + " can't be set");
+                    }
+                    if (on != (value == "on"))
+                    {
+                        Phone.Tap(element);
+                    }
+                    break;
             }
         }
 
@@ -343,7 +348,7 @@ namespace FTPRushMobile.Host
 
             foreach (Dialog dialog in Phone.Dialogs)
             {
-                yield return "dialog: " + dialog.Title + " " + dialog.Message + " [" + string.Join("] [", dialog.Choices) + "]";
+                yield return "dialog: " + dialog.Title + " [" + string.Join("] [", dialog.Choices) + "]";
             }
         }
 

@@ -2,7 +2,7 @@
 // The popup stack over the app. A pushed popup gets OnAppearing, a removed one OnDisappearing. The work is done on
 // the UI thread; the returned task ends when it is done (at once when called on the UI thread). Popping an empty
 // stack, or pushing a popup that is already there, gives a failed task. The instance registers itself as
-// Phone.Popups, so the host sees the popups and sends them the back key and taps beside them.
+// Phone.Popups, so the host sees the popups and sends them the back key.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -48,14 +48,6 @@ namespace Rg.Plugins.Popup.Services
             Remove(_stack[_stack.Count - 1]);
         });
 
-        public Task PopAllAsync(bool animate = true) => UiThread.RunAsync(() =>
-        {
-            while (_stack.Count > 0)
-            {
-                Remove(_stack[_stack.Count - 1]);
-            }
-        });
-
         public Task RemovePageAsync(PopupPage page, bool animate = true) => UiThread.RunAsync(() =>
         {
             if (!_stack.Contains(page))
@@ -73,8 +65,6 @@ namespace Rg.Plugins.Popup.Services
                 _ = RemovePageAsync(top);
             }
         }
-
-        void IPopupHost.SendBackgroundClick() => _stack[_stack.Count - 1].SendBackgroundClick();
 
         void Remove(PopupPage page)
         {

@@ -33,19 +33,16 @@ namespace Xamarin.Forms
     {
         public delegate void BindingPropertyChangedDelegate(BindableObject bindable, object oldValue, object newValue);
 
-        public delegate bool ValidateValueDelegate(BindableObject bindable, object value);
-
         public delegate object CoerceValueDelegate(BindableObject bindable, object value);
 
         BindableProperty(string name, Type returnType, Type declaringType, object defaultValue, BindingMode mode,
-            ValidateValueDelegate validate, BindingPropertyChangedDelegate changed, CoerceValueDelegate coerce)
+            BindingPropertyChangedDelegate changed, CoerceValueDelegate coerce)
         {
             PropertyName = name;
             ReturnType = returnType;
             DeclaringType = declaringType;
             DefaultValue = defaultValue ?? (returnType.IsValueType ? Activator.CreateInstance(returnType) : null);
             DefaultBindingMode = mode == BindingMode.Default ? BindingMode.OneWay : mode;
-            Validate = validate;
             Changed = changed;
             Coerce = coerce;
         }
@@ -60,24 +57,22 @@ namespace Xamarin.Forms
 
         public BindingMode DefaultBindingMode { get; }
 
-        internal ValidateValueDelegate Validate { get; }
-
         internal BindingPropertyChangedDelegate Changed { get; }
 
         internal CoerceValueDelegate Coerce { get; }
 
         public static BindableProperty Create(string propertyName, Type returnType, Type declaringType, object defaultValue = null,
-            BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
-            BindingPropertyChangedDelegate propertyChanged = null, CoerceValueDelegate coerceValue = null)
+            BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null,
+            CoerceValueDelegate coerceValue = null)
         {
-            return new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, validateValue, propertyChanged, coerceValue);
+            return new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, propertyChanged, coerceValue);
         }
 
         public static BindableProperty CreateAttached(string propertyName, Type returnType, Type declaringType, object defaultValue,
-            BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
-            BindingPropertyChangedDelegate propertyChanged = null, CoerceValueDelegate coerceValue = null)
+            BindingMode defaultBindingMode = BindingMode.OneWay, BindingPropertyChangedDelegate propertyChanged = null,
+            CoerceValueDelegate coerceValue = null)
         {
-            return new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, validateValue, propertyChanged, coerceValue);
+            return Create(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, propertyChanged, coerceValue);
         }
 
         public override string ToString() => DeclaringType.Name + "." + PropertyName;
@@ -91,8 +86,6 @@ namespace Xamarin.Forms
         bool _contextIsLocal;
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        public event EventHandler BindingContextChanged;
 
         public object BindingContext
         {
@@ -137,7 +130,6 @@ namespace Xamarin.Forms
 
         protected virtual void OnBindingContextChanged()
         {
-            BindingContextChanged?.Invoke(this, EventArgs.Empty);
             OnPropertyChanged(nameof(BindingContext));
         }
 
@@ -177,10 +169,6 @@ namespace Xamarin.Forms
             if (property.Coerce != null)
             {
                 value = property.Coerce(this, value);
-            }
-            if (property.Validate != null && !property.Validate(this, value))
-            {
-                throw new ArgumentException($"{value} is not a valid value for {property}", nameof(value));
             }
             object old = GetValue(property);
             _values[property] = value;
@@ -513,7 +501,7 @@ namespace Xamarin.Forms
                     return info;
                 }
             }
-            return type.IsInterface ? type.GetInterfaces().Select(i => i.GetProperty(name)).FirstOrDefault(p => p != null) : null;
+            return null;
         }
 
         internal static BindableProperty FindBindableProperty(Type type, string name)

@@ -51,7 +51,7 @@ namespace Xamarin.Forms
         // The x:Name the element was given in XAML.
         public string StyleId { get; set; }
 
-        public IList<Effect> Effects => _effects ??= new HookedCollection<Effect>(e => e.Element = this, e => e.Element = null);
+        public IList<Effect> Effects => _effects ??= new List<Effect>();
 
         // x:Names of the XAML (or of one DataTemplate instance) loaded into this element.
         internal Dictionary<string, object> NameScope { get; set; }
@@ -121,8 +121,6 @@ namespace Xamarin.Forms
 
         public double HeightRequest { get => (double)GetValue(HeightRequestProperty); set => SetValue(HeightRequestProperty, value); }
 
-        public bool IsFocused { get; private set; }
-
         public IList<Behavior> Behaviors => _behaviors ??= new HookedCollection<Behavior>(b => b.AttachTo(this), b => b.DetachFrom(this));
 
         public IList<TriggerBase> Triggers => _triggers ??= new HookedCollection<TriggerBase>(t => t.AttachTo(this), t => t.DetachFrom(this));
@@ -145,11 +143,7 @@ namespace Xamarin.Forms
             }
         }
 
-        public bool Focus()
-        {
-            IsFocused = true;
-            return true;
-        }
+        public bool Focus() => true;
     }
 
     public class View : VisualElement
@@ -215,12 +209,6 @@ namespace Xamarin.Forms
         internal Effect()
         {
         }
-
-        public Element Element { get; internal set; }
-
-        public bool IsAttached => Element != null;
-
-        public string ResolveId { get; internal set; }
     }
 
     // Platform look only (nothing is drawn here): it is kept in Element.Effects and does nothing.
@@ -228,7 +216,6 @@ namespace Xamarin.Forms
     {
         protected RoutingEffect(string effectId)
         {
-            ResolveId = effectId;
         }
     }
 
@@ -296,8 +283,7 @@ namespace Xamarin.Forms
 
         internal void Apply(BindableObject target)
         {
-            object value = Value is string s ? TypeConversion.FromString(s, Property.ReturnType) : Value;
-            target.SetValueCore(Property, value, null);
+            target.SetValueCore(Property, Value, null);
         }
     }
 

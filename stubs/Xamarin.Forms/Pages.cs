@@ -1,9 +1,9 @@
 // Stand-in for Xamarin.Forms, written from FTPRushMobile's own uses: it keeps state and raises events, and draws nothing.
 // Pages and the application. A page gets OnAppearing when it comes to the top of what is shown (the app started,
-// pushed on a navigation page, its tab selected) and OnDisappearing when it leaves it. DisplayAlert and
-// DisplayActionSheet wait for the answer the host gives (Phone.Dialogs / Phone.DialogShown, Dialog.Answer).
-// Application.Properties are kept in a file in Application.PropertiesFolder, which the host sets; the host starts,
-// sends to sleep and resumes the app with SendStart/SendSleep/SendResume.
+// pushed on a navigation page, its tab selected) and OnDisappearing when it leaves it. DisplayActionSheet waits for
+// the answer the host gives (Phone.Dialogs, Dialog.Answer).
+// Application.Properties are kept in a file in Application.PropertiesFolder, which the host sets; the host starts
+// the app and sends it to sleep with SendStart/SendSleep.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,11 +16,7 @@ namespace Xamarin.Forms
 {
     public interface INavigation
     {
-        IReadOnlyList<Page> NavigationStack { get; }
-
         Task PushAsync(Page page);
-
-        Task<Page> PopAsync();
     }
 
     public class Page : VisualElement
@@ -35,10 +31,6 @@ namespace Xamarin.Forms
             Navigation = new PageNavigation(this);
         }
 
-        public event EventHandler Appearing;
-
-        public event EventHandler Disappearing;
-
         public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 
         public ImageSource IconImageSource { get => (ImageSource)GetValue(IconImageSourceProperty); set => SetValue(IconImageSourceProperty, value); }
@@ -50,19 +42,9 @@ namespace Xamarin.Forms
 
         internal bool HasAppeared => _appeared;
 
-        public Task DisplayAlert(string title, string message, string cancel)
-        {
-            return Phone.Show(new Dialog(this, title, message, null, cancel, null, null));
-        }
-
-        public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
-        {
-            return await Phone.Show(new Dialog(this, title, message, accept, cancel, null, null)) == accept;
-        }
-
         public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
         {
-            return Phone.Show(new Dialog(this, title, null, null, cancel, destruction, buttons ?? Array.Empty<string>()));
+            return Phone.Show(new Dialog(title, cancel, destruction, buttons ?? Array.Empty<string>()));
         }
 
         // The back key: true when the page handled it.
@@ -76,7 +58,6 @@ namespace Xamarin.Forms
             }
             _appeared = true;
             OnAppearing();
-            Appearing?.Invoke(this, EventArgs.Empty);
             ShownPage?.SendAppearing();
         }
 
@@ -89,7 +70,6 @@ namespace Xamarin.Forms
             ShownPage?.SendDisappearing();
             _appeared = false;
             OnDisappearing();
-            Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
         protected virtual void OnAppearing()
@@ -102,7 +82,7 @@ namespace Xamarin.Forms
 
         protected virtual bool OnBackButtonPressed() => ShownPage?.SendBackButtonPressed() ?? false;
 
-        // Pushes and pops go to the navigation page the page is in.
+        // Pushes go to the navigation page the page is in.
         sealed class PageNavigation : INavigation
         {
             readonly Page _owner;
@@ -127,16 +107,9 @@ namespace Xamarin.Forms
                 }
             }
 
-            public IReadOnlyList<Page> NavigationStack => Host?.Stack ?? (IReadOnlyList<Page>)new[] { _owner };
-
             public Task PushAsync(Page page)
             {
                 return Host?.PushAsync(page) ?? Task.FromException(new InvalidOperationException("PushAsync is not supported outside a NavigationPage."));
-            }
-
-            public Task<Page> PopAsync()
-            {
-                return Host?.PopAsync() ?? Task.FromException<Page>(new InvalidOperationException("PopAsync is not supported outside a NavigationPage."));
             }
         }
     }
@@ -173,17 +146,11 @@ namespace Xamarin.Forms
 
         public Page CurrentPage => _stack.LastOrDefault();
 
-        internal IReadOnlyList<Page> Stack => _stack.ToList();
-
         internal override Page ShownPage => CurrentPage;
 
         public static View GetTitleView(BindableObject bindable) => (View)bindable.GetValue(TitleViewProperty);
 
-        public static void SetTitleView(BindableObject bindable, View value) => bindable.SetValue(TitleViewProperty, value);
-
         public static bool GetHasNavigationBar(BindableObject page) => (bool)page.GetValue(HasNavigationBarProperty);
-
-        public static void SetHasNavigationBar(BindableObject page, bool value) => page.SetValue(HasNavigationBarProperty, value);
 
         public Task PushAsync(Page page) => PushAsync(page, true);
 
@@ -229,7 +196,7 @@ namespace Xamarin.Forms
 
         protected override bool OnBackButtonPressed()
         {
-            if (CurrentPage != null && CurrentPage.SendBackButtonPressed())
+            if (base.OnBackButtonPressed())
             {
                 return true;
             }
@@ -392,8 +359,6 @@ namespace Xamarin.Forms
             OnSleep();
             SavePropertiesAsync();
         }
-
-        public void SendResume() => OnResume();
 
         // The app asks to end: the host hears of it through Phone.QuitRequested.
         public void Quit() => Phone.ReportQuit();

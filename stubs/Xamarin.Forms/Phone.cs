@@ -3,15 +3,13 @@
 // phone's user and to see what the phone would show:
 //   Screens / TopScreen            the main page and the popups over it (the top one takes the touches);
 //   Walk(root)                     the visible element tree, depth first, each element's children in order;
-//   Find(name)                     the first visible element of the top screen with that x:Name (StyleId);
 //   Tap(element)                   a button, menu item, switch, switch or text cell, list row, a view with a tap
 //                                  gesture (or inside one), a tab page (selects that tab);
 //   Type(entry, text)              types into an entry (TextChanged) and presses return (Completed);
 //   Choose(picker, item)           picks an item (SelectedIndexChanged);
 //   PressBack()                    the back key: the top popup first, then the main page; false when nothing
 //                                  handled it (the app would go to the background);
-//   TapOutside()                   a tap beside the top popup;
-//   Dialogs / DialogShown          alerts and action sheets waiting for Dialog.Answer;
+//   Dialogs                        action sheets waiting for Dialog.Answer;
 //   UriOpened                      what Device.OpenUri would open;
 //   QuitRequested                  the app called Application.Quit().
 // All of them run on the UI thread (UiThread.Invoke) and can be called from any thread. They refuse to touch what a
@@ -29,45 +27,30 @@ namespace Xamarin.Forms
         IReadOnlyList<Page> Pages { get; }
 
         void SendBackButtonPressed();
-
-        void SendBackgroundClick();
     }
 
-    // An alert or an action sheet a page is showing. Answer it with one of Choices, or null to dismiss it.
+    // An action sheet a page is showing. Answer it with one of Choices, or null to dismiss it.
     public sealed class Dialog
     {
         readonly TaskCompletionSource<string> _answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        internal Dialog(Page page, string title, string message, string accept, string cancel, string destruction, string[] buttons)
+        internal Dialog(string title, string cancel, string destruction, string[] buttons)
         {
-            Page = page;
             Title = title;
-            Message = message;
-            Accept = accept;
             Cancel = cancel;
             Destruction = destruction;
             Buttons = buttons;
         }
 
-        public Page Page { get; }
-
         public string Title { get; }
-
-        public string Message { get; }
-
-        public string Accept { get; }
 
         public string Cancel { get; }
 
         public string Destruction { get; }
 
-        // The action sheet's buttons; null for an alert.
         public IReadOnlyList<string> Buttons { get; }
 
-        public bool IsActionSheet => Buttons != null;
-
-        public IReadOnlyList<string> Choices =>
-            new[] { Destruction, Accept }.Concat(Buttons ?? Array.Empty<string>()).Append(Cancel).Where(c => c != null).ToList();
+        public IReadOnlyList<string> Choices => new[] { Destruction }.Concat(Buttons).Append(Cancel).Where(c => c != null).ToList();
 
         internal Task<string> Result => _answer.Task;
 
@@ -85,8 +68,6 @@ namespace Xamarin.Forms
     public static class Phone
     {
         static readonly List<Dialog> Pending = new List<Dialog>();
-
-        public static event Action<Dialog> DialogShown;
 
         public static event Action<Uri> UriOpened;
 
@@ -125,12 +106,6 @@ namespace Xamarin.Forms
             return list;
         });
 
-        public static Element Find(string name)
-        {
-            Page top = TopScreen;
-            return top == null ? null : Walk(top).Select(e => e.Element).FirstOrDefault(e => e.StyleId == name);
-        }
-
         public static void Tap(Element element) => UiThread.Run(() =>
         {
             if (element is Page tab && tab.Parent is TabbedPage tabs)
@@ -157,35 +132,34 @@ namespace Xamarin.Forms
             }
             for (Element e = element; e != null; e = e.Parent)
             {
-                if (e is View view && Taps(view).Any())
+                if (e is View view && SendTaps(view))
                 {
-                    Taps(view).ToList().ForEach(g => g.SendTapped(view));
                     return;
                 }
                 if (e is Cell cell)
                 {
-                    if (cell is ViewCell viewCell && viewCell.View != null && Taps(viewCell.View).Any())
+                    if (cell is ViewCell viewCell && viewCell.View != null && SendTaps(viewCell.View))
                     {
-                        Taps(viewCell.View).ToList().ForEach(g => g.SendTapped(viewCell.View));
+                        return;
                     }
-                    else if (cell.Parent is ListView list)
-                    {
-                        list.SendItemTapped(cell);
-                    }
-                    else
-                    {
-                        cell.SendTapped();
-                    }
+                    cell.SendTapped();
                     return;
                 }
             }
             throw new InvalidOperationException($"Nothing happens when {element} is tapped.");
+
+            // The view's tap gestures get the tap; false when it has none.
+            bool SendTaps(View view)
+            {
+                List<TapGestureRecognizer> taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                taps.ForEach(g => g.SendTapped(view));
+                return taps.Count > 0;
+            }
         });
 
         public static void Type(Entry entry, string text) => UiThread.Run(() =>
         {
             CheckReachable(entry);
-            entry.Focus();
             entry.Text = text;
             entry.SendCompleted();
         });
@@ -211,22 +185,12 @@ namespace Xamarin.Forms
             return Application.Current?.MainPage?.SendBackButtonPressed() ?? false;
         });
 
-        public static void TapOutside() => UiThread.Run(() =>
-        {
-            if (Popups == null || Popups.Pages.Count == 0)
-            {
-                throw new InvalidOperationException("There is no popup to tap beside.");
-            }
-            Popups.SendBackgroundClick();
-        });
-
         internal static Task<string> Show(Dialog dialog)
         {
             lock (Pending)
             {
                 Pending.Add(dialog);
             }
-            DialogShown?.Invoke(dialog);
             return dialog.Result;
         }
 
@@ -241,8 +205,6 @@ namespace Xamarin.Forms
         internal static void ReportUri(Uri uri) => UriOpened?.Invoke(uri);
 
         internal static void ReportQuit() => QuitRequested?.Invoke();
-
-        static IEnumerable<TapGestureRecognizer> Taps(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>();
 
         static void Visit(Element element, int depth, List<(Element, int)> list)
         {
@@ -269,7 +231,7 @@ namespace Xamarin.Forms
                 }
                 if (e is Page page)
                 {
-                    if ((page.Parent is TabbedPage tabs && tabs.CurrentPage != page) || (page.Parent is NavigationPage nav && nav.CurrentPage != page))
+                    if (page.Parent is Page parent && parent.ShownPage != page)
                     {
                         throw new InvalidOperationException($"{element} can't be touched: its page is not shown.");
                     }

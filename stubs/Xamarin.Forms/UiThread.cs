@@ -6,7 +6,6 @@
 //   UiThread.RunAsync(action)                      do it on the UI thread, a Task tells when it is done;
 //   UiThread.Post(action)                          queue it and return;
 //   UiThread.WaitIdle(timeout)                     wait until the queue is empty and nothing runs;
-//   UiThread.WaitUntil(condition, timeout)         poll a condition on the UI thread;
 //   UiThread.Operations                            async void methods begun on the UI thread that have not ended.
 // An exception thrown by queued work (e.g. from an async void handler) goes to UnhandledException, or to stderr.
 using System;
@@ -33,8 +32,6 @@ namespace Xamarin.Forms
         }
 
         public static event Action<Exception> UnhandledException;
-
-        public static SynchronizationContext Context => Ctx;
 
         public static bool IsCurrent => Thread.CurrentThread == Ui;
 
@@ -140,20 +137,6 @@ namespace Xamarin.Forms
                     }
                     Monitor.Wait(Gate, left);
                 }
-            }
-            return true;
-        }
-
-        public static bool WaitUntil(Func<bool> condition, TimeSpan timeout)
-        {
-            DateTime end = DateTime.UtcNow + timeout;
-            while (!Invoke(condition))
-            {
-                if (DateTime.UtcNow >= end)
-                {
-                    return false;
-                }
-                Thread.Sleep(20);
             }
             return true;
         }

@@ -1,12 +1,11 @@
 // Stand-in for Xamarin.Forms, written from FTPRushMobile's own uses: it keeps state and raises events, and draws nothing.
 // Plain values (Color, Thickness, LayoutOptions, Rectangle, GridLength, Keyboard, ImageSource), the enums the
-// XAML names, Command, OnIdiom (a phone's value), event argument types and Device (platform, UI thread, timers,
+// XAML names, Command, OnIdiom (a phone's value), event argument types and Device (platform, UI thread,
 // InvokeOnMainThreadAsync, OpenUri, which Phone.UriOpened reports to the host).
 using System;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -26,8 +25,6 @@ namespace Xamarin.Forms
         public static readonly Color White = new Color(1, 1, 1);
         public static readonly Color Gray = FromHex("#808080");
         public static readonly Color Transparent = new Color(1, 1, 1, 0);
-
-        public static Color FromRgb(int r, int g, int b) => new Color(r / 255.0, g / 255.0, b / 255.0);
 
         // "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB"; the '#' may be left out.
         public static Color FromHex(string hex)
@@ -235,13 +232,20 @@ namespace Xamarin.Forms
             }
         }
 
-        public event EventHandler CanExecuteChanged;
+        // Nothing raises it: CanExecute is asked each time the command would run.
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+            }
+            remove
+            {
+            }
+        }
 
         public bool CanExecute(object parameter) => _canExecute?.Invoke(parameter) ?? true;
 
         public void Execute(object parameter) => _execute(parameter);
-
-        public void ChangeCanExecute() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class Command<T> : Command
@@ -308,35 +312,6 @@ namespace Xamarin.Forms
         public object Parameter { get; }
     }
 
-    public class ItemTappedEventArgs : EventArgs
-    {
-        public ItemTappedEventArgs(object group, object item, int itemIndex)
-        {
-            Group = group;
-            Item = item;
-            ItemIndex = itemIndex;
-        }
-
-        public object Group { get; }
-
-        public object Item { get; }
-
-        public int ItemIndex { get; }
-    }
-
-    public class SelectedItemChangedEventArgs : EventArgs
-    {
-        public SelectedItemChangedEventArgs(object selectedItem, int selectedItemIndex)
-        {
-            SelectedItem = selectedItem;
-            SelectedItemIndex = selectedItemIndex;
-        }
-
-        public object SelectedItem { get; }
-
-        public int SelectedItemIndex { get; }
-    }
-
     public static class Device
     {
         public const string iOS = "iOS";
@@ -377,23 +352,5 @@ namespace Xamarin.Forms
 
         // Nothing is opened here: the host hears of it through Phone.UriOpened.
         public static void OpenUri(Uri uri) => Phone.ReportUri(uri);
-
-        // The callback runs on the UI thread every interval for as long as it returns true.
-        public static void StartTimer(TimeSpan interval, Func<bool> callback)
-        {
-            Timer timer = null;
-            timer = new Timer(_ => UiThread.Post(() =>
-            {
-                if (callback())
-                {
-                    timer.Change(interval, Timeout.InfiniteTimeSpan);
-                }
-                else
-                {
-                    timer.Dispose();
-                }
-            }));
-            timer.Change(interval, Timeout.InfiniteTimeSpan);
-        }
     }
 }

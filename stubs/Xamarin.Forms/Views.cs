@@ -1,8 +1,8 @@
 // Stand-in for Xamarin.Forms, written from FTPRushMobile's own uses: it keeps state and raises events, and draws nothing.
 // The views, layouts, cells, lists and tables the pages use. Host hooks (what a user's touch does):
-// Button.SendClicked, Entry.SendCompleted, Cell.SendTapped, TapGestureRecognizer.SendTapped, MenuItem.Activate,
-// ListView.SendItemTapped; Phone.Tap/Type/Choose call them. ListView.Rows are the rows made from ItemTemplate,
-// each with its item as BindingContext; they are made when asked for, on the UI thread.
+// Button.SendClicked, Entry.SendCompleted, Cell.SendTapped, TapGestureRecognizer.SendTapped, MenuItem.Activate;
+// Phone.Tap/Type/Choose call them. ListView.Rows are the rows made from ItemTemplate, each with its item as
+// BindingContext; they are made when asked for, on the UI thread.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,10 +59,7 @@ namespace Xamarin.Forms
         public void SendClicked()
         {
             Clicked?.Invoke(this, EventArgs.Empty);
-            if (Command != null && Command.CanExecute(CommandParameter))
-            {
-                Command.Execute(CommandParameter);
-            }
+            CommandRunner.Run(Command, CommandParameter);
         }
 
         public sealed class ButtonContentLayout
@@ -103,8 +100,6 @@ namespace Xamarin.Forms
         public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
 
         public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
-
-        public string Placeholder { get; set; }
 
         public Color PlaceholderColor { get; set; } = Color.Default;
 
@@ -239,18 +234,7 @@ namespace Xamarin.Forms
 
     public class AbsoluteLayout : Layout<View>
     {
-        public static readonly BindableProperty LayoutBoundsProperty = BindableProperty.CreateAttached("LayoutBounds", typeof(Rectangle), typeof(AbsoluteLayout), new Rectangle(0, 0, -1, -1));
-        public static readonly BindableProperty LayoutFlagsProperty = BindableProperty.CreateAttached("LayoutFlags", typeof(AbsoluteLayoutFlags), typeof(AbsoluteLayout), AbsoluteLayoutFlags.None);
-
         public new IAbsoluteList<View> Children => (IAbsoluteList<View>)base.Children;
-
-        public static Rectangle GetLayoutBounds(BindableObject bindable) => (Rectangle)bindable.GetValue(LayoutBoundsProperty);
-
-        public static void SetLayoutBounds(BindableObject bindable, Rectangle bounds) => bindable.SetValue(LayoutBoundsProperty, bounds);
-
-        public static AbsoluteLayoutFlags GetLayoutFlags(BindableObject bindable) => (AbsoluteLayoutFlags)bindable.GetValue(LayoutFlagsProperty);
-
-        public static void SetLayoutFlags(BindableObject bindable, AbsoluteLayoutFlags flags) => bindable.SetValue(LayoutFlagsProperty, flags);
 
         internal override IList<View> CreateChildren() => new AbsoluteList(this);
 
@@ -260,11 +244,9 @@ namespace Xamarin.Forms
             {
             }
 
-            // A view that is already a child keeps its place and only gets the new bounds.
+            // A view that is already a child keeps its place; bounds and flags are not kept (nothing is laid out here).
             public void Add(View view, Rectangle bounds, AbsoluteLayoutFlags flags = AbsoluteLayoutFlags.None)
             {
-                SetLayoutBounds(view, bounds);
-                SetLayoutFlags(view, flags);
                 if (!Contains(view))
                 {
                     Add(view);
@@ -340,10 +322,7 @@ namespace Xamarin.Forms
         public void SendTapped(View sender)
         {
             Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
-            if (Command != null && Command.CanExecute(CommandParameter))
-            {
-                Command.Execute(CommandParameter);
-            }
+            CommandRunner.Run(Command, CommandParameter);
         }
     }
 
@@ -363,13 +342,22 @@ namespace Xamarin.Forms
         public void Activate()
         {
             Clicked?.Invoke(this, EventArgs.Empty);
-            if (Command != null && Command.CanExecute(CommandParameter))
-            {
-                Command.Execute(CommandParameter);
-            }
+            CommandRunner.Run(Command, CommandParameter);
         }
 
         public override string ToString() => "MenuItem " + Text;
+    }
+
+    // What a touch does after its event: the element's Command runs, when it has one that can execute.
+    static class CommandRunner
+    {
+        internal static void Run(ICommand command, object parameter)
+        {
+            if (command != null && command.CanExecute(parameter))
+            {
+                command.Execute(parameter);
+            }
+        }
     }
 
     public class DataTemplate
@@ -441,21 +429,13 @@ namespace Xamarin.Forms
     {
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ListView), null,
             propertyChanged: (b, o, n) => ((ListView)b).OnItemsSourceChanged((IEnumerable)o, (IEnumerable)n));
-        public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(ListView), null, BindingMode.OneWayToSource,
-            propertyChanged: (b, o, n) => ((ListView)b).OnSelectedItemChanged(n));
         public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(ListView), false, BindingMode.TwoWay);
 
         List<Cell> _rows = new List<Cell>();
         volatile bool _stale = true;
         DataTemplate _itemTemplate;
 
-        public event EventHandler<ItemTappedEventArgs> ItemTapped;
-
-        public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
-
         public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
-
-        public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
 
         public bool IsRefreshing { get => (bool)GetValue(IsRefreshingProperty); set => SetValue(IsRefreshingProperty, value); }
 
@@ -495,18 +475,6 @@ namespace Xamarin.Forms
 
         public override IEnumerable<Element> GetVisibleChildren() => Rows;
 
-        // A user's tap on a row: ItemTapped, and ItemSelected when selection is on.
-        public void SendItemTapped(Cell row)
-        {
-            int index = Rows.ToList().IndexOf(row);
-            object item = row.BindingContext;
-            ItemTapped?.Invoke(this, new ItemTappedEventArgs(null, item, index));
-            if (SelectionMode != ListViewSelectionMode.None)
-            {
-                SelectedItem = item;
-            }
-        }
-
         void OnItemsSourceChanged(IEnumerable oldSource, IEnumerable newSource)
         {
             if (oldSource is INotifyCollectionChanged oldList)
@@ -521,12 +489,6 @@ namespace Xamarin.Forms
         }
 
         void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => _stale = true;
-
-        void OnSelectedItemChanged(object item)
-        {
-            int index = item == null ? -1 : Rows.Select(r => r.BindingContext).ToList().IndexOf(item);
-            ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(item, index));
-        }
 
         void Realize()
         {

@@ -58,19 +58,6 @@ namespace Xamarin.Forms.Xaml
         object ProvideValue(IServiceProvider serviceProvider);
     }
 
-    public interface IMarkupExtension<out T> : IMarkupExtension
-    {
-        new T ProvideValue(IServiceProvider serviceProvider);
-    }
-
-    // What a markup extension's service provider gives: the object and property being set.
-    public interface IProvideValueTarget
-    {
-        object TargetObject { get; }
-
-        object TargetProperty { get; }
-    }
-
     public class XamlParseException : Exception
     {
         public XamlParseException(string message, IXmlLineInfo xmlInfo = null, Exception innerException = null)
@@ -122,21 +109,6 @@ namespace Xamarin.Forms.Xaml
             internal Type Type => Bindable?.ReturnType ?? Clr.PropertyType;
 
             internal bool CanSet => Bindable != null || Clr.CanWrite;
-        }
-
-        sealed class ServiceProvider : IServiceProvider, IProvideValueTarget
-        {
-            internal ServiceProvider(object target, object property)
-            {
-                TargetObject = target;
-                TargetProperty = property;
-            }
-
-            public object TargetObject { get; }
-
-            public object TargetProperty { get; }
-
-            public object GetService(Type serviceType) => serviceType == typeof(IProvideValueTarget) ? this : null;
         }
 
         internal static XElement FindXaml(Type type)
@@ -274,8 +246,8 @@ namespace Xamarin.Forms.Xaml
                 member = FindMember(obj.GetType(), name, true) ?? throw new XamlParseException($"No property or event {name} on {obj.GetType().Name}.", attr);
             }
             string raw = attr.Value;
-            object value = raw.StartsWith("{}") ? raw.Substring(2) : raw.StartsWith("{") ? ParseMarkup(raw, el, node, obj, member) : raw;
-            Assign(obj, member, value, el);
+            object value = raw.StartsWith("{}") ? raw.Substring(2) : raw.StartsWith("{") ? ParseMarkup(raw, el, node) : raw;
+            Assign(obj, member, Unwrap(value, member.Type), el);
         }
 
         void SetPropertyElement(object obj, XElement child, Node node)
@@ -336,9 +308,9 @@ namespace Xamarin.Forms.Xaml
             throw new XamlParseException($"{value?.GetType().Name} can't be given to {member.Name}.", el);
         }
 
+        // The value is already unwrapped (Unwrap); strings are converted to the property's type when it is set.
         void Assign(object obj, Member member, object value, XElement el)
         {
-            value = Unwrap(value, member.Type);
             if (value is BindingBase binding && !typeof(BindingBase).IsAssignableFrom(member.Type))
             {
                 if (member.Bindable == null || !(obj is BindableObject target))
@@ -348,9 +320,9 @@ namespace Xamarin.Forms.Xaml
                 target.SetBinding(member.Bindable, binding);
                 return;
             }
-            if (value is string s && member.Type != typeof(string) && member.Type != typeof(object))
+            if (value is string s && member.Type == typeof(Type))
             {
-                value = member.Type == typeof(Type) ? ResolveTypeName(el, s) : TypeConversion.FromString(s, member.Type);
+                value = ResolveTypeName(el, s);
             }
             if (member.Bindable != null && obj is BindableObject bindable)
             {
@@ -381,7 +353,7 @@ namespace Xamarin.Forms.Xaml
             }
             if (value is IMarkupExtension extension && !target.IsInstanceOfType(value))
             {
-                return extension.ProvideValue(new ServiceProvider(null, null));
+                return extension.ProvideValue(null);
             }
             return value;
         }
@@ -493,17 +465,17 @@ namespace Xamarin.Forms.Xaml
         object CreateArray(XElement el, Node up)
         {
             string typeName = (string)el.Attribute("Type") ?? throw new XamlParseException("x:Array needs a Type.", el);
-            Type type = typeName.StartsWith("{") ? (Type)ParseMarkup(typeName, el, up, null, null) : ResolveTypeName(el, typeName);
+            Type type = typeName.StartsWith("{") ? (Type)ParseMarkup(typeName, el, up) : ResolveTypeName(el, typeName);
             object[] items = el.Elements().Select(child => Create(child, up)).ToArray();
             Array array = Array.CreateInstance(type, items.Length);
             Array.Copy(items, array, items.Length);
             return array;
         }
 
-        object ParseMarkup(string text, XElement el, Node node, object target, Member member)
+        object ParseMarkup(string text, XElement el, Node node)
         {
             int i = 0;
-            object value = ParseExtension(text, ref i, el, node, target, member);
+            object value = ParseExtension(text, ref i, el, node);
             if (text.Substring(i).Trim().Length > 0)
             {
                 throw new XamlParseException($"Unexpected text after the markup extension: {text}", el);
@@ -511,7 +483,7 @@ namespace Xamarin.Forms.Xaml
             return value;
         }
 
-        object ParseExtension(string s, ref int i, XElement el, Node node, object target, Member member)
+        object ParseExtension(string s, ref int i, XElement el, Node node)
         {
             SkipSpaces(s, ref i);
             i++; // '{'
@@ -544,7 +516,7 @@ namespace Xamarin.Forms.Xaml
                 object value;
                 if (s[i] == '{')
                 {
-                    value = ParseExtension(s, ref i, el, node, target, member);
+                    value = ParseExtension(s, ref i, el, node);
                 }
                 else
                 {
@@ -555,7 +527,7 @@ namespace Xamarin.Forms.Xaml
                         i++;
                         key = token.Trim();
                         SkipSpaces(s, ref i);
-                        value = i < s.Length && s[i] == '{' ? ParseExtension(s, ref i, el, node, target, member) : ReadToken(s, ref i, false);
+                        value = i < s.Length && s[i] == '{' ? ParseExtension(s, ref i, el, node) : ReadToken(s, ref i, false);
                     }
                     else
                     {
@@ -564,7 +536,7 @@ namespace Xamarin.Forms.Xaml
                 }
                 args.Add((key, value));
             }
-            return Evaluate(name, args, el, node, target, member);
+            return Evaluate(name, args, el, node);
         }
 
         static string ReadToken(string s, ref int i, bool stopAtEquals)
@@ -594,7 +566,7 @@ namespace Xamarin.Forms.Xaml
             }
         }
 
-        object Evaluate(string name, List<(string Key, object Value)> args, XElement el, Node node, object target, Member member)
+        object Evaluate(string name, List<(string Key, object Value)> args, XElement el, Node node)
         {
             int colon = name.IndexOf(':');
             XNamespace ns = colon < 0 ? el.GetDefaultNamespace() : el.GetNamespaceOfPrefix(name.Substring(0, colon));
@@ -664,10 +636,10 @@ namespace Xamarin.Forms.Xaml
             {
                 string memberName = key ?? contentName ?? throw new XamlParseException($"{type.Name} takes no positional value.", el);
                 Member argMember = FindMember(type, memberName, true) ?? throw new XamlParseException($"{type.Name} has no {memberName}.", el);
-                Assign(extension, argMember, value, el);
+                Assign(extension, argMember, Unwrap(value, argMember.Type), el);
             }
             return extension is IMarkupExtension markup
-                ? markup.ProvideValue(new ServiceProvider(target, (object)member?.Bindable ?? member?.Clr))
+                ? markup.ProvideValue(null)
                 : throw new XamlParseException($"{type.Name} is not a markup extension.", el);
         }
 
