@@ -25,6 +25,7 @@ namespace FTPRushMobile.Host
         /// </summary>
         public static App Start(string dataFolder, TextWriter output)
         {
+            UiThread.UnhandledException += e => output.WriteLine("error: " + e.Message);
             Device.RuntimePlatform = Device.Android;
             Rush.DeviceOS = DeviceOS.Android;
             Storage = new PhoneStorage(dataFolder, output);
@@ -47,7 +48,6 @@ namespace FTPRushMobile.Host
             }
 
             var output = Console.Out;
-            UiThread.UnhandledException += e => output.WriteLine("error: " + e.Message);
             Phone.QuitRequested += () => Environment.Exit(0);
             Start(dataFolder, output);
             Storage.Ended += () => Environment.Exit(0);

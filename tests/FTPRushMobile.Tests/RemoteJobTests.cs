@@ -62,6 +62,15 @@ namespace FTPRushMobile.Tests
             Do("tap [ ] " + Row("f2.txt"), "tap [ ] " + Row("sub"), "tap Button_Delete", "wait");
             Assert.Equal(new[] { "g1.txt", "made", "new.txt" }, Directory.GetFileSystemEntries(tree).Select(Path.GetFileName).OrderBy(n => n));
 
+            // a big dir, several deleted at once: each delete lists the dir again while the next one changes it
+            for (int i = 0; i < 1500; i++)
+                File.WriteAllText(tree + "m" + i + ".dat", "");
+            Do("tap buttonMore", "tap Refresh", "wait");
+            Do(Enumerable.Range(1, 20).Select(i => "tap [ ] " + i * 70).Append("tap Button_Delete").Append("wait").ToArray());
+            Assert.Equal(1483, Directory.GetFileSystemEntries(tree).Length);
+            var shown = Screen().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[")).Select(l => l.Substring(l.IndexOf("] ") + 2).Split(" | ")[0]);
+            Assert.Equal(Directory.GetFileSystemEntries(tree).Select(Path.GetFileName).Append("..").OrderBy(n => n), shown.OrderBy(n => n));
+
             Assert.Contains("label: /\n", Do("tap buttonMore", "tap Home Directory", "wait").Replace("\r", ""));
             Do("tap buttonMore", "tap Disconnect", "wait");
         }

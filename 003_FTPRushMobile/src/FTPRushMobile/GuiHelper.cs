@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using FTPRushCore;
 using FTPRushCore.Models;
@@ -23,16 +24,29 @@ namespace FTPRushMobile
             Application.Current.Quit();
         }
 
+        /// <summary>
+        /// One listing after another: each sorts the cache's own list of the dir
+        /// </summary>
+        private static readonly SemaphoreSlim _listing = new SemaphoreSlim(1, 1);
+
         public void ResetFileList(string dir, Server serverItem)
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                foreach (FileViewModel viewModel in App.GetFileViewModels(serverItem))
+                await _listing.WaitAsync();
+                try
                 {
-                    if (viewModel.CurrentDir == dir)
+                    foreach (FileViewModel viewModel in App.GetFileViewModels(serverItem))
                     {
-                        await viewModel.ListDir();
+                        if (viewModel.CurrentDir == dir)
+                        {
+                            await viewModel.ListDir();
+                        }
                     }
+                }
+                finally
+                {
+                    _listing.Release();
                 }
             });
         }

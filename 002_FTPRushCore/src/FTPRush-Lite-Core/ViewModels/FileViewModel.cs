@@ -440,6 +440,7 @@ namespace FTPRushCore.ViewModels
 
         public async Task SetFileList(List<RushFileInfo> list)
         {
+            list = new List<RushFileInfo>(list);
             await Task.Run(() => { Sort(list); });
 
             Items.Clear();
