@@ -1,3 +1,5 @@
+using FTPRushCore.Protocol.DropBox.Request;
+
 namespace FTPRushCore.Protocol.Baidu.Request
 {
     public class UploadSessionFinish

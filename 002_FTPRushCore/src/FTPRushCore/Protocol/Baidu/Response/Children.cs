@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using FTPRushCore.Protocol.OneDrive.Response;
 
 namespace FTPRushCore.Protocol.Baidu.Response
 {

@@ -11,4 +11,8 @@ namespace FTPRushCore.Protocol.OneDrive.Response
         [JsonProperty("@odata.context")]
         public string Context { get; set; }
     }
+
+    public class ItemInfoResponse
+    {
+    }
 }
