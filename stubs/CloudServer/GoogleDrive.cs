@@ -1,6 +1,6 @@
 // Stands in for the Google Drive API v3 (www.googleapis.com) and Google's authorize page and token endpoint (accounts.google.com,
-// oauth2.googleapis.com), over the folder {root}/googledrive: My Drive is its folder "My Drive", each shared drive a folder in
-// "Shared drives". Only what GoogleDriveService calls, with the fields it sends and reads (its Request/Response classes).
+// oauth2.googleapis.com), over the folder {root}/googledrive: My Drive is its folder "My Drive" (no shared drives:
+// the app's root list never shows them). Only what GoogleDriveService calls, with the fields it sends and reads (its Request/Response classes).
 // A file's id is its path (base64url), so it stays the same for a path; "root" is My Drive. Listing understands the queries the
 // client sends ("'id' in parents and trashed = false"; "sharedWithMe = true", which finds nothing here) and pages with
 // pageToken. Resumable uploads keep their bytes in {root}/.sessions/googledrive until the last chunk.
@@ -16,7 +16,6 @@ namespace CloudServer
     {
         private const string FolderType = "application/vnd.google-apps.folder";
         private const string MyDrive = "My Drive";
-        private const string SharedDrives = "Shared drives";
         private readonly string folder, sessions, email;
         private readonly StandIn owner;
         private readonly ConcurrentDictionary<string, string> uploads = new ConcurrentDictionary<string, string>();
@@ -30,7 +29,6 @@ namespace CloudServer
             this.owner = owner;
             this.signIn = signIn;
             Directory.CreateDirectory(folder + MyDrive);
-            Directory.CreateDirectory(folder + SharedDrives);
         }
 
         public void Map(WebApplication app)
@@ -85,18 +83,6 @@ namespace CloudServer
                 await StandIn.SendFile(c, path);
                 return Results.Empty;
             });
-            drive.MapGet("/drives", () =>
-            {
-                var drives = Directory.GetDirectories(folder + SharedDrives).Select(d => (JsonNode)new JsonObject { ["id"] = Id(d), ["name"] = Path.GetFileName(d) });
-                return StandIn.Json(new JsonObject { ["drives"] = new JsonArray(drives.ToArray()) });
-            });
-            drive.MapPost("/drives", async (HttpRequest r) =>
-            {
-                string path = StandIn.Under(folder + SharedDrives, (string)(await JsonNode.ParseAsync(r.Body))["name"]);
-                Directory.CreateDirectory(path);
-                return StandIn.Json(new JsonObject { ["id"] = Id(path), ["name"] = Path.GetFileName(path) });
-            });
-            drive.MapDelete("/drives/{id}", (string id) => Remove(Local(id)));
             drive.MapGet("/about", () =>
             {
                 var (used, limit) = StandIn.Space(folder);

@@ -97,7 +97,7 @@ namespace CloudServer
                 string file = LoggedIn(c, out string cwd) ? Local(cwd, c.Request.Query["nowpath"], c.Request.Query["filename"]) : null;
                 if (file == null || !c.Request.Query.ContainsKey("download"))
                 {
-                    return Results.Forbid();
+                    return Results.StatusCode(403);
                 }
                 if (!File.Exists(file))
                 {
@@ -110,7 +110,7 @@ namespace CloudServer
             {
                 if (!LoggedIn(c, out string cwd))
                 {
-                    return Results.Forbid();
+                    return Results.StatusCode(403);
                 }
                 var reader = new MultipartReader(HeaderUtilities.RemoveQuotes(MediaTypeHeaderValue.Parse(c.Request.ContentType).Boundary).Value, c.Request.Body);
                 for (var section = await reader.ReadNextSectionAsync(); section != null; section = await reader.ReadNextSectionAsync())

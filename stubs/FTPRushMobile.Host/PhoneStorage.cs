@@ -1,6 +1,6 @@
 // Stand-in for the phone (the Android app project's IFileHelper, which is not in the repository): the phone's storage
-// and the app's settings folder are folders under a data folder; the pickers ask on the console; opening, sharing
-// and playing print what the phone would open; the browser requests the page and follows its redirects.
+// and the app's settings folder are folders under a data folder; the pickers ask on the console; opening and sharing
+// print what the phone would open; the browser requests the page and follows its redirects.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using FTPRushCore;
-using Newtonsoft.Json;
 
 namespace FTPRushMobile.Host
 {
@@ -53,23 +52,8 @@ namespace FTPRushMobile.Host
             return true;
         }
 
-        public void SaveDirBookMarks(List<object> bookMarks) =>
-            File.WriteAllText(GetSettingFolder() + "bookmarks.json", JsonConvert.SerializeObject(bookMarks.Select(ConvertBookMark)));
-
-        public List<object> LoadDirBookMarks(bool init = false)
-        {
-            string file = GetSettingFolder() + "bookmarks.json";
-            return File.Exists(file) ? JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(file)).Cast<object>().ToList() : new List<object>();
-        }
-
-        public string ConvertBookMark(object obj) => obj.ToString();
-
         public void OpenFile(string filename) => _output.WriteLine("phone opens: " + filename);
         public void ShareFile(string filename) => _output.WriteLine("phone shares: " + filename);
-        public void OpenLocalVideo(string file) => _output.WriteLine("phone plays video: " + file);
-        public void OpenLocalAudio(string file) => _output.WriteLine("phone plays audio: " + file);
-        public void OpenVideo(string url) => _output.WriteLine("phone plays video: " + url);
-        public void OpenAudio(string url) => _output.WriteLine("phone plays audio: " + url);
 
         public Task<List<string>> PickImageAsync() => Pick("photos");
         public Task<List<string>> PickFileAsync() => Pick("files");
@@ -136,5 +120,12 @@ namespace FTPRushMobile.Host
         public bool CheckVLCPlayerInstall() => throw new NotSupportedException();
         public void OpenVLCPlayer(string url) => throw new NotSupportedException();
         public List<string> GetSharedDirs(string hostname) => throw new NotSupportedException();
+        public void SaveDirBookMarks(List<object> bookMarks) => throw new NotSupportedException();
+        public List<object> LoadDirBookMarks(bool init = false) => throw new NotSupportedException();
+        public string ConvertBookMark(object obj) => throw new NotSupportedException();
+        public void OpenLocalVideo(string file) => throw new NotSupportedException();
+        public void OpenLocalAudio(string file) => throw new NotSupportedException();
+        public void OpenVideo(string url) => throw new NotSupportedException();
+        public void OpenAudio(string url) => throw new NotSupportedException();
     }
 }

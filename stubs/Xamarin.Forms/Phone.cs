@@ -5,7 +5,7 @@
 //   Walk(root)                     the visible element tree, depth first, each element's children in order;
 //   Tap(element)                   a button, menu item, switch, switch or text cell, list row, a view with a tap
 //                                  gesture (or inside one), a tab page (selects that tab);
-//   Type(entry, text)              types into an entry (TextChanged) and presses return (Completed);
+//   Type(entry, text)              types into an entry;
 //   Choose(picker, item)           picks an item (SelectedIndexChanged);
 //   PressBack()                    the back key: the top popup first, then the main page; false when nothing
 //                                  handled it (the app would go to the background);
@@ -161,7 +161,6 @@ namespace Xamarin.Forms
         {
             CheckReachable(entry);
             entry.Text = text;
-            entry.SendCompleted();
         });
 
         public static void Choose(Picker picker, string item) => UiThread.Run(() =>

@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Forms, written from FTPRushMobile's own uses: it keeps state and raises events, and draws nothing.
 // The views, layouts, cells, lists and tables the pages use. Host hooks (what a user's touch does):
-// Button.SendClicked, Entry.SendCompleted, Cell.SendTapped, TapGestureRecognizer.SendTapped, MenuItem.Activate;
+// Button.SendClicked, Cell.SendTapped, TapGestureRecognizer.SendTapped, MenuItem.Activate;
 // Phone.Tap/Type/Choose call them. ListView.Rows are the rows made from ItemTemplate, each with its item as
 // BindingContext; they are made when asked for, on the UI thread.
 using System;
@@ -86,14 +86,9 @@ namespace Xamarin.Forms
 
     public class Entry : View
     {
-        public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Entry), null, BindingMode.TwoWay,
-            propertyChanged: (b, o, n) => ((Entry)b).TextChanged?.Invoke(b, new TextChangedEventArgs((string)o, (string)n)));
+        public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Entry), null, BindingMode.TwoWay);
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Entry), Color.Default);
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(Entry), -1d);
-
-        public event EventHandler<TextChangedEventArgs> TextChanged;
-
-        public event EventHandler Completed;
 
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 
@@ -106,9 +101,6 @@ namespace Xamarin.Forms
         public bool IsPassword { get; set; }
 
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
-
-        // The user pressed the keyboard's return key.
-        public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
     }
 
     public class Switch : View
@@ -184,10 +176,7 @@ namespace Xamarin.Forms
 
     public class DatePicker : View
     {
-        public static readonly BindableProperty DateProperty = BindableProperty.Create(nameof(Date), typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay,
-            propertyChanged: (b, o, n) => ((DatePicker)b).DateSelected?.Invoke(b, new DateChangedEventArgs((DateTime)o, (DateTime)n)));
-
-        public event EventHandler<DateChangedEventArgs> DateSelected;
+        public static readonly BindableProperty DateProperty = BindableProperty.Create(nameof(Date), typeof(DateTime), typeof(DatePicker), DateTime.Today, BindingMode.TwoWay);
 
         public DateTime Date { get => (DateTime)GetValue(DateProperty); set => SetValue(DateProperty, value); }
 
@@ -274,14 +263,6 @@ namespace Xamarin.Forms
         public double ColumnSpacing { get; set; } = 6;
 
         public double RowSpacing { get; set; } = 6;
-
-        public static int GetRow(BindableObject bindable) => (int)bindable.GetValue(RowProperty);
-
-        public static void SetRow(BindableObject bindable, int value) => bindable.SetValue(RowProperty, value);
-
-        public static int GetColumn(BindableObject bindable) => (int)bindable.GetValue(ColumnProperty);
-
-        public static void SetColumn(BindableObject bindable, int value) => bindable.SetValue(ColumnProperty, value);
     }
 
     [ContentProperty("Content")]
@@ -314,23 +295,13 @@ namespace Xamarin.Forms
     {
         public event EventHandler Tapped;
 
-        public ICommand Command { get; set; }
-
-        public object CommandParameter { get; set; }
-
         // A user's tap on the view the recognizer belongs to.
-        public void SendTapped(View sender)
-        {
-            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
-            CommandRunner.Run(Command, CommandParameter);
-        }
+        public void SendTapped(View sender) => Tapped?.Invoke(sender, new TappedEventArgs());
     }
 
     public class MenuItem : Element
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(MenuItem));
-
-        public event EventHandler Clicked;
 
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 
@@ -339,11 +310,7 @@ namespace Xamarin.Forms
         public object CommandParameter { get; set; }
 
         // A user's tap on the menu item.
-        public void Activate()
-        {
-            Clicked?.Invoke(this, EventArgs.Empty);
-            CommandRunner.Run(Command, CommandParameter);
-        }
+        public void Activate() => CommandRunner.Run(Command, CommandParameter);
 
         public override string ToString() => "MenuItem " + Text;
     }
