@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using FTPRushCore.Settings;
 using Xamarin.Forms;
 
 namespace FTPRushMobile.Views
@@ -48,15 +47,5 @@ namespace FTPRushMobile.Views
         }
     }
 
-    /// <summary>
-    /// Help: where to find the manual and support
-    /// </summary>
-    public class HelpPage : ContentPage
-    {
-        public HelpPage()
-        {
-            Title = Options.Lang[L.Title_Help];
-            Content = new Label { Text = Options.Lang[L.WebSite] + ": https://www.jalsabex.com", Margin = new Thickness(20) };
-        }
-    }
+    public class HelpPage : ContentPage { }
 }
