@@ -26,7 +26,9 @@ namespace FTPRushMobile.Views
         {
             TransferItem item = ((StackLayout)sender).Parent.BindingContext as TransferItem;
             if (item == null)
+            {
                 return;
+            }
 
             if (BottomToolBar.IsVisible)
             {
@@ -47,7 +49,9 @@ namespace FTPRushMobile.Views
             {
                 bool select = button.Text == Options.Lang[L.SELECT_ALL_TRANSFERS];
                 foreach (TransferItem item in items)
+                {
                     item.IsSelected = select;
+                }
                 SetButtonState(false);
                 return;
             }
@@ -55,7 +59,10 @@ namespace FTPRushMobile.Views
             var selected = items.Where(item => item.IsSelected).ToList();
             if (button == Button_Reset)
             {
-                selected.ForEach(item => item.IsSelected = false);
+                foreach (TransferItem item in selected)
+                {
+                    item.IsSelected = false;
+                }
                 TransferManager.Instance().ResetSkippedItemRange(selected);
             }
             if (button == Button_Delete)
@@ -65,7 +72,9 @@ namespace FTPRushMobile.Views
             if (button == Button_Cancel)
             {
                 foreach (TransferItem item in items)
+                {
                     item.IsSelected = false;
+                }
                 BottomToolBar.IsVisible = false;
                 return;
             }
@@ -85,9 +94,13 @@ namespace FTPRushMobile.Views
 
             Button_Delete.IsEnabled = count >= 1;
             if (count >= 1)
+            {
                 BottomToolBar.IsVisible = true;
+            }
             else if (pop)
+            {
                 BottomToolBar.IsVisible = false;
+            }
         }
 
         void CheckBoxTapped(object sender, bool e)
