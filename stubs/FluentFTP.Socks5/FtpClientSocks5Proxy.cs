@@ -1,4 +1,4 @@
-// Stand-in for FluentFTP's FtpClientSocks5Proxy, which the FluentFTP release served here (33) lacks.
+// Stand-in for FluentFTP's FtpClientSocks5Proxy, which the project's FluentFTP release, 33, lacks.
 // Written from FTPService's one use: an FtpClient whose control and data connections go through a SOCKS5 proxy
 // (RFC 1928 CONNECT, with RFC 1929 user/password when the ProxyInfo has credentials).
 using System;
