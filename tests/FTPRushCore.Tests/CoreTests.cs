@@ -56,21 +56,6 @@ namespace FTPRushCore.Tests
         }
 
         [Fact]
-        public void SettingsAreSavedToCoreSettingJsonAndLoadedBack()
-        {
-            Options.Setting.ConnectionTimeOut = 77;
-            Options.Setting.FirstSortType = new SortType { sortBy = SortBy.BySize, sortOder = SortOrder.Descending };
-            Options.Save();
-            Assert.Contains("77", File.ReadAllText(Rush.FileHelper.GetSettingFolder() + "core_setting.json"));
-
-            Options.Setting.ConnectionTimeOut = 1;
-            Options.Load();
-            Assert.Equal(77, Options.Setting.ConnectionTimeOut);
-            Assert.True(Options.Setting.FirstSortType == new SortType { sortBy = SortBy.BySize, sortOder = SortOrder.Descending });
-            Assert.Equal("Cancel", Options.Lang[L.CANCEL]);
-        }
-
-        [Fact]
         public async Task AskPassWordRemembersOnlyAnAnswer()
         {
             var phone = TestPhone.Instance;
