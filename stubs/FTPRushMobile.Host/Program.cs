@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using FTPRushCore.Cache;
 using FTPRushCore.ViewModels;
 using FTPRushCore;
 using FTPRushCore.Transfer;
@@ -138,16 +139,15 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Waits for work in flight: a file tab's action or a download (their popup: Working lets no other through), the
-        /// transfer queue, a handler that has not ended (a login, a disconnect); or until the app asks the user
+        /// Waits longer than a print does, and for a download and the transfer queue too; or until the app asks the user
         /// </summary>
         public static bool Wait(double seconds)
         {
-            return Settle(seconds, () => PopupNavigation.Instance.PopupStack.Count > 0 || TransferManager.Instance().IsActive || UiThread.Operations > 0);
+            return Settle(seconds, () => TransferManager.Instance().IsActive || PopupNavigation.Instance.PopupStack.LastOrDefault() is LoadingPage);
         }
 
         /// <summary>
-        /// Until the UI thread has nothing to do, no file tab is busy (a listing starts after a short delay), and nothing else is
+        /// Until the UI thread has nothing to do, no work goes on (Working), and nothing else is
         /// </summary>
         public static bool Settle(double seconds, Func<bool> busy)
         {
@@ -166,14 +166,29 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// Work goes on, unless the app waits for the user: an action sheet, or a popup that asks something
+        /// Work goes on: a handler that has not ended (a login, a disconnect, a share target's Select), a file tab's action or
+        /// listing, work queued for the thread pool (a listing's sort), or what busy says; a download shows its progress until
+        /// it ends. Unless the app waits for the user: an action sheet, a picker, or a popup that asks something (a share
+        /// target's views are screens, as the root page is)
         /// </summary>
         private static bool Working(Func<bool> busy)
         {
             var top = PopupNavigation.Instance.PopupStack.LastOrDefault();
-            if (Phone.Dialogs.Count > 0 || (top != null && !(top is ActionPage || top is LoadingPage)))
+            if (Phone.Dialogs.Count > 0 || Program.Storage.PendingPick != null
+                || (top != null && !(top is ActionPage || top is LoadingPage || top is SelectShareTargetView || top is SelectShareTargetFileView)))
                 return false;
-            return busy() || FileViewModels().Any(vm => vm.IsActioning);
+            if (busy())
+                return true;
+            return !(top is LoadingPage) && (UiThread.Operations > 0 || ThreadPool.PendingWorkItemCount > 0 || FileViewModels().Any(vm => vm.IsActioning || Listing(vm)));
+        }
+
+        /// <summary>
+        /// A file tab that has no rows yet after a dir change (its listing starts after a short delay): a dir other than the
+        /// root always has "..", the root has them when its listing is cached with files
+        /// </summary>
+        private static bool Listing(FileViewModel vm)
+        {
+            return vm.IsConnected && vm.Items.Count == 0 && (vm.CurrentDir != "/" || DirectoryCache.Instance().GetCahceList("/", vm.Server)?.Count > 0);
         }
 
         private static IEnumerable<FileViewModel> FileViewModels()

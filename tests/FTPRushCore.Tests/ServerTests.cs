@@ -158,8 +158,8 @@ namespace FTPRushCore.Tests
         [Fact]
         public async Task ServerToServerByFxpAndThroughTheWorker()
         {
-            using var ftp1 = await TestServer.Start("FTP");
-            using var ftp2 = await TestServer.Start("FTP");
+            using var ftp1 = await TestServer.Start("FTPES");
+            using var ftp2 = await TestServer.Start("FTPES");
             using var sftp = await TestServer.Start("SFTP");
             using var log = new LogCapture();
             MakeTree(ftp1.Folder);
@@ -183,6 +183,8 @@ namespace FTPRushCore.Tests
             Func<LogEventArgs, bool> relayed = e => e.LogType.StartsWith("[T]") && e.LogLevel == LogLevel.Command && (e.LogMsg.StartsWith("RETR") || e.LogMsg.StartsWith("STOR"));
             Assert.DoesNotContain(log.Entries, e => relayed(e));
             AssertSameTree(ftp1.Folder, ftp2.Folder);
+            // SSL on FXP off: both servers were asked for clear data connections
+            Assert.True(log.Entries.Count(e => e.LogType.StartsWith("[T]") && e.LogMsg == "PROT C") >= 2, log.ToString());
 
             c.TransferFile("file.bin", b, "/from-sftp/");
             await c.TraverseDir(new List<string> { "dir" }, b, "/from-sftp/");

@@ -120,7 +120,8 @@ namespace FTPRushMobile.Tests
             Do(transfer, "tap Button_Transfer", "wait", "tap LabelResume", "tap ButtonOK", "wait");
             Assert.Equal("new content", File.ReadAllText(FtpFolder + "e.txt"));
 
-            Do(transfer, "tap Button_Transfer", "wait", "tap LabelRename", "tap ButtonOK", "wait", "set NameEntry e2.txt", "tap ButtonOK", "wait");
+            Assert.Contains("NameEntry: [e.txt]", Do(transfer, "tap Button_Transfer", "wait", "tap LabelRename", "tap ButtonOK", "wait"));
+            Do("set NameEntry e2.txt", "tap ButtonOK", "wait");
             Assert.Equal("new content", File.ReadAllText(FtpFolder + "e2.txt"));
 
             File.WriteAllText(FtpFolder + "e.txt", "old");

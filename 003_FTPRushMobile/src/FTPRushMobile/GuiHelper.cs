@@ -67,7 +67,7 @@ namespace FTPRushMobile
 
         public Task<string> GetNewFileName(string oldname)
         {
-            return Device.InvokeOnMainThreadAsync(() => RenamePage.GetNewName(Application.Current.MainPage.Navigation, oldname));
+            return Device.InvokeOnMainThreadAsync(() => RenamePage.GetNewName(Application.Current.MainPage.Navigation, Rush.GetPathLastPart(oldname)));
         }
 
         public Task<Tuple<string, string>> AskPassWord(Server server)

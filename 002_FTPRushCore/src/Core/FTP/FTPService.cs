@@ -193,7 +193,12 @@ namespace FTPRushCore.Protocol.FTP
                 //FXP on connections of their own: the checks FluentFTP makes on the target between PORT and STOR drop the data connection
                 _FTPCon.EnableThreadSafeDataConnections = true;
                 targetServer._FTPCon.EnableThreadSafeDataConnections = true;
+                //SSL on FXP: the protection both servers are asked for, on these connections and on those cloned from them
+                await SetDataProtection(Options.Setting.SSLOnFXP);
+                await targetServer.SetDataProtection(Options.Setting.SSLOnFXP);
                 var status = await WaitTask(() => _FTPCon.TransferFileAsync(transferItem.SourceName, targetServer._FTPCon, transferItem.TargetName, existsMode: ftpRemoteExists, progress: progress, token: cancellationToken.Token), -1);
+                await SetDataProtection(Options.Setting.SSLOnData);
+                await targetServer.SetDataProtection(Options.Setting.SSLOnData);
                 if (status == FtpStatus.Success)
                 {
                     transferItem.Transfered = transferItem.Size;
@@ -215,6 +220,24 @@ namespace FTPRushCore.Protocol.FTP
             {
                 _FTPCon.EnableThreadSafeDataConnections = false;
                 targetServer._FTPCon.EnableThreadSafeDataConnections = false;
+                _FTPCon.DataConnectionEncryption = Options.Setting.SSLOnData;
+                targetServer._FTPCon.DataConnectionEncryption = Options.Setting.SSLOnData;
+            }
+        }
+
+        /// <summary>
+        /// The protection of the data connections, on an encrypted connection: PROT P or PROT C
+        /// </summary>
+        private async Task SetDataProtection(bool encrypt)
+        {
+            _FTPCon.DataConnectionEncryption = encrypt;
+            if (_FTPCon.IsEncrypted)
+            {
+                if (encrypt)
+                {
+                    await WaitTask(() => _FTPCon.ExecuteAsync("PBSZ 0", CancellationToken.None));
+                }
+                await WaitTask(() => _FTPCon.ExecuteAsync(encrypt ? "PROT P" : "PROT C", CancellationToken.None));
             }
         }
 

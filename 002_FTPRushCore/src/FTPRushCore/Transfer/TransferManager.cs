@@ -706,14 +706,18 @@ namespace FTPRushCore.Transfer
 
         void ProcessQueue()
         {
-            while (GetActiveTransfer() < Options.Setting.TransferMaxNum)
+            // a transfer ends on a thread of its own: an item and a worker go to one transfer only
+            lock (_lock)
             {
-                TransferItem transferItem = GetWaitingItem();
-                if (transferItem == null)
+                while (GetActiveTransfer() < Options.Setting.TransferMaxNum)
                 {
-                    return;
+                    TransferItem transferItem = GetWaitingItem();
+                    if (transferItem == null)
+                    {
+                        return;
+                    }
+                    DoTransferWork(transferItem);
                 }
-                DoTransferWork(transferItem);
             }
         }
 
@@ -764,7 +768,10 @@ namespace FTPRushCore.Transfer
             TransferWorker worker = await _TransferWokerList.GetWorker(transferItem);
             ResetActiveCount();
             TransferState finalState = await worker.Transfer(transferItem);
-            _TransferWokerList.PushWorker(worker);
+            lock (_lock)
+            {
+                _TransferWokerList.PushWorker(worker);
+            }
             ResetActiveCount();
             if (finalState == TransferState.Succeed)
             {
