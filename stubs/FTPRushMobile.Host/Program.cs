@@ -183,8 +183,8 @@ namespace FTPRushMobile.Host
         }
 
         /// <summary>
-        /// A file tab that has no rows yet after a dir change (its listing starts after a short delay): a dir other than the
-        /// root always has "..", the root has them when its listing is cached with files
+        /// A file tab with no rows yet after a dir change (its listing starts after a short delay): a dir other than the root
+        /// shows ".." at least, the root shows the files that its cached listing holds
         /// </summary>
         private static bool Listing(FileViewModel vm)
         {

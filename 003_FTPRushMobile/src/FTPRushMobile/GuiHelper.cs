@@ -25,7 +25,7 @@ namespace FTPRushMobile
         }
 
         /// <summary>
-        /// One listing after another: each sorts the cache's own list of the dir
+        /// The listings that cache changes ask for, one after another: an earlier change's list never shows after a later one's
         /// </summary>
         private static readonly SemaphoreSlim _listing = new SemaphoreSlim(1, 1);
 
