@@ -82,6 +82,7 @@ namespace FTPRushMobile.Tests
             File.WriteAllText(up + "a.txt", "upload a");
             File.WriteAllText(Folder(up, "d") + "b.txt", "upload b");
             File.WriteAllText(Folder(FtpFolder, "down") + "r.txt", "download r");
+            File.WriteAllBytes(FtpFolder + "down/slow.bin", new byte[1500000]);
             AddFtpServer("transfers");
             Connect("transfers");
             OpenLocal("up");
@@ -99,6 +100,16 @@ namespace FTPRushMobile.Tests
             Assert.Contains("b.txt", successful);
             Assert.Contains("popup TaskDetailPage", Do("row 0"));
             Do("tap ButtonClose");
+
+            // at 100 KB/s the queue shows the download running, and Stop leaves its local file partial
+            Options.Setting.ServerToLocalSpeedLimit = 100;
+            Do("tab 1");
+            Do("tap [ ] " + Row("slow.bin"), "tap Button_Transfer");
+            Assert.Matches(@"slow\.bin \| \d+%", Do("tab 3 0"));
+            Do("tap buttonMore", "tap " + Options.Lang[L.LB_StopProcess], "wait");
+            Options.Setting.ServerToLocalSpeedLimit = 0;
+            Assert.InRange(new FileInfo(up + "slow.bin").Length, 1, 1499999);
+            Do("tap buttonMore", "tap " + Options.Lang[L.LB_TransferClear]);
         }
 
         [Fact]
