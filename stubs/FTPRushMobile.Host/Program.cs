@@ -169,8 +169,8 @@ namespace FTPRushMobile.Host
         /// Work goes on: a handler that has not ended (a login, a disconnect, a share target's Select), a file tab's action or
         /// listing, work queued for the thread pool (a listing's sort), or what busy says; a download shows its progress until
         /// it ends. While the transfer queue runs, its transfers keep handlers and pool work going until they end, so neither
-        /// counts then: the screen shows the queue in progress. Unless the app waits for the user: an action sheet, a picker, or a popup that asks something (a share
-        /// target's views are screens, as the root page is)
+        /// counts then: the screen shows the queue in progress. Unless the app waits for the user: an action sheet, a picker,
+        /// or a popup that asks something (a share target's views are screens, as the root page is)
         /// </summary>
         private static bool Working(Func<bool> busy)
         {
