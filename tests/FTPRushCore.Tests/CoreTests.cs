@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -41,6 +42,9 @@ namespace FTPRushCore.Tests
             Assert.Equal("/data/file.txt", local);
             string relative = "file.txt";
             Assert.False(Rush.VerifyLocalPath(ref relative));
+            string share = "\\\\server\\share\\file.txt";
+            Assert.True(Rush.VerifyLocalPath(ref share));
+            Assert.Equal("//server/share/file.txt", share);
         }
 
         [Fact]
@@ -104,18 +108,40 @@ namespace FTPRushCore.Tests
         [Fact]
         public void ScriptApiWorksThroughTheCore()
         {
-            var server = new Server { Name = "scripted", Host = "ftp.example.org", Username = "u" };
+            var server = new Server { Name = "scripted", Host = "ftp.example.org", Username = "u", RefreshToken = "token", SaveToken = true };
             Scripts.Site.Add("scripted", server);
             Assert.Equal("ftp.example.org", Scripts.Site.GetServer("scripted").Host);
+            // a token no longer saved is gone from the next export
+            string sitesFile = Rush.FileHelper.GetSettingFolder() + "script_sites.json";
+            Scripts.Site.Export(sitesFile);
+            server.SaveToken = false;
+            Scripts.Site.Export(sitesFile);
+            Scripts.Site.Import(sitesFile);
+            Assert.Equal(string.Empty, Scripts.Site.GetServer("scripted").Base64Token);
+            // a sites file that can't be read keeps the sites
+            Scripts.Site.Import(sitesFile + ".missing");
+            Assert.NotNull(Scripts.Site.GetServer("scripted"));
             Scripts.Site.Remove("scripted");
             Assert.Null(Scripts.Site.GetSite("scripted"));
 
             string settingFile = Rush.FileHelper.GetSettingFolder() + "script_setting.json";
             Scripts.Option.Setting.TransferMaxNum = 5;
+            Scripts.Option.Setting.SFTPKeyFiles.Add(new SFTPKeyFile { Path = "/key", Password = "secret" });
+            Scripts.Option.Save(settingFile);
+            Scripts.Option.Setting.SFTPKeyFiles[0].Password = string.Empty;
             Scripts.Option.Save(settingFile);
             Scripts.Option.Setting.TransferMaxNum = 2;
             Scripts.Option.Load(settingFile);
             Assert.Equal(5, Scripts.Option.Setting.TransferMaxNum);
+            // a cleared key passphrase stays cleared
+            Assert.Equal(string.Empty, Scripts.Option.Setting.SFTPKeyFiles.Single().Password ?? string.Empty);
+            Scripts.Option.Setting.SFTPKeyFiles.Clear();
+
+            // a script: its "//" comments go but not a "//" in a string; a class on the last line after other code
+            var pieces = new List<string>();
+            var run = Task.Run(() => Scripts.Sys.Run(p => { pieces.Add(p); return true; }, "using System; // the using\nLog.Status(\"ftp://host/dir\"); // said\nint n = 1; class C { }", new List<string>()));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(10)), "the script runner hangs");
+            Assert.Equal(new[] { "using System;", "class C { }", "Log.Status(\"ftp://host/dir\"); \nint n = 1;" }, pieces.Select(p => p.Trim()));
 
             using (var log = new LogCapture())
             {

@@ -23,17 +23,19 @@ namespace FTPRushMobile.Tests
             Do("tap OK", "tap ButtonCancel");
 
             Do("tap buttonAdd", "set entryName alpha", "set entryHost ftp://bob:pw@127.0.0.1:2121", "tap ButtonOK");
-            Do("tap buttonAdd", "set entryName beta", "set entryHost beta.example.org", "tap ButtonOK");
+            Do("tap buttonAdd", "set entryName beta", "set entryHost beta.example.org", "set entryUser u", "set entryPass pw", "tap ButtonOK");
             Do("tap buttonAdd", "set entryName gamma", "set entryHost gamma.example.org", "tap ButtonOK");
             Assert.DoesNotContain("nohost", Saved("ApplicationProperties.json"));
             var alpha = SiteManager.SiteSetting.SitesItem.Children.Single(s => s.Name == "alpha").Server;
             Assert.Equal(("127.0.0.1", 2121, "bob", "pw"), (alpha.Host, alpha.Port, alpha.Username, alpha.Password));
 
-            Do("tap [ ] " + Row("beta"), "tap Button_Edit", "set entryHost beta2.example.org", "tap ButtonOK");
+            // beta's password cleared: no copy of it ("pw") is saved
+            Do("tap [ ] " + Row("beta"), "tap Button_Edit", "set entryHost beta2.example.org", "set entryPass", "tap ButtonOK");
             string screen = Do("tap [ ] " + Row("alpha"), "tap [ ] " + Row("gamma"), "tap Button_Delete");
             Assert.Contains("beta", screen);
             Assert.DoesNotContain("alpha", screen);
             Assert.DoesNotContain("gamma", screen);
+            Assert.DoesNotContain("cHc=", Saved("ApplicationProperties.json"));
 
             string restarted = Restart();
             Assert.Contains("] beta | beta", restarted);

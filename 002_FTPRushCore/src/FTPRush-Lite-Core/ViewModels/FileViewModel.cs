@@ -799,17 +799,17 @@ namespace FTPRushCore.ViewModels
             }
             catch (RushCancelException)
             {
-                Client.Log(LogLevel.Error, Options.Lang[L.CANCEL] + " " + Options.Lang[L.LIST_DIRECTORY] + " {0} ", CurrentDir);
+                Client.Log(LogLevel.Error, Options.Lang[L.CANCEL] + " " + Options.Lang[L.LIST_DIRECTORY] + " {0} ", dirname);
                 return false;
             }
             catch (TimeoutException)
             {
-                Client.Log(LogLevel.Error, Options.Lang[L.LIST_DIRECTORY] + " {0} " + Options.Lang[L.TIME_OUT], CurrentDir);
+                Client.Log(LogLevel.Error, Options.Lang[L.LIST_DIRECTORY] + " {0} " + Options.Lang[L.TIME_OUT], dirname);
                 return false;
             }
             catch (RushDirectoryNotFoundException)
             {
-                Client.Log(LogLevel.Error, Options.Lang[L.DIRECTORY] + " {0} " + Options.Lang[L.NOT_FOUND], CurrentDir);
+                Client.Log(LogLevel.Error, Options.Lang[L.DIRECTORY] + " {0} " + Options.Lang[L.NOT_FOUND], dirname);
                 return false;
             }
             catch (Exception e)
@@ -960,8 +960,9 @@ namespace FTPRushCore.ViewModels
                     await Client.TraverseDir(item, item.SourceName, item.TargetName);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Client.Log(LogLevel.Error, e.Message);
             }
             finally
             {
@@ -1005,8 +1006,9 @@ namespace FTPRushCore.ViewModels
                 item.OnTraverseDirEvent += TraverseDirEventHandler;
                 await Client.TraverseDir(item, item.SourceName, item.TargetName);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Client.Log(LogLevel.Error, e.Message);
             }
             finally
             {

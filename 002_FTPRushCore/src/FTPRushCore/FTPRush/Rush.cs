@@ -154,8 +154,9 @@ namespace FTPRushCore
         /// </summary>
         public static string FormatDir(string path)
         {
+            // a Windows network share (\\server\share) keeps its leading double separator
+            string root = path != null && path.StartsWith("\\\\") ? "//" : "/";
             path = (path ?? string.Empty).Replace('\\', '/');
-            string root = "/";
             if (path.Length > 1 && path[1] == ':')
             {
                 root = path.Substring(0, 2) + "/";

@@ -18,6 +18,7 @@ namespace FTPRushCore.Models
         {
             try
             {
+                Base64Password = String.Empty;
                 if (!String.IsNullOrEmpty(Password))
                 {
                     Byte[] passwordBytes = System.Text.Encoding.Default.GetBytes(Password);

@@ -281,6 +281,9 @@ namespace FTPRushCore.Models
                     UseHTTPS = false;
                 }
 
+                // a cleared password, or a token not to be saved, leaves none of its old copy behind
+                Base64Password = String.Empty;
+                Base64Token = String.Empty;
                 if (!String.IsNullOrEmpty(Password))
                 {
                     Byte[] passwordBytes = System.Text.Encoding.Default.GetBytes(Password);

@@ -82,7 +82,7 @@ namespace FTPRushCore.Scripts
         {
             List<string> result = new List<string>();
 
-            for (int sIndex = input.IndexOf("using "); sIndex != -1; sIndex = input.IndexOf("using"))
+            for (int sIndex = input.IndexOf("using "); sIndex != -1; sIndex = input.IndexOf("using "))
             {
                 int eIndex = input.IndexOf(";", sIndex);
                 if (eIndex - sIndex <= 0)
@@ -159,7 +159,7 @@ namespace FTPRushCore.Scripts
                 int startOffset = 0;
                 StringBuilder newLine = new StringBuilder();
 
-                while ((line = input.IndexOf("\n", line) + 1) < cIndex)
+                while ((line = input.IndexOf("\n", line) + 1) != 0 && line < cIndex)
                 {
                     newLine.Append("\n");
                     startOffset = line;
@@ -216,8 +216,16 @@ namespace FTPRushCore.Scripts
                 }
             }
 
-            for (int sIndex = input.IndexOf("//"); sIndex != -1; sIndex = input.IndexOf("//"))
+            for (int sIndex = input.IndexOf("//"); sIndex != -1; sIndex = input.IndexOf("//", sIndex))
             {
+                // a "//" inside a string literal, such as a URL, starts no comment
+                int lineStart = input.LastIndexOf("\n", sIndex) + 1;
+                if (Regex.Matches(input.Substring(lineStart, sIndex - lineStart), "(?<!\\\\)\"").Count % 2 == 1)
+                {
+                    sIndex += 2;
+                    continue;
+                }
+
                 int eIndex = input.IndexOf("\n", sIndex + 2);
                 if (eIndex == -1)
                 {

@@ -55,8 +55,8 @@ namespace FTPRushCore.Scripts
         {
             if (sourceServer == null  ||
                 targetServer == null  ||
-                sourceFile == string.Empty ||
-                targetPath == string.Empty)
+                string.IsNullOrEmpty(sourceFile) ||
+                string.IsNullOrEmpty(targetPath))
             {
                 Log.Error("Invalid Parameter");
                 return;
@@ -91,8 +91,8 @@ namespace FTPRushCore.Scripts
         {
             if (sourceServer == null ||
                 targetServer == null ||
-                sourceFile == string.Empty ||
-                targetPath == string.Empty)
+                string.IsNullOrEmpty(sourceFile) ||
+                string.IsNullOrEmpty(targetPath))
             {
                 Log.Error("Invalid Parameter");
                 return;
@@ -127,8 +127,8 @@ namespace FTPRushCore.Scripts
         {
             if (sourceServer == null ||
                targetServer == null ||
-               sourceDir == string.Empty ||
-               targetPath == string.Empty)
+               string.IsNullOrEmpty(sourceDir) ||
+               string.IsNullOrEmpty(targetPath))
             {
                 Log.Error("Invalid Parameter");
                 return;
@@ -163,8 +163,8 @@ namespace FTPRushCore.Scripts
         {
             if (sourceServer == null ||
               targetServer == null ||
-              sourceDir == string.Empty ||
-              targetPath == string.Empty)
+              string.IsNullOrEmpty(sourceDir) ||
+              string.IsNullOrEmpty(targetPath))
             {
                 Log.Error("Invalid Parameter");
                 return;

@@ -173,7 +173,8 @@ namespace FTPRushCore.Settings
             }
             catch (Exception ex)
             {
-                Setting = new Setting();
+                // a settings file that can't be read keeps the settings there are (the defaults at the start)
+                Setting = Setting ?? new Setting();
                 if (throwError)
                 {
                     Rush.Log(LogFrom.System, FTPRushCore.LogLevel.Error, ex.Message);

@@ -113,7 +113,8 @@ namespace FTPRushCore.Settings
             }
             catch (Exception ex)
             {
-                SiteSetting = new SiteSetting();
+                // a file that can't be read keeps the sites there are
+                SiteSetting = SiteSetting ?? new SiteSetting();
                 Rush.Log(LogFrom.System, FTPRushCore.LogLevel.Error, ex.Message);
             }
             finally
