@@ -1,6 +1,7 @@
 // Stands in for the Dropbox API (api.dropboxapi.com, content.dropboxapi.com) and its authorize page (www.dropbox.com), over the
 // folder {root}/dropbox: Dropbox path "/a/b" is {root}/dropbox/a/b. Only what DropBoxService calls, with the fields it sends
 // (JSON bodies and the Dropbox-API-Arg header, as in its Request classes) and those it reads (its Response classes).
+// list_folder gives the stand-in's PageSize entries a page, the rest from list_folder/continue with its cursor ("offset:path").
 // Upload sessions are kept as files in {root}/.sessions/dropbox until finished.
 using System.Text.Json.Nodes;
 
@@ -9,13 +10,15 @@ namespace CloudServer
     public class Dropbox
     {
         private readonly string folder, sessions, email;
+        private readonly StandIn owner;
         private readonly SignIn signIn;
 
-        public Dropbox(string folder, string sessions, SignIn signIn, string email)
+        public Dropbox(string folder, string sessions, SignIn signIn, string email, StandIn owner)
         {
             this.folder = folder;
             this.sessions = sessions;
             this.email = email;
+            this.owner = owner;
             this.signIn = signIn;
         }
 
@@ -27,15 +30,12 @@ namespace CloudServer
             var api = app.MapGroup("/api.dropboxapi.com/2").AddEndpointFilter(authorized);
             var content = app.MapGroup("/content.dropboxapi.com/2/files").AddEndpointFilter(authorized);
 
-            api.MapPost("/files/list_folder", async (HttpRequest r) =>
+            api.MapPost("/files/list_folder", async (HttpRequest r) => List((string)(await Body(r))["path"], 0));
+            api.MapPost("/files/list_folder/continue", async (HttpRequest r) =>
             {
-                var dir = Local((await Body(r))["path"]);
-                if (!Directory.Exists(dir))
-                {
-                    return Error("path/not_found/");
-                }
-                var entries = new DirectoryInfo(dir).EnumerateFileSystemInfos().Select(i => (JsonNode)Metadata(i.FullName));
-                return StandIn.Json(new JsonObject { ["entries"] = new JsonArray(entries.ToArray()), ["cursor"] = "", ["has_more"] = false });
+                string cursor = (string)(await Body(r))["cursor"];
+                int colon = cursor.IndexOf(':');
+                return List(cursor.Substring(colon + 1), int.Parse(cursor.Substring(0, colon)));
             });
             api.MapPost("/files/create_folder_v2", async (HttpRequest r) =>
             {
@@ -112,6 +112,20 @@ namespace CloudServer
                 var arg = Arg(r);
                 return await Append(r, arg) ?? Commit(Session(arg), arg["commit"]);
             });
+        }
+
+        /// <summary>A page of the folder's entries from start on.</summary>
+        private IResult List(string path, int start)
+        {
+            var dir = Local(path);
+            if (!Directory.Exists(dir))
+            {
+                return Error("path/not_found/");
+            }
+            var all = new DirectoryInfo(dir).EnumerateFileSystemInfos().OrderBy(i => i.Name, StringComparer.Ordinal).ToList();
+            int size = owner.PageSize;
+            var entries = all.Skip(start).Take(size).Select(i => (JsonNode)Metadata(i.FullName));
+            return StandIn.Json(new JsonObject { ["entries"] = new JsonArray(entries.ToArray()), ["cursor"] = $"{start + size}:{path}", ["has_more"] = start + size < all.Count });
         }
 
         private static async Task<JsonNode> Body(HttpRequest request) => await JsonNode.ParseAsync(request.Body);

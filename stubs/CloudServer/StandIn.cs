@@ -18,7 +18,7 @@ namespace CloudServer
         public string Address { get; }
         public int Port => new Uri(Address).Port;
 
-        /// <summary>Google Drive's files list gives at most this many files a page.</summary>
+        /// <summary>Google Drive's files list and Dropbox's list_folder give at most this many entries a page.</summary>
         public int PageSize { get; set; } = 100;
 
         public static void Main(string[] args)
@@ -43,7 +43,7 @@ namespace CloudServer
             app = builder.Build();
             string email = user + "@localhost";
             signIns = new[] { new SignIn(root + ".dropbox-tokens"), new SignIn(root + ".googledrive-tokens") };
-            new Dropbox(Folder(root, "dropbox"), Folder(root, ".sessions/dropbox"), signIns[0], email).Map(app);
+            new Dropbox(Folder(root, "dropbox"), Folder(root, ".sessions/dropbox"), signIns[0], email, this).Map(app);
             new GoogleDrive(Folder(root, "googledrive"), Folder(root, ".sessions/googledrive"), signIns[1], email, this).Map(app);
             new WingWeb(Folder(root, "wingweb"), user, password).Map(app);
             app.StartAsync().GetAwaiter().GetResult();

@@ -89,6 +89,14 @@ namespace FTPRushCore.Tests
             await remote.ChangeDir(job);
             await remote.CreateDirectory("sub");
             await remote.CreateDirectory("other");
+            if (protocol == ServerProtocol.GoogleDrive)
+            {
+                // transfer workers making one target folder at once and checking for it meanwhile: each goes on once it is made
+                string same = remote.CurrentDir + "other/same/";
+                await Task.WhenAll(remote.Client.CreateDirectory(same), remote.Client.DirectoryExist(same), remote.Client.CreateDirectory(same),
+                    remote.Client.CreateDirectory(same)).WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.True(Directory.Exists(disk + "other/same"));
+            }
             await remote.RenameDir("sub", "sub2");
             await remote.ChangeDir("..");
             Assert.Equal(home, remote.CurrentDir);
@@ -108,6 +116,7 @@ namespace FTPRushCore.Tests
 
             // back to the phone; big.bin resumes after the part already there (Range)
             await remote.Refresh();
+            Assert.Equal(new[] { "big.bin", "other", "small.bin", "sub2" }, remote.Items.Select(i => i.Name).Where(n => n != "..").OrderBy(n => n));
             await phoneTab.ChangeDir(down);
             TransferManager.Instance().ServerToLocalAction = TargetExist.Resume;
             try

@@ -20,9 +20,9 @@ namespace FTPRushCore.Protocol.GoogleDrive
         /// <returns></returns>
         public static string GetUrl(string filename)
         {
-            if (_sessionDict.ContainsKey(filename))
+            if (_sessionDict.TryGetValue(filename, out GoogleUploadSession session))
             {
-                return _sessionDict[filename].UploadUrl;
+                return session.UploadUrl;
             }
             return null;
         }

@@ -185,6 +185,7 @@ namespace FTPRushCore.Protocol.DropBox
                         response.StatusCode == HttpStatusCode.Forbidden ||
                         Token == String.Empty)
                     {
+                        response.Dispose();
                         await OAuthLogin();
 
                         var retryRequest = await CreateWebRequest(url);
@@ -226,6 +227,7 @@ namespace FTPRushCore.Protocol.DropBox
                         response.StatusCode == HttpStatusCode.Forbidden ||
                         Token == String.Empty)
                     {
+                        response.Dispose();
                         await OAuthLogin();
 
                         var retryRequest = await CreateWebRequest(url);
@@ -273,6 +275,7 @@ namespace FTPRushCore.Protocol.DropBox
                         response.StatusCode == HttpStatusCode.Forbidden ||
                         Token == String.Empty)
                     {
+                        response.Dispose();
                         await OAuthLogin();
 
                         var retryRequest = await CreateWebRequest(url);
@@ -329,6 +332,7 @@ namespace FTPRushCore.Protocol.DropBox
                         response.StatusCode == HttpStatusCode.Forbidden ||
                         Token == String.Empty)
                     {
+                        response.Dispose();
                         await OAuthLogin();
 
                         var retryRequest = await CreateWebRequest(url);
@@ -336,7 +340,7 @@ namespace FTPRushCore.Protocol.DropBox
                         retryRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
                         retryRequest.Headers["Dropbox-API-Arg"] = jsonApi;
                         retryRequest.ContentType = "application/octet-stream";
-                        retryRequest.ContentLength = transferItem.Size;
+                        retryRequest.ContentLength = Math.Min(DropBoxLargeFileLimit, transferItem.Size - transferItem.Transfered);
 
                         transferItem.ExtraData = retryRequest;
 
@@ -366,26 +370,34 @@ namespace FTPRushCore.Protocol.DropBox
                 var jsonApi = JsonConvert.SerializeObject(requestObj, jsonSerializerSettings);
                 var buffer = Encoding.UTF8.GetBytes(jsonApi);
 
-                using (HttpWebResponse response = await GetDropBoxWebResponse(url, buffer))
+                ListResultResponse ret;
+                do
                 {
-                    var responseString = await ReadResponseBody(response);
-
-                    var ret = JsonConvert.DeserializeObject<ListResultResponse>(responseString, jsonSerializerSettings);
-                    foreach (var item in ret.entries)
+                    using (HttpWebResponse response = await GetDropBoxWebResponse(url, buffer))
                     {
-                        RushFileInfo rushFileInfo = new RushFileInfo();
-                        rushFileInfo.Name = item.name;
-                        rushFileInfo.Size = item.size;
-                        rushFileInfo.LastWriteTime = item.server_modified;
-                        rushFileInfo.LastAccessTime = item.server_modified;
-                        rushFileInfo.CreationTime = item.server_modified;
-                        if (item.tag == "folder")
+                        var responseString = await ReadResponseBody(response);
+
+                        ret = JsonConvert.DeserializeObject<ListResultResponse>(responseString, jsonSerializerSettings);
+                        foreach (var item in ret.entries)
                         {
-                            rushFileInfo.Dir = true;
+                            RushFileInfo rushFileInfo = new RushFileInfo();
+                            rushFileInfo.Name = item.name;
+                            rushFileInfo.Size = item.size;
+                            rushFileInfo.LastWriteTime = item.server_modified;
+                            rushFileInfo.LastAccessTime = item.server_modified;
+                            rushFileInfo.CreationTime = item.server_modified;
+                            if (item.tag == "folder")
+                            {
+                                rushFileInfo.Dir = true;
+                            }
+                            result.Add(rushFileInfo);
                         }
-                        result.Add(rushFileInfo);
                     }
+                    // a folder with more entries than one page: the rest come from list_folder/continue with the cursor
+                    url = "https://api.dropboxapi.com/2/files/list_folder/continue";
+                    buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { ret.cursor }, jsonSerializerSettings));
                 }
+                while (ret.has_more);
 
                 return result;
             }

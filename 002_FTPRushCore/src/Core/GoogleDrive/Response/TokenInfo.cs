@@ -13,6 +13,7 @@ namespace FTPRushCore.Protocol.GoogleDrive.Response
         /// <summary>
         /// token到期时间
         /// </summary>
+        [Newtonsoft.Json.JsonProperty("expires_in")]
         public string Expire_in { get; set; }
 
         /// <summary>

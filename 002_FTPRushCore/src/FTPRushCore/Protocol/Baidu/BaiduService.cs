@@ -26,7 +26,7 @@ namespace FTPRushCore.Protocol.Baidu
 
         private const string StartQuery = @"?client_id={0}&scope={1}&response_type={2}&redirect_uri={3}";
 
-        private const string StartUrl = "http://openapi.baidu.com/oauth/2.0/authorize";
+        private const string StartUrl = "https://openapi.baidu.com/oauth/2.0/authorize";
         private const string TokenMode = "code";
 
         private const int BaiduFileLimit = 4194304;
@@ -54,10 +54,11 @@ namespace FTPRushCore.Protocol.Baidu
             if (Token == string.Empty)
                 return;
 
-            HttpClient client = new HttpClient();
-
-            string url = string.Format(RequestLogOut, _clientId, RedirectUrl);
-            await client.GetAsync(url);
+            using (HttpClient client = new HttpClient())
+            {
+                string url = string.Format(RequestLogOut, _clientId, RedirectUrl);
+                (await client.GetAsync(url)).Dispose();
+            }
             Token = string.Empty;
         }
 
@@ -126,7 +127,7 @@ namespace FTPRushCore.Protocol.Baidu
                         newhttpWebRequest.Method = httpWebRequest.Method;
                         newhttpWebRequest.ContentType = httpWebRequest.ContentType;
                         newhttpWebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
-                        LogRequest(httpWebRequest);
+                        LogRequest(newhttpWebRequest);
                         using (Stream stream = await GetWebRequestStream(newhttpWebRequest)) {
                             await this.WriteAsync(stream, buffer, buffer.Length);
                             using (HttpWebResponse webResponse =
@@ -189,7 +190,9 @@ namespace FTPRushCore.Protocol.Baidu
                         newwebRequest.Method = "PUT";
                         newwebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + Token;
                         newwebRequest.KeepAlive = true;
-                        newwebRequest.ContentLength = transferItem.Size;
+                        long len = Math.Min(OneDriveLargeFileLimit, transferItem.Size - transferItem.Transfered);
+                        newwebRequest.ContentLength = len;
+                        newwebRequest.Headers.Add("Content-Range", $"bytes { transferItem.Transfered}-{transferItem.Transfered + len - 1}/{transferItem.Size}");
                         transferItem.ExtraData = newwebRequest;
                         LogRequest(newwebRequest);
                         return await GetWebRequestStream(newwebRequest);
@@ -230,6 +233,7 @@ namespace FTPRushCore.Protocol.Baidu
 
             Stream stream = await GetWebRequestStream(httpWebRequest);
             await this.WriteAsync(stream, buffer, buffer.Length);
+            stream.Close();
 
             using (HttpWebResponse response = await GetWebResponse(httpWebRequest))
             {
@@ -244,6 +248,7 @@ namespace FTPRushCore.Protocol.Baidu
 
                     stream = await GetWebRequestStream(httpWebRequest);
                     await this.WriteAsync(stream, buffer, buffer.Length);
+                    stream.Close();
 
                     using (var newresponse = await GetWebResponse(httpWebRequest))
                     {
@@ -261,7 +266,7 @@ namespace FTPRushCore.Protocol.Baidu
         {
             List<RushFileInfo> data = new List<RushFileInfo>();
 
-            var url = $"https://pan.baidu.com/rest/2.0/xpan/file?method=list&dir={dir}";
+            var url = $"https://pan.baidu.com/rest/2.0/xpan/file?method=list&dir={WebUtility.UrlEncode(dir)}";
             ListResultResponse list = JsonConvert.DeserializeObject<ListResultResponse>(await GetBaiduResponseString(url));
             if (list.errno != 0)
                 throw new RushDirectoryNotFoundException();
@@ -321,6 +326,7 @@ namespace FTPRushCore.Protocol.Baidu
             LogRequest(client);
             Stream stream = await GetWebRequestStream(client);
             await WriteAsync(stream, System.Text.Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
+            stream.Close();
 
             using (HttpWebResponse response = (HttpWebResponse)await GetWebResponse(client))
             {
@@ -332,7 +338,7 @@ namespace FTPRushCore.Protocol.Baidu
 
         public override async Task CreateDirectory(string dirname)
         {
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("isdir=1&path=" + dirname);
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("isdir=1&path=" + WebUtility.UrlEncode(dirname));
             FileManagerResponse response = JsonConvert.DeserializeObject<FileManagerResponse>(await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/file?method=create", buffer));
             if (response.errno != 0)
                 throw new Exception(Options.Lang[L.CREATE_DIRECTORY] + $" {dirname} " + Options.Lang[L.FAILED]);
@@ -341,7 +347,7 @@ namespace FTPRushCore.Protocol.Baidu
         public override async Task DeleteDir(string remoteName, bool permanent = false)
         {
             var filelist = JsonConvert.SerializeObject(new List<string> {remoteName}, jsonSerializerSettings);
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist="+filelist);
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist=" + WebUtility.UrlEncode(filelist));
             string strResponse = await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/file?method=filemanager&opera=delete", buffer);
             FileManagerResponse response = JsonConvert.DeserializeObject<FileManagerResponse>(strResponse);
             if (response.errno != 0)
@@ -353,7 +359,7 @@ namespace FTPRushCore.Protocol.Baidu
         public override async Task DeleteFile(string remoteName, bool permanent = false)
         {
             var filelist = JsonConvert.SerializeObject(new List<string> { remoteName }, jsonSerializerSettings);
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist=" + filelist);
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist=" + WebUtility.UrlEncode(filelist));
             string strResponse = await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/file?method=filemanager&opera=delete", buffer);
             FileManagerResponse response = JsonConvert.DeserializeObject<FileManagerResponse>(strResponse);
             if (response.errno != 0)
@@ -378,7 +384,7 @@ namespace FTPRushCore.Protocol.Baidu
                 }
             }
 
-            ListResultResponse list = JsonConvert.DeserializeObject<ListResultResponse>(await GetBaiduResponseString("http://pan.baidu.com/rest/2.0/xpan/multimedia?method=filemetas&fsids=" + id));
+            ListResultResponse list = JsonConvert.DeserializeObject<ListResultResponse>(await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/multimedia?method=filemetas&fsids=" + id));
             if (list.errno != 0)
             {
                 return -1;
@@ -403,7 +409,7 @@ namespace FTPRushCore.Protocol.Baidu
                 }
             }
 
-            ListResultResponse list = JsonConvert.DeserializeObject<ListResultResponse>(await GetBaiduResponseString("http://pan.baidu.com/rest/2.0/xpan/multimedia?method=filemetas&dlink=1&fsids=" + id));
+            ListResultResponse list = JsonConvert.DeserializeObject<ListResultResponse>(await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/multimedia?method=filemetas&dlink=1&fsids=" + id));
             if (list.errno != 0 || list.list == null)
                 throw new Exception(Options.Lang[L.INVALID_SERVER_PATH] + $" {transferItem.SourceName} ");
 
@@ -424,7 +430,7 @@ namespace FTPRushCore.Protocol.Baidu
 
         public override async Task<Stream> OnUploadStart(TransferItem transferItem)
         {
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes($"isdir=0&block_list=[\"\",\"\"]&autoinit=1&path={transferItem.TargetName}&size={transferItem.Size}");
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes($"isdir=0&block_list=[\"\",\"\"]&autoinit=1&path={WebUtility.UrlEncode(transferItem.TargetName)}&size={transferItem.Size}");
             await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/file?method=precreate", buffer);
             return null;
         }
@@ -458,7 +464,7 @@ namespace FTPRushCore.Protocol.Baidu
             file.newname = newname.GetPathLastPart();
             
             var filelist = JsonConvert.SerializeObject(new List<Request.RenameFile> { file }, jsonSerializerSettings);
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist=" + filelist);
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes("async=0&filelist=" + WebUtility.UrlEncode(filelist));
             string strResponse = await GetBaiduResponseString("https://pan.baidu.com/rest/2.0/xpan/file?method=filemanager&opera=move", buffer);
             FileManagerResponse response = JsonConvert.DeserializeObject<FileManagerResponse>(strResponse);
             if (response.errno != 0)

@@ -30,6 +30,7 @@ namespace FTPRushCore.Protocol.WingWeb
                 if (html == null)
                 {
                     dirname = Rush.GetPathPrefix(dirname);
+                    continue;
                 }
                 if (html == "Operation successful!")
                 {
@@ -211,7 +212,7 @@ namespace FTPRushCore.Protocol.WingWeb
 
         private async Task WingWebLogin()
         {
-            if (Server.Host.IndexOf("http") != -1 || Server.Host.IndexOf("HTTP") != -1)
+            if (Server.Host.IndexOf("://") != -1)
             {
                 serverAddress = string.Format("{0}:{1}", Server.Host, Server.Port);
             }

@@ -183,6 +183,7 @@ namespace FTPRushCore.Protocol.WebDAV
                 {
                     if (exResp.StatusCode == HttpStatusCode.NotFound)
                     {
+                        exResp.Dispose();
                         throw new RushDirectoryNotFoundException();
                     }
                 }
@@ -199,7 +200,7 @@ namespace FTPRushCore.Protocol.WebDAV
         {
             Uri baseUri;
 
-            if (Server.Host.ToLower().IndexOf("http") == -1)
+            if (Server.Host.IndexOf("://") == -1)
             {
                 baseUri = new Uri("http://" + Server.Host);
             }

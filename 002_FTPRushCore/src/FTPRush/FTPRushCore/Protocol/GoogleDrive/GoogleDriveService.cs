@@ -197,6 +197,8 @@ namespace FTPRushCore.Protocol.GoogleDrive
             }
 
             await ret_single.WaitAsync();
+            if (ret)
+                ret_single.Release();
 
             return ret;
         }
@@ -225,7 +227,10 @@ namespace FTPRushCore.Protocol.GoogleDrive
             }
 
             if (single != null)
+            {
                 await single.WaitAsync();
+                single.Release();
+            }
         }
 
         #endregion
@@ -1016,7 +1021,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                 }
             }
 
-            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(oldname)}";
+            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(oldname)}?supportsAllDrives=true";
 
             RenameFile renameFileClass = new RenameFile();
             renameFileClass.name = Rush.GetPathLastPart(newname);
@@ -1110,7 +1115,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                 }
             }
 
-            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(filename)}?alt=media";
+            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(filename)}?alt=media&supportsAllDrives=true";
 
             try
             {
@@ -1151,7 +1156,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                 }
             }
 
-            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(transferItem.SourceName)}?alt=media";
+            string url = $"https://www.googleapis.com/drive/v3/files/{GetIdFromDict(transferItem.SourceName)}?alt=media&supportsAllDrives=true";
             var response = await GetGoogleDriveWebResponse(url, null, transferItem.Transfered);
 
             var headers = response.Headers;
@@ -1173,12 +1178,14 @@ namespace FTPRushCore.Protocol.GoogleDrive
             {
                 try
                 {
-                    var response = await PutGoogleDriveWebResponse(GoogleUploadSessionManager.GetUrl(filename));
-                    if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
+                    using (var response = await PutGoogleDriveWebResponse(GoogleUploadSessionManager.GetUrl(filename)))
                     {
-                        //file has uploaded , do not need this url anymore
-                        GoogleUploadSessionManager.RemoveSession(filename);
-                        return await GetUploadFileInfo_NoAppend(filename);
+                        if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
+                        {
+                            //file has uploaded , do not need this url anymore
+                            GoogleUploadSessionManager.RemoveSession(filename);
+                            return await GetUploadFileInfo_NoAppend(filename);
+                        }
                     }
                 }
                 catch (WebException ex)
@@ -1189,7 +1196,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                         {
                             var headers = r.Headers;
                             string range = headers["Range"];
-                            range = range.Substring(range.IndexOf("-") + 1);
+                            range = range?.Substring(range.IndexOf("-") + 1) ?? "-1";
                             return new TransferFileInfo() { Size = Convert.ToInt64(range) + 1, Name = Rush.GetPathLastPart(filename) };
                         }
                         else if (r.StatusCode == HttpStatusCode.NotFound)
@@ -1217,7 +1224,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                     //update file
                     try
                     {
-                        string url = $"https://www.googleapis.com/upload/drive/v3/files/{GetIdFromDict(transferItem.TargetName)}?uploadType=resumable";
+                        string url = $"https://www.googleapis.com/upload/drive/v3/files/{GetIdFromDict(transferItem.TargetName)}?supportsAllDrives=true&uploadType=resumable";
                         string createFileStr = Newtonsoft.Json.JsonConvert.SerializeObject(new UploadFile());
                         var data = Encoding.UTF8.GetBytes(createFileStr);
                         using (var response = await PatchReqeust(url, data))
@@ -1227,7 +1234,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                             return await GetGoogleDriveUploadStream(location, transferItem);
                         }
                     }
-                    catch (System.Net.WebException ex)
+                    catch (System.Net.WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
                     {
                         if (ex.Response is HttpWebResponse r)
                         {
@@ -1291,10 +1298,12 @@ namespace FTPRushCore.Protocol.GoogleDrive
             try
             {
                 //just continue stream
-                var response = await GetGoogleDriveWebResponse(request);
-                await ReadResponseBody(response);
+                using (var response = await GetGoogleDriveWebResponse(request))
+                {
+                    await ReadResponseBody(response);
+                }
             }
-            catch (WebException ex)
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == (HttpStatusCode)308)
             {
                 //just 308 ok
                 //trans in 308
@@ -1306,7 +1315,7 @@ namespace FTPRushCore.Protocol.GoogleDrive
                         LogResponse(r);
                         var headers = r.Headers;
                         string range = headers["Range"];
-                        range = range.Substring(range.IndexOf("-") + 1);
+                        range = range?.Substring(range.IndexOf("-") + 1) ?? "-1";
                         if (transferItem.Transfered != Convert.ToInt64(range) + 1)
                         {
                             GoogleUploadSessionManager.RemoveSession(transferItem.TargetName);
@@ -1323,8 +1332,11 @@ namespace FTPRushCore.Protocol.GoogleDrive
             GoogleUploadSessionManager.RemoveSession(transferItem.TargetName);
 
             var request = (HttpWebRequest)transferItem.ExtraData;
-            var response = await GetGoogleDriveWebResponse(request);
-            var responseText = await ReadResponseBody(response);
+            string responseText;
+            using (var response = await GetGoogleDriveWebResponse(request))
+            {
+                responseText = await ReadResponseBody(response);
+            }
             var item = Newtonsoft.Json.JsonConvert.DeserializeObject<FileItem>(responseText, jsonSerializerSettings);
             AddToDict(transferItem.TargetName, item.id);
             // after upload say id
@@ -1360,8 +1372,11 @@ namespace FTPRushCore.Protocol.GoogleDrive
             //https://developers.google.com/drive/api/v3/reference/about/get
 
             var httpWebRequest = await CreateWebRequest("https://www.googleapis.com/drive/v3/about?fields=user,storageQuota");
-            var response = await GetGoogleDriveWebResponse(httpWebRequest);
-            UserQuota quota = Newtonsoft.Json.JsonConvert.DeserializeObject<UserQuota>(await ReadResponseBody(response), jsonSerializerSettings);
+            UserQuota quota;
+            using (var response = await GetGoogleDriveWebResponse(httpWebRequest))
+            {
+                quota = Newtonsoft.Json.JsonConvert.DeserializeObject<UserQuota>(await ReadResponseBody(response), jsonSerializerSettings);
+            }
             _username = quota.user.emailAddress;
             _diskSize = quota.storageQuota.limit;
             _availableSize = quota.storageQuota.limit - quota.storageQuota.usage;
