@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushCore.ViewModels;
 using Xunit;
@@ -18,6 +19,7 @@ namespace FTPRushMobile.Tests
         public void ServersAreAddedEditedDeletedAndKeptAcrossRestarts()
         {
             Home();
+            SiteManager.SiteSetting.SitesItem.Children.Add(new SiteItem { Name = "group", Children = { new SiteItem { Name = "inner", Server = new Server { Name = "inner", Host = "inner.example.org" } } } });
             string refused = Do("tap buttonAdd", "set entryName nohost", "tap ButtonOK");
             Assert.Contains("Please enter the host", refused);
             Do("tap OK", "tap ButtonCancel");
@@ -28,9 +30,13 @@ namespace FTPRushMobile.Tests
             Assert.DoesNotContain("nohost", Saved("ApplicationProperties.json"));
             var alpha = SiteManager.SiteSetting.SitesItem.Children.Single(s => s.Name == "alpha").Server;
             Assert.Equal(("127.0.0.1", 2121, "bob", "pw"), (alpha.Host, alpha.Port, alpha.Username, alpha.Password));
+            Assert.Contains("inner.example.org", Saved("ApplicationProperties.json"));
+            Do("tap buttonAdd", "set entryName delta", "set entryHost ftpes://127.0.0.1:2122", "tap ButtonOK");
+            var delta = SiteManager.SiteSetting.SitesItem.Children.Single(s => s.Name == "delta").Server;
+            Assert.Equal((2122, FTPEnryptMode.Explicit), (delta.Port, delta.FTPEnryptMode));
 
             Do("tap [ ] " + Row("beta"), "tap Button_Edit", "set entryHost beta2.example.org", "tap ButtonOK");
-            string screen = Do("tap [ ] " + Row("alpha"), "tap [ ] " + Row("gamma"), "tap Button_Delete");
+            string screen = Do("tap [ ] " + Row("alpha"), "tap [ ] " + Row("gamma"), "tap [ ] " + Row("delta"), "tap Button_Delete");
             Assert.Contains("beta", screen);
             Assert.DoesNotContain("alpha", screen);
             Assert.DoesNotContain("gamma", screen);
@@ -129,11 +135,15 @@ namespace FTPRushMobile.Tests
             Home();
             string outside = Folder(Storage, "outside");
             File.WriteAllText(outside + "shared.txt", "shared");
+            File.WriteAllText(Folder(outside, "dir") + "in-dir.txt", "in dir");
 
             Do("share " + outside + "shared.txt", "tap " + Options.Lang[L.LOCAL]);
             Do("tap ButtonCreate", "set DirNameEntry inbox", "tap ButtonOK", "tap inbox", "tap ButtonSelect");
 
             Assert.Equal("shared", File.ReadAllText(Storage + "inbox/shared.txt"));
+            Do("share " + outside + "dir", "tap " + Options.Lang[L.LOCAL], "tap ButtonSelect");
+            Assert.Equal("in dir", File.ReadAllText(Storage + "inbox/dir/in-dir.txt"));
+            Assert.True(File.Exists(outside + "dir/in-dir.txt"));
         }
     }
 }

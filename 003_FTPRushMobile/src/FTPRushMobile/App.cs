@@ -75,8 +75,8 @@ namespace FTPRushMobile
 
         public Task SaveServerItems(ServersViewModel viewModel)
         {
-            SiteManager.SiteSetting.SitesItem.Children = viewModel.Items
-                .Select(server => new SiteItem { Name = server.Name, Server = server }).ToList();
+            SiteManager.SiteSetting.SitesItem.Children = SiteManager.SiteSetting.SitesItem.Children.Where(s => s.Server == null)
+                .Concat(viewModel.Items.Select(server => new SiteItem { Name = server.Name, Server = server })).ToList();
             SiteManager.Save();
             return Task.CompletedTask;
         }

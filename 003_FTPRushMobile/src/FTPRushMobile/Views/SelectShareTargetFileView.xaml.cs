@@ -8,6 +8,7 @@ using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -185,7 +186,11 @@ namespace FTPRushMobile.Views
                         var dest = GetViewModel().CurrentDir + Rush.GetPathLastPart(item);
                         if (Rush.DirectoryExist(item))
                         {
-                            Rush.MoveDirectory(item, dest);
+                            Rush.MkDir(dest);
+                            foreach (var dir in Directory.GetDirectories(item, "*", SearchOption.AllDirectories))
+                                Rush.MkDir(Path.Combine(dest, Path.GetRelativePath(item, dir)));
+                            foreach (var file in Directory.GetFiles(item, "*", SearchOption.AllDirectories))
+                                Rush.CopyFile(file, Path.Combine(dest, Path.GetRelativePath(item, file)));
                             DirectoryCache.Instance().AddDir(dest, DateTime.MinValue, Server.Local);
                         }
                         else

@@ -110,10 +110,6 @@ namespace FTPRushMobile.Views
                 {
                     entryHost.Text = server.Host;
                     pickerProtocol.SelectedItem =  ProtocolHelper.GetProtocolDescription(server.Protocol);
-                    if (server.Port != -1)
-                    {
-                        entryPort.Text = server.Port.ToString();
-                    }
                     if (!string.IsNullOrEmpty(server.Username))
                     {
                         entryUser.Text = server.Username;
@@ -140,6 +136,10 @@ namespace FTPRushMobile.Views
                         {
                             pickerEncrypt.SelectedIndex = 2;
                         }
+                    }
+                    if (server.Port != -1)
+                    {
+                        entryPort.Text = server.Port.ToString();
                     }
                 }
                 ServerProtocol protocol = ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem);
