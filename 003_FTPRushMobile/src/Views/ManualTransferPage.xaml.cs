@@ -15,6 +15,7 @@ namespace FTPRushMobile.Views
 	public partial class ManualTransferPage : Rg.Plugins.Popup.Pages.PopupPage
 	{
         public TaskCompletionSource<bool> TCS;
+        bool _closing;
 
 		public ManualTransferPage ()
 		{
@@ -71,6 +72,11 @@ namespace FTPRushMobile.Views
 
         async void OnClose(object sender, EventArgs e)
         {
+            if (_closing)
+            {
+                return;
+            }
+            _closing = true;
             await PopupNavigation.Instance.PopAsync(true);
 
             if(sender == ButtonOK)
@@ -99,6 +105,11 @@ namespace FTPRushMobile.Views
 
         protected override bool OnBackButtonPressed()
         {
+            if (_closing)
+            {
+                return true;
+            }
+            _closing = true;
             PopupNavigation.Instance.PopAsync(true);
             TCS.SetResult(false);
             return true;

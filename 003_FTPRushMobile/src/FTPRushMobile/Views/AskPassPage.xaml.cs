@@ -15,6 +15,7 @@ namespace FTPRushMobile.Views
     {
         private static TaskCompletionSource<Tuple<string, string>> tcs;
         private Server m_Server;
+        private bool m_Closing;
 
         public string PassWord { get; set; }
         public string UserName { get; set; }
@@ -52,6 +53,11 @@ namespace FTPRushMobile.Views
 
         async void OnClose(object sender, EventArgs e)
         {
+            if (m_Closing)
+            {
+                return;
+            }
+            m_Closing = true;
             await PopupNavigation.Instance.PopAsync(true);
             Tuple<string, string> retVal;
             if (sender == ButtonOK)
@@ -73,6 +79,11 @@ namespace FTPRushMobile.Views
         // For Android hardware Back button
         protected override bool OnBackButtonPressed()
         {
+            if (m_Closing)
+            {
+                return true;
+            }
+            m_Closing = true;
             PopupNavigation.Instance.PopAsync(true);
 
             var result = Tuple.Create(default(string), default(string));

@@ -540,7 +540,7 @@ namespace FTPRushMobile.Views
 
 			if (button == Button_Transfer)
 			{
-				TransferSelectedItem ();
+				await TransferSelectedItem ();
 
 				foreach (RushFileInfo item in GetViewModel().Items)
 				{

@@ -16,6 +16,7 @@ namespace FTPRushMobile.Views
     public partial class RenamePage : PopupPage
     {
         readonly TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
+        bool _closing;
 
         public RenamePage(string oldName)
         {
@@ -30,18 +31,27 @@ namespace FTPRushMobile.Views
 
         async void OnDoneClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(NameEntry.Text);
         }
 
         async void OnCancelClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(null);
         }
 
         protected override bool OnBackButtonPressed()
         {
+            if (_closing)
+                return true;
+            _closing = true;
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(null);
             return true;

@@ -59,7 +59,7 @@ namespace FTPRushMobile.Views
 
         private void TransferManager_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "IsActive")
+            if (e.PropertyName == "IsActive" && CurrentPage is QueuedFilePage)
             {
                 SetButtonMore();
             }
@@ -108,7 +108,7 @@ namespace FTPRushMobile.Views
 
         private void TransferViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "QueueCount")
+            if (e.PropertyName == "QueueCount" && CurrentPage is QueuedFilePage)
             {
                 SetButtonMore();
             }
@@ -145,8 +145,8 @@ namespace FTPRushMobile.Views
 
         public void SetLanguage()
         {
-            SetTitle();
             labelTitle.Text = Options.Lang[L.LB_FileTransferManager];
+            SetTitle();
 
             _startProcess.Text = Options.Lang[L.LB_StartProcess];
             _stopProcess.Text = Options.Lang[L.LB_StopProcess];

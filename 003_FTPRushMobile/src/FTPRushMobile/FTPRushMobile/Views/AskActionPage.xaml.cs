@@ -15,6 +15,7 @@ namespace FTPRushMobile.Views
     public partial class AskActionPage : Rg.Plugins.Popup.Pages.PopupPage
     {
         private static TaskCompletionSource<FTPRushCore.AskRet> tcs = null;
+        bool _closing;
         public AskActionPage(TransferFileInfo source, TransferFileInfo target)
         {
             InitializeComponent();
@@ -49,6 +50,11 @@ namespace FTPRushMobile.Views
 
         public async void OnCancelClicked(object sender, EventArgs args)
         {
+            if (_closing)
+            {
+                return;
+            }
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(new FTPRushCore.AskRet()
             {
@@ -59,6 +65,11 @@ namespace FTPRushMobile.Views
 
         public async void OnDoneClicked(object sender, EventArgs args)
         {
+            if (_closing)
+            {
+                return;
+            }
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             FTPRushCore.AskRet ret = new FTPRushCore.AskRet();
             if (Overwrite.IsChecked)
@@ -84,6 +95,11 @@ namespace FTPRushMobile.Views
 
         protected override bool OnBackButtonPressed()
         {
+            if (_closing)
+            {
+                return true;
+            }
+            _closing = true;
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(new FTPRushCore.AskRet()
             {

@@ -14,6 +14,7 @@ namespace FTPRushMobile.Views
     {
         static TaskCompletionSource<SortType> tcs;
         SortType sortType;
+        bool closing;
 
         public SortPage (SortType oldType)
         {
@@ -51,11 +52,15 @@ namespace FTPRushMobile.Views
         #region Обработка событий
         public async void OnCancelClicked(object sender, EventArgs args)
         {
+            if (closing) { return; }
+            closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(sortType);
         }
         public async void OnDoneClicked(object sender, EventArgs args)
         {
+            if (closing) { return; }
+            closing = true;
             if (Ascending.IsChecked) { sortType.sortOder = SortOrder.Ascending; } else { sortType.sortOder = SortOrder.Descending; }
             if (ByName.IsChecked) { sortType.sortBy = SortBy.ByName; }
             if (ByDate.IsChecked) { sortType.sortBy = SortBy.ByDate; }
@@ -67,6 +72,8 @@ namespace FTPRushMobile.Views
 
         protected override bool OnBackButtonPressed()
         {
+            if (closing) { return true; }
+            closing = true;
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(sortType);
             return true;

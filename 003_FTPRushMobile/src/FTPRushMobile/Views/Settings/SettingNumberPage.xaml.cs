@@ -13,6 +13,7 @@ namespace FTPRushMobile.Views
     {
         private static TaskCompletionSource<int> tcs;
         int _oldNumber;
+        bool _closing;
         public SettingNumberPage(string label, int number)
         {
             InitializeComponent();
@@ -28,6 +29,9 @@ namespace FTPRushMobile.Views
 
         public async void OnDoneClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             try
             {
@@ -42,6 +46,9 @@ namespace FTPRushMobile.Views
 
         public async void OnCancelClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(_oldNumber);
         }
@@ -56,6 +63,9 @@ namespace FTPRushMobile.Views
 
         protected override bool OnBackButtonPressed()
         {
+            if (_closing)
+                return true;
+            _closing = true;
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(_oldNumber);
             return true;

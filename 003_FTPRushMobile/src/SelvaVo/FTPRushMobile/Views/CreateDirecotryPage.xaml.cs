@@ -15,6 +15,7 @@ namespace FTPRushMobile.Views
     public partial class CreateDirecotryPage : PopupPage
     {
         static TaskCompletionSource<string> tcs = null;
+        bool _closing;
 
         public CreateDirecotryPage()
         {
@@ -35,6 +36,9 @@ namespace FTPRushMobile.Views
 
         public async void OnCancelClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(null);
         }
@@ -50,12 +54,18 @@ namespace FTPRushMobile.Views
 
         public async void OnDoneClicked(object sender, EventArgs args)
         {
+            if (_closing)
+                return;
+            _closing = true;
             await PopupNavigation.Instance.PopAsync();
             tcs.SetResult(DirNameEntry.Text);
         }
 
         protected override bool OnBackButtonPressed()
         {
+            if (_closing)
+                return true;
+            _closing = true;
             PopupNavigation.Instance.PopAsync();
             tcs.SetResult(null);
             return true;
