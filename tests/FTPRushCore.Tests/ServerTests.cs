@@ -264,7 +264,7 @@ namespace FTPRushCore.Tests
                     File.WriteAllBytes(to + "over.bin", Big);
                     File.WriteAllBytes(from + "resume.bin", Big);
                     File.WriteAllBytes(to + "resume.bin", part);
-                    foreach (string name in new[] { "skip1.bin", "skip2.bin" })
+                    foreach (string name in new[] { "rename.bin", "skip1.bin", "skip2.bin" })
                     {
                         File.WriteAllBytes(from + name, Small);
                         File.WriteAllText(to + name, "old");
@@ -272,14 +272,15 @@ namespace FTPRushCore.Tests
                     await source.Refresh();
                     await target.Refresh();
                     int asked = phone.FileExistAsked;
-                    foreach (var (name, answer) in new[] { ("over.bin", TargetExist.Overwrite), ("resume.bin", TargetExist.Resume), ("skip1.bin", TargetExist.Skip), ("skip2.bin", TargetExist.Overwrite) })
+                    // the phone's rename box fails (it throws): the files after it are still asked
+                    foreach (var (name, answer) in new[] { ("over.bin", TargetExist.Overwrite), ("resume.bin", TargetExist.Resume), ("rename.bin", TargetExist.Rename), ("skip1.bin", TargetExist.Skip), ("skip2.bin", TargetExist.Overwrite) })
                     {
                         phone.FileExistAnswer = new AskRet { TaskExist = answer, Always = answer == TargetExist.Skip };
                         source.TransferFile(name, target);
                         await Drained(log, server.Entry);
                     }
                     // skip2 is not asked: skip1's answer holds "always"
-                    Assert.Equal(asked + 3, phone.FileExistAsked);
+                    Assert.Equal(asked + 4, phone.FileExistAsked);
                     Assert.Equal(Small, File.ReadAllBytes(to + "over.bin"));
                     // a WebDAV target can't be appended to: its resumed upload starts over
                     Assert.Equal(from == local && kind == "WebDAV" ? Big : resumed, File.ReadAllBytes(to + "resume.bin"));

@@ -297,18 +297,21 @@ namespace FTPRushCore.Transfer
             Last_Server_Server_Size = Server_Server_Size;
 
             bool allStop = true;
-            foreach (TransferItem item in _queue_item_list.Items)
+            lock (_lock)
             {
-                if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
+                foreach (TransferItem item in _queue_item_list.Items)
                 {
-                    allStop = false;
-                    speed = (item.Transfered - item.LastTransfered) / timeDif.TotalSeconds;
-                    item.Speed = (item.Speed + speed) / 2;
-                    if ((speed == 0 && item.Speed < 1000) || double.IsNaN(item.Speed))
+                    if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
                     {
-                        item.Speed = 0;
+                        allStop = false;
+                        speed = (item.Transfered - item.LastTransfered) / timeDif.TotalSeconds;
+                        item.Speed = (item.Speed + speed) / 2;
+                        if ((speed == 0 && item.Speed < 1000) || double.IsNaN(item.Speed))
+                        {
+                            item.Speed = 0;
+                        }
+                        item.LastTransfered = item.Transfered;
                     }
-                    item.LastTransfered = item.Transfered;
                 }
             }
 
@@ -325,8 +328,8 @@ namespace FTPRushCore.Transfer
         {
             if (_queueChangedFromLastSave)
             {
-                SaveQueue();
                 _queueChangedFromLastSave = false;
+                SaveQueue();
             }
         }
 
@@ -469,12 +472,15 @@ namespace FTPRushCore.Transfer
 
         public void ResetAllFaildItem()
         {
-            foreach (var item in _failed_item_list.Items)
+            lock (_lock)
             {
-                item.ResetTaskState();
-                AddItem(item);
+                foreach (var item in _failed_item_list.Items)
+                {
+                    item.ResetTaskState();
+                    AddItem(item);
+                }
+                _failed_item_list.Items.Clear();
             }
-            _failed_item_list.Items.Clear();
         }
 
         public void RemoveFailedItem(TransferItem item)
@@ -511,12 +517,15 @@ namespace FTPRushCore.Transfer
 
         public void ResetAllSkippedItem()
         {
-            foreach (var item in _skipped_item_list.Items)
+            lock (_lock)
             {
-                item.ResetTaskState();
-                AddItem(item);
+                foreach (var item in _skipped_item_list.Items)
+                {
+                    item.ResetTaskState();
+                    AddItem(item);
+                }
+                _skipped_item_list.Items.Clear();
             }
-            _skipped_item_list.Items.Clear();
         }
 
         public void RemoveSkippedItem(TransferItem item)
@@ -553,12 +562,15 @@ namespace FTPRushCore.Transfer
 
         public void ResetAllSuccessfulItem()
         {
-            foreach (var item in _successful_item_list.Items)
+            lock (_lock)
             {
-                item.ResetTaskState();
-                AddItem(item);
+                foreach (var item in _successful_item_list.Items)
+                {
+                    item.ResetTaskState();
+                    AddItem(item);
+                }
+                _successful_item_list.Items.Clear();
             }
-            _successful_item_list.Items.Clear();
         }
 
         public void RemoveSuccessfulItem(TransferItem item)
@@ -582,8 +594,8 @@ namespace FTPRushCore.Transfer
             lock (_lock)
             {
                 _queue_item_list.Items.Remove(item);
+                _successful_item_list.Items.Add(item);
             }
-            _successful_item_list.Items.Add(item);
         }
 
         void MoveToFailedView(TransferItem item)
@@ -592,8 +604,8 @@ namespace FTPRushCore.Transfer
             lock (_lock)
             {
                 _queue_item_list.Items.Remove(item);
+                _failed_item_list.Items.Add(item);
             }
-            _failed_item_list.Items.Add(item);
         }
 
         void MoveToSkippedView(TransferItem item)
@@ -602,8 +614,8 @@ namespace FTPRushCore.Transfer
             lock (_lock)
             {
                 _queue_item_list.Items.Remove(item);
+                _skipped_item_list.Items.Add(item);
             }
-            _skipped_item_list.Items.Add(item);
         }
 
         private static TransferManager _instance = new TransferManager();
@@ -629,13 +641,16 @@ namespace FTPRushCore.Transfer
 
         public void StopProcess(bool exitApp = false)
         {
-            foreach (TransferItem item in _queue_item_list.Items)
+            lock (_lock)
             {
-                if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
+                foreach (TransferItem item in _queue_item_list.Items)
                 {
-                    item.Cancel();
+                    if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
+                    {
+                        item.Cancel();
+                    }
+                    item.TransferState = TransferState.Queue;
                 }
-                item.TransferState = TransferState.Queue;
             }
             if (Rush.DeviceOS != DeviceOS.Android && Rush.DeviceOS != DeviceOS.iOS && !exitApp)
             {
@@ -691,11 +706,14 @@ namespace FTPRushCore.Transfer
 
         public void StopAndRemoveAll()
         {
-            foreach (TransferItem item in _queue_item_list.Items)
+            lock (_lock)
             {
-                if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
+                foreach (TransferItem item in _queue_item_list.Items)
                 {
-                    item.Cancel();
+                    if (item.TransferState == TransferState.Running || item.TransferState == TransferState.TryAgain)
+                    {
+                        item.Cancel();
+                    }
                 }
             }
             lock (_lock)

@@ -85,11 +85,13 @@ namespace FTPRushCore.Transfer
 
             if (__TransferItem.SourceServer.Protocol != ProtocolHelper.GetClientProtocol(_SourceClient))
             {
+                await _SourceClient.Close();
                 _SourceClient = ProtocolHelper.CreateProtocolClient(transferItem.SourceServer.Protocol);
             }
 
             if (__TransferItem.TargetServer.Protocol != ProtocolHelper.GetClientProtocol(_TargetClient))
             {
+                await _TargetClient.Close();
                 _TargetClient = ProtocolHelper.CreateProtocolClient(transferItem.TargetServer.Protocol);
             }
 
@@ -436,72 +438,79 @@ namespace FTPRushCore.Transfer
                     else
                     {
                         await _lock.WaitAsync();
-
-                        targetExist = __TransferItem.GetTargetExist(sourceFileInfo, targetFileInfo);
-
-                        if (targetExist == TargetExist.Ask)
+                        try
                         {
-                            AskRet askRet = await Rush.GuiHelper.AskFileExistAction(sourceFileInfo, targetFileInfo);
+                            targetExist = __TransferItem.GetTargetExist(sourceFileInfo, targetFileInfo);
 
-                            targetExist = askRet.TaskExist;
+                            if (targetExist == TargetExist.Ask)
+                            {
+                                AskRet askRet = await Rush.GuiHelper.AskFileExistAction(sourceFileInfo, targetFileInfo);
 
-                            if (askRet.Always)
-                            {
-                                TransferManager.Instance().SetTargetExist(__TransferItem.GetTransferType(), targetExist);
-                            }
+                                targetExist = askRet.TaskExist;
 
-                            if (targetExist == TargetExist.Skip)
-                            {
-                                __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.USER_CHOOSE_SKIP], __TransferItem.TargetName);
-                                _lock.Release();
-                                return TransferState.Skipped;
-                            }
-                        }
+                                if (askRet.Always)
+                                {
+                                    TransferManager.Instance().SetTargetExist(__TransferItem.GetTransferType(), targetExist);
+                                }
 
-                        if (targetExist == TargetExist.Resume)
-                        {
-                            if (targetFileInfo.Size == __TransferItem.Size)
-                            {
-                                __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.SIZE_EQUAL_SKIP], __TransferItem.TargetName);
-                                _lock.Release();
-                                return TransferState.Skipped;
-                            }
-                            else if (targetFileInfo.Size > __TransferItem.Size || targetFileInfo.NoAppend)
-                            {
-                                __TransferItem.Transfered = 0;
-                            }
-                            else
-                            {
-                                __TransferItem.Transfered = targetFileInfo.Size;
-                            }
-                        }
-                        else
-                        {
-                            if (targetExist == TargetExist.Rename)
-                            {
-                                string newName = await Rush.GuiHelper.GetNewFileName(__TransferItem.TargetName);
-
-                                if (newName == null)
+                                if (targetExist == TargetExist.Skip)
                                 {
                                     __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.USER_CHOOSE_SKIP], __TransferItem.TargetName);
                                     _lock.Release();
                                     return TransferState.Skipped;
                                 }
-
-                                __TransferItem.TargetName = targetPath + newName;
-                                _lock.Release();
-                                return await TransferFile_Internal();
                             }
-                            else if (targetExist == TargetExist.Skip)
+
+                            if (targetExist == TargetExist.Resume)
                             {
-                                __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.SKIP_BY_FILE_EXIST_RULE], __TransferItem.TargetName);
-                                _lock.Release();
-                                return TransferState.Skipped;
+                                if (targetFileInfo.Size == __TransferItem.Size)
+                                {
+                                    __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.SIZE_EQUAL_SKIP], __TransferItem.TargetName);
+                                    _lock.Release();
+                                    return TransferState.Skipped;
+                                }
+                                else if (targetFileInfo.Size > __TransferItem.Size || targetFileInfo.NoAppend)
+                                {
+                                    __TransferItem.Transfered = 0;
+                                }
+                                else
+                                {
+                                    __TransferItem.Transfered = targetFileInfo.Size;
+                                }
                             }
                             else
                             {
-                                __TransferItem.Transfered = 0;
+                                if (targetExist == TargetExist.Rename)
+                                {
+                                    string newName = await Rush.GuiHelper.GetNewFileName(__TransferItem.TargetName);
+
+                                    if (newName == null)
+                                    {
+                                        __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.USER_CHOOSE_SKIP], __TransferItem.TargetName);
+                                        _lock.Release();
+                                        return TransferState.Skipped;
+                                    }
+
+                                    __TransferItem.TargetName = targetPath + newName;
+                                    _lock.Release();
+                                    return await TransferFile_Internal();
+                                }
+                                else if (targetExist == TargetExist.Skip)
+                                {
+                                    __TransferItem.LogStatus("{0}: {1}.", Options.Lang[L.SKIP_BY_FILE_EXIST_RULE], __TransferItem.TargetName);
+                                    _lock.Release();
+                                    return TransferState.Skipped;
+                                }
+                                else
+                                {
+                                    __TransferItem.Transfered = 0;
+                                }
                             }
+                        }
+                        catch
+                        {
+                            _lock.Release();
+                            throw;
                         }
 
                         _lock.Release();
