@@ -356,7 +356,7 @@ namespace FTPRushCore.Protocol.FTP
                 }
                 else if (Options.Setting.FTPListCommand == (int)FTPListCommand.MLSD)
                 {
-                    ftpListOption = FtpListOption.UseStat;
+                    ftpListOption = FtpListOption.Auto;
                 }
                 else if (Options.Setting.FTPListCommand == (int)FTPListCommand.NLIST)
                 {
@@ -403,7 +403,7 @@ namespace FTPRushCore.Protocol.FTP
                                 continue;
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!(ex is RushCancelException || ex is TimeoutException))
                         {
                             continue;
                         }

@@ -325,9 +325,9 @@ namespace FTPRushCore.Protocol
 
                 if (info.Dir)
                 {
-                    Log(LogLevel.Status, Options.Lang[L.START] + " " + Options.Lang[L.DELETE_DIRECTORY] + " {0} ...", dirname);
+                    Log(LogLevel.Status, Options.Lang[L.START] + " " + Options.Lang[L.DELETE_DIRECTORY] + " {0} ...", dirname + info.Name);
                     await Recursive_DeleteDir(dirname + info.Name, permanent);
-                    Log(LogLevel.Status, Options.Lang[L.DELETE_DIRECTORY] + " {0} " + Options.Lang[L.SUCCESSFULLY], dirname);
+                    Log(LogLevel.Status, Options.Lang[L.DELETE_DIRECTORY] + " {0} " + Options.Lang[L.SUCCESSFULLY], dirname + info.Name);
                     DirectoryCache.Instance().RemoveDir(dirname + info.Name, Server);
                 }
                 else
@@ -338,13 +338,13 @@ namespace FTPRushCore.Protocol
                     DirectoryCache.Instance().RemoveFile(dirname + info.Name, Server);
                 }
             }
-            await Delete_Empty_Dir(dirname);
+            await Delete_Empty_Dir(dirname, permanent);
 
         }
 
         public virtual async Task DeleteDir(string dirname, bool permanent = false)
         {
-            await Recursive_DeleteDir(dirname);
+            await Recursive_DeleteDir(dirname, permanent);
         }
         public virtual async Task RenameDir(string oldname, string newname)
         {
@@ -469,7 +469,10 @@ namespace FTPRushCore.Protocol
                         
                     if (file.Dir)
                     {
-                        await TraverseDir(transferItem, sourceDir + file.Name + "/", targetDir + file.Name + "/");
+                        if (await TraverseDir(transferItem, sourceDir + file.Name + "/", targetDir + file.Name + "/") == TransferState.Failed)
+                        {
+                            return TransferState.Failed;
+                        }
                     }
                     else
                     {
@@ -503,11 +506,11 @@ namespace FTPRushCore.Protocol
         }
         public virtual async Task OnDownloadFinish(TransferItem transferItem)
         {
-            transferItem.Percent = (float)transferItem.Transfered / transferItem.Size;
+            transferItem.Percent = transferItem.Size == 0 ? 1 : (float)transferItem.Transfered / transferItem.Size;
         }
         public virtual async Task OnUploadFinish(TransferItem transferItem)
         {
-            transferItem.Percent = (float)transferItem.Transfered / transferItem.Size;
+            transferItem.Percent = transferItem.Size == 0 ? 1 : (float)transferItem.Transfered / transferItem.Size;
         }
 
         public virtual bool AllowDownload(string dir)

@@ -205,6 +205,7 @@ namespace FTPRushCore.Protocol.SFTP
 
             ConnectionInfo connectionInfo = new ConnectionInfo(Server.Host, Server.Port, Username, authenticationMethods);
 
+            SftpClient oldCon = SFTPCon;
             //Normal mode
             if (!await ByPassLocalAddress())
             {
@@ -233,6 +234,7 @@ namespace FTPRushCore.Protocol.SFTP
                 //bypass local IP & Proxy
                 SFTPCon = new SftpClient(connectionInfo);
             }
+            oldCon?.Dispose();
 
             SFTPCon.KeepAliveInterval = new TimeSpan(0, 0, 30);
             SFTPCon.OperationTimeout = new TimeSpan(0, 0, 30);
@@ -357,11 +359,12 @@ namespace FTPRushCore.Protocol.SFTP
                     var attributes = SFTPCon.Get(filename).Attributes;
                     attributes.LastWriteTime = time;
                     SFTPCon.SetAttributes(filename, attributes);
+                    return true;
                 }
+                return false;
             });
 
-            await WaitTask(() => taskSetFileTime);
-            return true;
+            return await WaitTask(() => taskSetFileTime);
         }
 
         public async override Task<Stream> OnUploadStart(TransferItem transferItem)
@@ -376,7 +379,7 @@ namespace FTPRushCore.Protocol.SFTP
                 {
                     Log(LogLevel.Command, string.Format("ssh begin write file: {0}", transferItem.SourceName));
                     SFTPCon.OperationTimeout = new TimeSpan(0, 0, 10);
-                    stream = SFTPCon.OpenWrite(transferItem.TargetName);
+                    stream = transferItem.Transfered > 0 ? SFTPCon.OpenWrite(transferItem.TargetName) : SFTPCon.Open(transferItem.TargetName, FileMode.Create, FileAccess.Write);
                     if (transferItem.Transfered > 0 && stream.CanSeek)
                     {
                             stream.Seek(transferItem.Transfered, SeekOrigin.Begin);
@@ -401,7 +404,7 @@ namespace FTPRushCore.Protocol.SFTP
                 {
                     stream.Close();
                 }
-                catch(SshException e)
+                catch(SshException e) when (!bUpload)
                 {
                     Log(LogLevel.Error, e.Message);
                 }
