@@ -360,12 +360,12 @@ namespace FTPRushCore.Models
         public async Task<bool> Delay(double seconds)
         {
             LogError("{0}: {1}", Options.Lang[L.DELAY_FAILED_ATTEMPTS], seconds);
-            bool flag = await Task.Run(() =>
+            bool cancelled = await Task.Run(() =>
             {
                 return CancelWaitHandle.WaitOne((int)(1000 * seconds));
             });
 
-            if (flag)
+            if (cancelled)
             {
                 LogError("{0}: {1} {2}", Options.Lang[L.TRANSFER_CANCELED], TransferType.ToString(), Name);
                 Percent = 0;
