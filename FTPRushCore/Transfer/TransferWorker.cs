@@ -552,10 +552,8 @@ namespace FTPRushCore.Transfer
                     return TransferState.TryAgain;
                 }
             }
-            catch (RushCancelException e)
+            catch (RushCancelException)
             {
-                _ = e;
-
                 __TransferItem.Percent = 0f;
                 __TransferItem.Speed = 0;
 
