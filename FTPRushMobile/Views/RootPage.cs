@@ -86,7 +86,7 @@ namespace FTPRushMobile.Views
             m_FileViewFirst.SetLocalMode(false);
             m_FileViewSecond.SetLocalMode(true);
 
-            this.BarBackgroundColor = (Xamarin.Forms.Color)Xamarin.Forms.Color.FromHex("F5F5F5");
+            this.BarBackgroundColor = Xamarin.Forms.Color.FromHex("F5F5F5");
             this.On<Xamarin.Forms.PlatformConfiguration.Android>().SetToolbarPlacement(Xamarin.Forms.PlatformConfiguration.AndroidSpecific.ToolbarPlacement.Bottom);
             this.On<Xamarin.Forms.PlatformConfiguration.Android>().SetBarSelectedItemColor(Xamarin.Forms.Color.FromHex("007fff"));
             this.On<Xamarin.Forms.PlatformConfiguration.Android>().SetBarItemColor(Xamarin.Forms.Color.Gray);
