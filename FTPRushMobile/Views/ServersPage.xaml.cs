@@ -139,7 +139,7 @@ namespace FTPRushMobile.Views
         }
         private int GetSelectedCount()
         {
-            return (GetViewModel() as ServersViewModel).GetSelectedItems().Count;
+            return GetViewModel().GetSelectedItems().Count;
         }
         public void SetButtonState(bool pop)
         {
