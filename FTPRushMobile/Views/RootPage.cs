@@ -94,7 +94,7 @@ namespace FTPRushMobile.Views
             this.Effects.Add(new NoShiftEffect());
             this.Effects.Add(new TintColorEffect());
 
-            //ÂÆöÊó∂Âà∑Êñ∞ÁïåÈù¢‰ø°ÊÅØ
+            //定时刷新界面信息
             _updateTimer.Elapsed += OnUpdateTimerEvent;
             _updateTimer.Enabled = true;
 
@@ -111,13 +111,13 @@ namespace FTPRushMobile.Views
             }
         }
 
-        //Âà∑Êñ∞ÁïåÈù¢‰ø°ÊÅØ
+        //刷新界面信息
         private void OnUpdateTimerEvent(Object source, ElapsedEventArgs e)
         {
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                //Âà∑Êñ∞Áä∂ÊÄÅ‰ø°ÊÅØ
+                //刷新状态信息
                 TransferManager.Instance().RefreshSpeed();
             });
         }
