@@ -157,7 +157,7 @@ namespace FTPRushCore.Protocol{
             Task<Stream> taskStream = taskFactory.FromAsync<Stream>(request.BeginGetRequestStream, request.EndGetRequestStream, request);
             try
             {
-                Stream stream = (Stream)await WaitTask(() => { return taskStream; }, Options.Setting.DataConnectionTimeOut * 1000);
+                Stream stream = await WaitTask(() => { return taskStream; }, Options.Setting.DataConnectionTimeOut * 1000);
                 return stream;
             }
             catch (RushCancelException)
