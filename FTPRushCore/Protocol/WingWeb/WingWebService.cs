@@ -429,7 +429,7 @@ namespace FTPRushCore.Protocol.WingWeb
                 request.ContentLength = requestLength;
             }
 
-            transferItem.ExtraData = (object)request;
+            transferItem.ExtraData = request;
             LogRequest(request);
 
             Stream reqStream = await GetWebRequestStream(request);
