@@ -111,7 +111,7 @@ namespace FTPRushCore.Protocol.Baidu
                 using (Stream stream = await GetWebRequestStream(httpWebRequest))
                 {
                     await this.WriteAsync(stream, buffer, buffer.Length);
-                    using (HttpWebResponse webResponse = (HttpWebResponse)await GetWebResponse(httpWebRequest))
+                    using (HttpWebResponse webResponse = await GetWebResponse(httpWebRequest))
                     using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
                         return await reader.ReadToEndAsync();
                 }
@@ -131,7 +131,7 @@ namespace FTPRushCore.Protocol.Baidu
                         using (Stream stream = await GetWebRequestStream(newhttpWebRequest)) {
                             await this.WriteAsync(stream, buffer, buffer.Length);
                             using (HttpWebResponse webResponse =
-                                (HttpWebResponse) await GetWebResponse(newhttpWebRequest))
+                                await GetWebResponse(newhttpWebRequest))
                             using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
                                 return await reader.ReadToEndAsync();
                         }
@@ -154,7 +154,7 @@ namespace FTPRushCore.Protocol.Baidu
             if(range != 0)
                 webRequest.AddRange(range);
             LogRequest(webRequest);
-            return (HttpWebResponse)await GetWebResponse(webRequest);
+            return await GetWebResponse(webRequest);
         }
 
         public async Task<Stream> GetOneDriveUploadStream(string url, TransferItem transferItem)
@@ -275,7 +275,7 @@ namespace FTPRushCore.Protocol.Baidu
                 {
                     RushFileInfo itemInfo = new RushFileInfo();
                     itemInfo.Name = item.server_filename;
-                    itemInfo.Size = (long)item.size;
+                    itemInfo.Size = item.size;
 
                     DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
                     DateTime dateTime = new DateTime(item.server_mtime * 10000000 + startTime.Ticks);
@@ -328,7 +328,7 @@ namespace FTPRushCore.Protocol.Baidu
             await WriteAsync(stream, System.Text.Encoding.UTF8.GetBytes(strFiled), strFiled.Length);
             stream.Close();
 
-            using (HttpWebResponse response = (HttpWebResponse)await GetWebResponse(client))
+            using (HttpWebResponse response = await GetWebResponse(client))
             {
                 TokenInfo msg = JsonConvert.DeserializeObject<TokenInfo>(await ReadResponseBody(response));
                 Token = msg.Access_token;
@@ -413,7 +413,7 @@ namespace FTPRushCore.Protocol.Baidu
             if (list.errno != 0 || list.list == null)
                 throw new Exception(Options.Lang[L.INVALID_SERVER_PATH] + $" {transferItem.SourceName} ");
 
-            _response = (HttpWebResponse) await GetBaiduWebResponse(list.list[0].dlink, transferItem.Transfered);
+            _response = await GetBaiduWebResponse(list.list[0].dlink, transferItem.Transfered);
             var headers = _response.Headers;
             if (headers[HttpResponseHeader.ContentLength] != null)
             {
