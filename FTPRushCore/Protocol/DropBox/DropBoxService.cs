@@ -522,33 +522,33 @@ namespace FTPRushCore.Protocol.DropBox
         {
             if(transferItem.Size <= DropBoxSmallFileLimit)
             {
-                String url1 = "https://content.dropboxapi.com/2/files/upload";
-                String jsonApi1 = JsonConvert.SerializeObject(new UploadFile(transferItem.TargetName), jsonSerializerSettings);
-                return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                String url = "https://content.dropboxapi.com/2/files/upload";
+                String jsonApi = JsonConvert.SerializeObject(new UploadFile(transferItem.TargetName), jsonSerializerSettings);
+                return await GetDropBoxUploadStream(url, jsonApi, transferItem);
             }
             else
             {
                 if(!DropBoxUploadSessionManager.SessionExist(transferItem.TargetName) || transferItem.Transfered == 0)
                 {
                     DropBoxUploadSessionManager.RemoveSession(transferItem.TargetName);
-                    String url1 = "https://content.dropboxapi.com/2/files/upload_session/start";
-                    String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionStart(), jsonSerializerSettings);
+                    String url = "https://content.dropboxapi.com/2/files/upload_session/start";
+                    String jsonApi = JsonConvert.SerializeObject(new UploadSessionStart(), jsonSerializerSettings);
 
-                    return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                    return await GetDropBoxUploadStream(url, jsonApi, transferItem);
                 }
                 else
                 {
                     if(transferItem.Size - transferItem.Transfered <= DropBoxLargeFileLimit)
                     {
-                        String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
-                        String url1 = "https://content.dropboxapi.com/2/files/upload_session/finish";
-                        return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                        String jsonApi = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
+                        String url = "https://content.dropboxapi.com/2/files/upload_session/finish";
+                        return await GetDropBoxUploadStream(url, jsonApi, transferItem);
                     }
                     else
                     {
-                        String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionAppend(DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
-                        String url1 = "https://content.dropboxapi.com/2/files/upload_session/append_v2";
-                        return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                        String jsonApi = JsonConvert.SerializeObject(new UploadSessionAppend(DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
+                        String url = "https://content.dropboxapi.com/2/files/upload_session/append_v2";
+                        return await GetDropBoxUploadStream(url, jsonApi, transferItem);
                     }
                 }
             }
@@ -611,15 +611,15 @@ namespace FTPRushCore.Protocol.DropBox
 
             if (transferItem.Size - transferItem.Transfered <= DropBoxLargeFileLimit)
             {
-                String url1 = "https://content.dropboxapi.com/2/files/upload_session/finish";
-                String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
-                return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                String url = "https://content.dropboxapi.com/2/files/upload_session/finish";
+                String jsonApi = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
+                return await GetDropBoxUploadStream(url, jsonApi, transferItem);
             }
             else
             {
-                String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionAppend(DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
-                String url1 = "https://content.dropboxapi.com/2/files/upload_session/append_v2";
-                return await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                String jsonApi = JsonConvert.SerializeObject(new UploadSessionAppend(DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
+                String url = "https://content.dropboxapi.com/2/files/upload_session/append_v2";
+                return await GetDropBoxUploadStream(url, jsonApi, transferItem);
             }
         }
 
@@ -630,9 +630,9 @@ namespace FTPRushCore.Protocol.DropBox
             if (transferItem.Size > DropBoxSmallFileLimit &&
                 transferItem.Size <= DropBoxLargeFileLimit)
             {
-                String url1 = "https://content.dropboxapi.com/2/files/upload_session/finish";
-                String jsonApi1 = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
-                Stream stream = await GetDropBoxUploadStream(url1, jsonApi1, transferItem);
+                String url = "https://content.dropboxapi.com/2/files/upload_session/finish";
+                String jsonApi = JsonConvert.SerializeObject(new UploadSessionFinish(transferItem.TargetName, DropBoxUploadSessionManager.GetID(transferItem.TargetName), transferItem.Transfered), jsonSerializerSettings);
+                Stream stream = await GetDropBoxUploadStream(url, jsonApi, transferItem);
 
                 stream.Close();
 
