@@ -116,10 +116,10 @@ namespace FTPRushCore.Protocol{
 
             try
             {
-                HttpWebResponse responseBackup = (HttpWebResponse)await WaitTask(() => { return taskWebResponse; },
+                HttpWebResponse response = (HttpWebResponse)await WaitTask(() => { return taskWebResponse; },
                     Options.Setting.DataConnectionTimeOut * 1000);
-                LogResponse(responseBackup);
-                return responseBackup;
+                LogResponse(response);
+                return response;
             }
             catch (RushCancelException)
             {
