@@ -208,9 +208,9 @@ namespace FTPRushCore.Protocol.Baidu
             using (var response = await GetBaiduWebResponse(url))
             {
                 string responseBody = await ReadResponseBody(response);
-                var response1 = JsonConvert.DeserializeObject<CheckResponse>(responseBody);
+                var checkResponse = JsonConvert.DeserializeObject<CheckResponse>(responseBody);
 
-                if (response1.errno == -6) //身份验证失败
+                if (checkResponse.errno == -6) //身份验证失败
                 {
                     await Login(Server);
 
@@ -238,9 +238,9 @@ namespace FTPRushCore.Protocol.Baidu
             using (HttpWebResponse response = await GetWebResponse(httpWebRequest))
             {
                 string responseBody = await ReadResponseBody(response);
-                var response1 = JsonConvert.DeserializeObject<CheckResponse>(responseBody);
+                var checkResponse = JsonConvert.DeserializeObject<CheckResponse>(responseBody);
 
-                if (response1.errno == -6) //身份验证失败
+                if (checkResponse.errno == -6) //身份验证失败
                 {
                     await Login(Server);
                     httpWebRequest = await CreateBaiduWebRequest(url);
