@@ -219,13 +219,13 @@ namespace FTPRushCore.Protocol.SFTP
                     Log(LogLevel.Status, "{0} : {1}", Settings.Options.Lang[Settings.L.CONNECT_VIA_PROXY], proxy.Name);
                     if (proxy.Type == ProxyType.HTTP)
                     {
-                        ConnectionInfo connectionInfo1 = new ConnectionInfo(Server.Host, Server.Port, Username, ProxyTypes.Http, proxy.Host, proxy.Port, proxy.Username, proxy.Password, authenticationMethods);
-                        SFTPCon = new SftpClient(connectionInfo1);
+                        ConnectionInfo proxyConnectionInfo = new ConnectionInfo(Server.Host, Server.Port, Username, ProxyTypes.Http, proxy.Host, proxy.Port, proxy.Username, proxy.Password, authenticationMethods);
+                        SFTPCon = new SftpClient(proxyConnectionInfo);
                     }
                     else
                     {
-                        ConnectionInfo connectionInfo1 = new ConnectionInfo(Server.Host, Server.Port, Username, ProxyTypes.Socks5, proxy.Host, proxy.Port, proxy.Username, proxy.Password, authenticationMethods);
-                        SFTPCon = new SftpClient(connectionInfo1);
+                        ConnectionInfo proxyConnectionInfo = new ConnectionInfo(Server.Host, Server.Port, Username, ProxyTypes.Socks5, proxy.Host, proxy.Port, proxy.Username, proxy.Password, authenticationMethods);
+                        SFTPCon = new SftpClient(proxyConnectionInfo);
                     }
                 }
             }
