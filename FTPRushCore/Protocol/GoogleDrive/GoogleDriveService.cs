@@ -1361,8 +1361,8 @@ namespace FTPRushCore.Protocol.GoogleDrive
         {
             if (log.IndexOf("Authorization") != -1)
             {
-                string s1 = log.Substring(log.IndexOf("Authorization"));
-                return log.Replace(s1, "Authorization: ************************");
+                string authorization = log.Substring(log.IndexOf("Authorization"));
+                return log.Replace(authorization, "Authorization: ************************");
             }
             return log;
         }
