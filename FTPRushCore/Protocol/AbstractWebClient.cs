@@ -116,10 +116,10 @@ namespace FTPRushCore.Protocol{
 
             try
             {
-                HttpWebResponse responseBackup = (HttpWebResponse)await WaitTask(() => { return taskWebResponse; },
+                HttpWebResponse response = (HttpWebResponse)await WaitTask(() => { return taskWebResponse; },
                     Options.Setting.DataConnectionTimeOut * 1000);
-                LogResponse(responseBackup);
-                return responseBackup;
+                LogResponse(response);
+                return response;
             }
             catch (RushCancelException)
             {
@@ -157,7 +157,7 @@ namespace FTPRushCore.Protocol{
             Task<Stream> taskStream = taskFactory.FromAsync<Stream>(request.BeginGetRequestStream, request.EndGetRequestStream, request);
             try
             {
-                Stream stream = (Stream)await WaitTask(() => { return taskStream; }, Options.Setting.DataConnectionTimeOut * 1000);
+                Stream stream = await WaitTask(() => { return taskStream; }, Options.Setting.DataConnectionTimeOut * 1000);
                 return stream;
             }
             catch (RushCancelException)
